@@ -1,0 +1,10 @@
+namespace FenbeTor.Presentation.Startup
+{
+    enum StartupCommandType
+    {
+        Installation,
+        OrdinalUsing,
+        Uninstallation,
+        Mixed
+    }
+}

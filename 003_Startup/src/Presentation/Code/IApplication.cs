@@ -1,0 +1,9 @@
+namespace FenbeTor.Presentation.Interfaces
+{
+    interface IApplication
+    {
+        IMainWindow View { get; }
+
+        IAppConfiguration Configuration { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace FenbeTor.Views
+{
+	public interface INavigationProvider
+	{
+		void GoBack();
+	}
+}
