@@ -141,7 +141,7 @@ namespace CaldaDor
                 pdfStream.Close();
             pdfDocument = null;
             string bookExt = Path.GetExtension(CloudsHolder.Instance.GetBookPath(book.id));
-            if (bookExt.Equals(".pdf", StringComparison.OrdinalIgnoreCase))
+            if (".pdf".Equals(bookExt, StringComparison.OrdinalIgnoreCase))
             {
                 try
                 {
@@ -824,7 +824,7 @@ namespace CaldaDor
                         List<object> bookRcsData = CloudsHolder.Instance.GetBookRcsData(book.id);
                         if (bookRcsData[3] != null)
                         {
-                            minor = bookRcsData[2] as string;
+                            minor = string.Format("{0}", bookRcsData[2]);
                             longId = bookRcsData[3] as string;
                         }
                         List<RCBook.DownloadVariant> thumbVariants = RcsMgr.getDownloadCandidates(book, new RcsMgr.ResourceType(RcsMgr.ResourceType.Thumbnail));

@@ -21,10 +21,14 @@ namespace CaldaDor
             
             if (encrMinor.Equals("2"))
             {
-                byte[] decrPart = RcsEncryptor.DecryptBookRange(fpath, CaldaDorMgr.Instance.GetLongId(), CaldaDorMgr.Instance.GetIsbn(), CaldaDorMgr.Instance.GetMinor(), offset + fs.Position, count);
+                count = (int)Math.Min(count, fs.Length - fs.Position);
+                if (count <= 0)
+                    return 0;
+                byte[] decrPart = RcsEncryptor.DecryptBookRange(fpath, CaldaDorMgr.Instance.GetLongId(), CaldaDorMgr.Instance.GetIsbn(), CaldaDorMgr.Instance.GetMinor(), fs.Position, count);
                 int decrPartLen = decrPart.Length;
                 for (int i = 0; i < decrPartLen; i++)
-                    buffer[i] = decrPart[i];
+                    buffer[offset + i] = decrPart[i];
+                fs.Position += decrPartLen;
                 return decrPartLen;
             }
             else

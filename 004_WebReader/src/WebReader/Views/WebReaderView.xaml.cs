@@ -7,6 +7,7 @@ using FenbeTor.Logic.RCLibrary;
 using FenbeTor.Views;
 using DalreNor.CEFIntegration;
 using CaldaDor;
+using CefSharp;
 
 namespace CaldaDor
 {
@@ -284,7 +285,7 @@ namespace CaldaDor
                             {
                                 if (component.Equals("CONTENT"))
                                 {
-                                    ControllerWc.UpdateContent(jsBridge);
+                                    ControllerWc.UpdateContent(jsBridge, false);
                                 }
                             }
                         }

@@ -31,6 +31,7 @@ using FenbeTor.Presentation.VideoService;
 using FenbeTor.Views.Dialogs;
 using CefSharp.DevTools;
 using System.Linq;
+using CaldaDor;
 
 namespace DalreNor
 {
@@ -601,7 +602,7 @@ namespace DalreNor
                         if (resultWebClient != null)
                         {
                             UtilMedia ume = new UtilMedia();
-                            ume.GetWebsiteData(resultWebClient, UrlBox.Text, ref title, ref id, ref imageUrl);
+                            ume.GetWebsiteData(resultWebClient, UrlBox.Text, out title, out id, out imageUrl);
                         }
                     }
                 }

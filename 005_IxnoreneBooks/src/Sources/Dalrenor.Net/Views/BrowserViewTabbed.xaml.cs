@@ -18,6 +18,7 @@ using System.Timers;
 using System.Windows.Threading;
 using System.Windows.Forms.Integration;
 using FenbeTor.Logic.RCLibrary;
+using CaldaDor;
 
 namespace DalreNor
 {

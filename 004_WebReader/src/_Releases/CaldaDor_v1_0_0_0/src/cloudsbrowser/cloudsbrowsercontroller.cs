@@ -208,7 +208,7 @@ namespace CaldaDor
                     }
                     else
                     {
-                        ControllerLogin.SendActivityManualLogin();
+                        ControllerLogin.SendActivityManualLogin(null, null);
                     }
 
                     ControllerWc.UpdateContent(jsBridge, true);
@@ -257,7 +257,7 @@ namespace CaldaDor
             }
             else
             {
-                new ServicesMgr().StartAllRunningServices();
+                new ServicesMgr().StartAllRunningServices(null);
                 ServiceNotificationMgr.Instance.StartService();
                 BookmarkMgr.Instance.StartService();
                 ActivityMgr.Instance.StartService();

@@ -1,0 +1,52 @@
+using System.Collections.Generic;
+using CefSharp;
+using FenbeTor.Logic.RCLibrary;
+
+namespace DalreNor
+{
+    /// <summary>
+    /// Popups of a browser page: with tabs shown (BrowserViewCef.showMenuOpenNewTab) the link opens as a new tab,
+    /// otherwise as a popup window (closed by ActionPerformer.CloseCefWindows), once per URL until the next page load (Reset).
+    /// </summary>
+    public class LifeSpanHandler : ILifeSpanHandler
+    {
+        private static List<string> openedPopups = new List<string>();
+
+        public static void Reset()
+        {
+            lock (openedPopups)
+                openedPopups.Clear();
+        }
+
+        public bool OnBeforePopup(IWebBrowser chromiumWebBrowser, IBrowser browser, IFrame frame, string targetUrl, string targetFrameName, WindowOpenDisposition targetDisposition, bool userGesture,
+            IPopupFeatures popupFeatures, IWindowInfo windowInfo, IBrowserSettings browserSettings, ref bool noJavascriptAccess, out IWebBrowser newBrowser)
+        {
+            newBrowser = null;
+            if (BrowserViewCef.showMenuOpenNewTab && MenuHandler.SendOpenInNewTab != null)
+            {
+                MenuHandler.SendOpenInNewTab(targetUrl);
+                return true;
+            }
+            lock (openedPopups)
+            {
+                if (openedPopups.Contains(targetUrl))
+                    return true;
+                openedPopups.Add(targetUrl);
+            }
+            return false;
+        }
+
+        public void OnAfterCreated(IWebBrowser chromiumWebBrowser, IBrowser browser)
+        {
+        }
+
+        public bool DoClose(IWebBrowser chromiumWebBrowser, IBrowser browser)
+        {
+            return false;
+        }
+
+        public void OnBeforeClose(IWebBrowser chromiumWebBrowser, IBrowser browser)
+        {
+        }
+    }
+}
