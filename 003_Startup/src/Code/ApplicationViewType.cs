@@ -24,6 +24,19 @@ namespace FenbeTor.Presentation
         Store,
         /// <summary>Browser with url line.</summary>
         Browser,
-        Search
+        Search,
+
+        // Names the main window uses for the same views.
+        LOGIN_VIEW = Login,
+        HOME_PAGE = HomePage,
+        ACTIVITY_PAGE = ActivityPage,
+        PAGES_PAGE = PagesPage,
+        STORE_VIEW = Clouds,
+        BOOKS_VIEW = Books,
+        BOOK_VIEW_EPUB = Book,
+        BROWSER_VIEW = WebBrowser,
+        BROWSER_ADD_MEDIA_VIEW = AddMediaBrowser,
+        BROWSER_ADD_BOOK_VIEW = AddMediaBrowser,
+        PAGES_FOR_BOOK_VIEW = PagesForBookView
     }
 }

@@ -21,9 +21,18 @@ namespace FenbeTor.Presentation
 		public  IMainWindow mainWindow;
 		private readonly IAppConfiguration configuration;
 
+        public enum SETTINGS_PAGE
+        {
+            MAIN_PAGE = 0,
+            CHANGE_PWD_PAGE = 1,
+            NETWORK_PAGE = 2
+        }
+
 	    public FenbeTorApplication(IAppConfiguration configuration)
 		{
 			InitBookEngine();
+			ConfigureWorkingDir();
+			ConfigureLogOutput();
 		    
 			this.configuration = configuration;
             _self = this;

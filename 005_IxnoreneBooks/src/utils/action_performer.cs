@@ -170,8 +170,8 @@ namespace DalreNor
                     {
                         if (book.downloadURI==null)
                         {
-                            ActivityLogMgr.Instance.AddActivityBookOpen(bookId, cloudId, "Not available", book.GetErrorDescr(RCBook.ErrorDescrKeys.LINK_NOT_AVAILABLE), "Failure");
-                            new InfoMsgWindow(Resources.STR_ERROR, book.GetErrorDescr(RCBook.ErrorDescrKeys.LINK_NOT_AVAILABLE), Resources.STR_OK).ShowDialog();
+                            ActivityLogMgr.Instance.AddActivityBookOpen(bookId, cloudId, "Not available", book.GetErrorDescr(RCBook.ErrorDescrKeys.ErrNotPurchasedContent), "Failure");
+                            new InfoMsgWindow(Resources.STR_ERROR, book.GetErrorDescr(RCBook.ErrorDescrKeys.ErrNotPurchasedContent), Resources.STR_OK).ShowDialog();
                         }
                         else
                         {
@@ -199,12 +199,12 @@ namespace DalreNor
                     {
                         if (isLocked)
                         {
-                            RCBook.ErrorDescrKeys errorKey = RCBook.ErrorDescrKeys.NOT_AVAILABLE;
+                            RCBook.ErrorDescrKeys errorKey = RCBook.ErrorDescrKeys.ErrNotPurchasedBook;
                             if ("RCS".Equals(drmType) && book.isExpired())
                             {
-                                errorKey = RCBook.ErrorDescrKeys.BOOK_EXPIRED;
+                                errorKey = RCBook.ErrorDescrKeys.ErrLicenceExpiredShort;
                             }
-                            ActivityLogMgr.Instance.AddActivityBookOpen(bookId, cloudId, (errorKey == RCBook.ErrorDescrKeys.BOOK_EXPIRED ? "Expired" : "Not available"), book.GetErrorDescr(errorKey), "Failure");
+                            ActivityLogMgr.Instance.AddActivityBookOpen(bookId, cloudId, (errorKey == RCBook.ErrorDescrKeys.ErrLicenceExpiredShort ? "Expired" : "Not available"), book.GetErrorDescr(errorKey), "Failure");
                             new InfoMsgWindow(Resources.STR_ERROR, book.GetErrorDescr(errorKey), Resources.STR_OK).ShowDialog();
                             return;
                         }
@@ -231,7 +231,7 @@ namespace DalreNor
 
                         if ("ACS".Equals(drmType))
                         {
-                            string errorDescr = book.GetErrorDescr(RCBook.ErrorDescrKeys.NOT_SELLABLE);
+                            string errorDescr = book.GetErrorDescr(RCBook.ErrorDescrKeys.ErrNotSupported);
                             ActivityLogMgr.Instance.AddActivityBookOpen(bookId, cloudId, "Not supported", errorDescr, "Failure");
                             new InfoMsgWindow(Resources.STR_ERROR, errorDescr, Resources.STR_OK).ShowDialog();
                             return;

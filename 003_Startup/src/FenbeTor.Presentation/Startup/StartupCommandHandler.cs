@@ -64,6 +64,9 @@ namespace FenbeTor.Presentation.Startup
 					case StartupCommandType.Uninstallation:
 						ProcessUninstallation(handlingCommands);
 						break;
+					case StartupCommandType.OrdinalUsing:
+						ProcessOrdinalUsing(handlingCommands);
+						break;
 					case StartupCommandType.Mixed:
 						throw new ArgumentException ("Arguments define commands with different types, " +
 						                                            "for example, installation and ordinal commands, " +

@@ -417,9 +417,9 @@ namespace FenbeTor.Views
                 if (arguments[0].IndexOf("dalrenor://") == 0 ||
                     arguments[0].IndexOf("welvirio://") == 0)
                 {
+                    StateWatcher.startupExternalUrl = arguments[0];
                     if (Messenger.SendOpenExternalUrl != null)
                     {
-                        StateWatcher.startupExternalUrl = arguments[0];
                         Messenger.SendOpenExternalUrl(arguments[0]);
                     }
                 }

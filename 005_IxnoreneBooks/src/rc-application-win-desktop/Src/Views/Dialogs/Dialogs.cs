@@ -144,7 +144,7 @@ namespace FenbeTor.Views.Dialogs
         private static readonly IDictionary<MessageDialogs, DialogData> messageDialogData = new Dictionary<MessageDialogs, DialogData>
         {
             {
-                MessageDialogs.WrongPassword, new DialogData
+                MessageDialogs.PasswordFailed, new DialogData
                 {
                     Message = Localizer.GetTranslation("wrong_password"),
                     Title = Localizer.GetTranslation("app_name"),
@@ -153,7 +153,7 @@ namespace FenbeTor.Views.Dialogs
                 }
             },
             {
-                MessageDialogs.AdobeDrmVersion, new DialogData
+                MessageDialogs.BookTypeWrong, new DialogData
                 {
                     Message = Localizer.GetTranslation("ADEPT_DOCUMENT_TYPE_UNKNOWN"),
                     Title = Localizer.GetTranslation("app_name"),
@@ -162,7 +162,7 @@ namespace FenbeTor.Views.Dialogs
                 }
             },
             {
-                MessageDialogs.AskForBookAdding, new DialogData
+                MessageDialogs.AskBookOpen, new DialogData
                 {
                     Message = Localizer.GetTranslation("book_add_query"),
                     Title = Localizer.GetTranslation("app_name"),
@@ -171,7 +171,7 @@ namespace FenbeTor.Views.Dialogs
                 }
             },
             {
-                MessageDialogs.AskForAccountJoining, new DialogData
+                MessageDialogs.NeedActivation, new DialogData
                 {
                     Message = "You are required to Activate your account on this device before you can download and read your eBooks.\nWould you like to do that now?",
                     Title = "Activation",
@@ -180,7 +180,7 @@ namespace FenbeTor.Views.Dialogs
                 }
             },
             {
-                MessageDialogs.InternetError, new DialogData
+                MessageDialogs.InternetProblem, new DialogData
                 {
                     Message = Localizer.GetTranslation("INTERNET_ERROR"),
                     Title = Localizer.GetTranslation("app_name"),
