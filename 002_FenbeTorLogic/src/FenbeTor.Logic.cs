@@ -577,6 +577,11 @@ namespace FenbeTor.Logic.RCLibrary
         Dev14,
         Other14,
         Other12,
+        PROD = Prod14,
+        Prod = Prod14,
+        Production = Prod14,
+        DEV = Dev14,
+        Dev = Dev14,
     }
 
     internal struct BgWorkerStruct
@@ -612,6 +617,18 @@ namespace FenbeTor.Logic.RCLibrary
         ConfigurableParamTedUrl,
         ConfigurableParamBookStoreUrl,
         ConfigurableParamDigitalEditionsUrl,
+        CONFIGPARAM_YOUTUBE_THUMBURL = ConfigurableParamYoutubeThumbnailUrl,
+        GOOGLE_MEDIA_THUMBNAIL = ConfigurableParamYoutubeThumbnailUrl,
+        ACTIVITY_YOUTUBE_THUMB_URL = ConfigurableParamYoutubeThumbnailUrl,
+        Misc_YouTube_ThumbnailURL = ConfigurableParamYoutubeThumbnailUrl,
+        EncyclopediaUrl = ConfigurableParamWikipediaUrl,
+        TranslateUrl = ConfigurableParamGoogleTranslateUrl,
+        DictionaryUrl = ConfigurableParamWiktionaryUrl,
+        MapsUrl = ConfigurableParamGoogleMapsUrl,
+        SEARCH_LINKS_GOOGLE = ConfigurableParamGoogleSearchUrl,
+        SEARCH_LINKS_YOUTUBE = ConfigurableParamYoutubeUrl,
+        SEARCH_LINKS_AMADEUS = ConfigurableParamWikipediaSearchUrl,
+        SEARCH_LINKS_SEARCH_PROVIDER = ConfigurableParamGoogleSearchUrl,
     }
 
 
