@@ -236,7 +236,7 @@ namespace DalreNor {
 		private void more_Click(object sender, RoutedEventArgs e) {
 			actionsBorder.Visibility = Visibility.Visible;
 			dialogName.Text = FenbeTor.Resources.Resources.STR_SELECT_BOOK_ACTION;
-			ExtensibleActionItems._self.ReloadItems(Tag as string, "Book");
+			ExtensibleActionItems._self.ReloadItems(bookId, "Book");
 			actionsList.ItemsSource = ExtensibleActionItems._self;
 		}
 

@@ -1,6 +1,5 @@
 using FenbeTor.Logic.RCLibrary;
 using FenbeTor.Presentation;
-using RCCommonControls;
 using System;
 using System.Collections.Generic;
 using System.Windows;

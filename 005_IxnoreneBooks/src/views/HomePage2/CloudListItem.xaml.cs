@@ -12,7 +12,6 @@ using FenbeTor;
 using FenbeTor.Logic.RCLibrary;
 using FenbeTor.Presentation;
 using FenbeTor.Views;
-using FenbeTor.Views.Popups;
 using FenbeTor.Views.Dialogs;
 
 namespace DalreNor

@@ -11,6 +11,7 @@ using FenbeTor.Logic.RCLibrary;
 using System.Collections.Specialized;
 using System.Security.Cryptography;
 using FenbeTor.Presentation;
+using FenbeTor.Views;
 using System.Windows.Markup;
 using System.Windows.Forms.Integration;
 

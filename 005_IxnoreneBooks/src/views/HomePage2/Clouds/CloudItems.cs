@@ -115,7 +115,7 @@ namespace DalreNor
                     }
                 }
 
-                if (cloudItem.canAddBooks == RCAllowedActions.TRUE)
+                if (cloudItem.canAddBooks == Visibility.Visible)
                 {
                     BookItem2 addMediaItem = new BookItem2("add_media")
                     {

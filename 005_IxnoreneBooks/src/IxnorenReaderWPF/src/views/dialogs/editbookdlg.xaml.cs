@@ -42,6 +42,14 @@ namespace FenbeTor.Views.Dialogs
             Messenger.DoLogout += DoLogout;
         }
 
+        public EditBookDlg(EditBookAction action) : this((int)action)
+        {
+        }
+
+        public EditBookDlg(AddMediaType mediaType) : this((int)mediaType)
+        {
+        }
+
         public void SetupMediaInfo(string title, string descr, string url, string thumbnail)
         {
             mtitle = title;

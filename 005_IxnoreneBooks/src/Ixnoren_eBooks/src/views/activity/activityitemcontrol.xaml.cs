@@ -1,4 +1,5 @@
 using FenbeTor.Logic.RCLibrary;
+using FenbeTor.Presentation;
 using System;
 using System.Collections.Generic;
 using System.Linq;

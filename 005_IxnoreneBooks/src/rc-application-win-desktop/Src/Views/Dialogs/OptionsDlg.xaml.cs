@@ -76,7 +76,7 @@ namespace FenbeTor.Views.Dialogs
         {
             try
             {
-                FenbeTorApplication.dispatcher.Invoke((Action) delegate()
+                FenbeTorApplication.dispatcher.Invoke((System.Action) delegate()
                 {
                     this.Close();
                 });

@@ -58,7 +58,7 @@ namespace FenbeTor.Views.Dialogs.Options
             String selectedProxy = "";
             String SavedProxy = "";
 
-            selectedProxy = CacheHolder.Instance.GetValue("RealProxy");
+            selectedProxy = CacheHolder.Instance.GetValue("Proxy");
             SavedProxy = CacheHolder.Instance.GetValue("SavedProxy");
 
             ProxyAddress.Visibility = Visibility.Visible;

@@ -1,6 +1,4 @@
-using FenbeTor.Logic.Models.ActivityTracker;
 using FenbeTor.Logic.RCLibrary;
-using FenbeTor.Logic.Services;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;

@@ -4,7 +4,6 @@ using FenbeTor.Views;
 using System.Drawing;
 using System.Windows.Forms;
 using System.Windows.Media;
-using FenbeTor.Presentation.Customs;
 using System.Windows.Controls;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Animation;
