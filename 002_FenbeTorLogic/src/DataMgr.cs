@@ -54,7 +54,7 @@ namespace FenbeTor.Logic.RCLibrary
             }
         }
 
-        public long ProcessDeltaResponse(string rdeltas, string rusers, bool isGetAllForBook)
+        public long ProcessDeltaResponse(string rdeltas, string rusers, bool isGetAllForBook = false)
         {
             if (String.IsNullOrEmpty(rdeltas))
             {

@@ -767,6 +767,27 @@ namespace FenbeTor.Logic.RCLibrary {
             return null;
         }
 
+        public string AddStar(string subjId) {
+            try {
+                string objStr = JsonConvert.SerializeObject(new { subjectId = subjId });
+                return PerformRequest(StateWatcher.getServerUrl(true) + "add/star", objStr, "POST");
+            } catch(Exception ex) {
+                if (StateWatcher.isOnline)
+                    LogWriter.Instance.WriteToLog("Exception while adding star: " + ex.Message);
+            }
+            return null;
+        }
+
+        public string DeleteStar(string subjId) {
+            try {
+                return PerformRequest(StateWatcher.getServerUrl(true) + "delete/star?subjectId=" + subjId, "", "DELETE");
+            } catch(Exception ex) {
+                if (StateWatcher.isOnline)
+                    LogWriter.Instance.WriteToLog("Exception while deleting star: " + ex.Message);
+            }
+            return null;
+        }
+
         public string ResetPwdGen(string email) {
             try {
                 email = HttpUtility.UrlEncode(email);

@@ -332,6 +332,7 @@ namespace FenbeTor.Logic.RCLibrary
 
         public void SetId(DbObject o, string id)
         {
+            GetDb().Delete(o);
             o.id = id;
             Instance.SaveObject(o);
         }
@@ -602,6 +603,14 @@ namespace FenbeTor.Logic.RCLibrary
                 result.Add(dbm.toRCTag());
             }
             return result;
+        }
+
+        public List<DbTag> GetTagsWithOperation(DbObject.OperationTypes op)
+        {
+            IEnumerable<DbTag> query = from a in GetDb().Table<DbTag>().ToList()
+                                       where (op.ToString().Equals(a.operation))
+                                       select a;
+            return query.ToList();
         }
     }
 }

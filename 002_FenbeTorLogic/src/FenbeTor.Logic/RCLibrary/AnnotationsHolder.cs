@@ -79,6 +79,8 @@ namespace FenbeTor.Logic.RCLibrary
                 DbObject.OperationTypes newOpType = DbObject.OperationTypes.none;
                 if (string.IsNullOrEmpty(ret))
                     newOpType = DbObject.OperationTypes.addLater;
+                else if (!string.IsNullOrEmpty(Utility.GetIdFromResponse(ret)))
+                    DbMgr.Instance.SetId(dba, Utility.GetIdFromResponse(ret));
                 DbMgr.Instance.SetOperation(dba, newOpType);
             }
             else if ("update".Equals(operation))
@@ -202,7 +204,11 @@ namespace FenbeTor.Logic.RCLibrary
                 if (forceRemove)
                     DbMgr.Instance.DeleteObjectById<DbAnnotation>(id);
                 else
+                {
+                    if (!string.IsNullOrEmpty(newId))
+                        DbMgr.Instance.SetId(dba, newId);
                     DbMgr.Instance.SetOperation(dba, DbObject.OperationTypes.none);
+                }
             }
         }
         public List<string> GetFilteredAnnotations(List<string> cloudIds, List<string> authorIds, 

@@ -74,6 +74,7 @@ namespace FenbeTor.Logic.RCLibrary
                 URLRequest.AddTokenToHeaders( myHttpWebRequest, false );
 
                 RequestState obRequestState = new RequestState();
+                allDone.Reset();
                 obRequestState.request = myHttpWebRequest;
 
                 var result = ThreadPool.RegisterWaitForSingleObject( myHttpWebRequest.BeginGetResponse( new AsyncCallback( RespCallback ), obRequestState ).AsyncWaitHandle, TimeoutCallback, myHttpWebRequest,

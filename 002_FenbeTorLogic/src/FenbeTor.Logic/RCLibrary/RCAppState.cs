@@ -21,9 +21,7 @@ namespace FenbeTor.Logic.RCLibrary
     {
         public bool deleted;
 
-        [JsonIgnore]
         public string bookId;
-        [JsonIgnore]
         public bool toSend;
 
         public string descr()

@@ -113,8 +113,8 @@ namespace FenbeTor.Logic.RCLibrary
         public string AddComment(Comment comment, string username = null, string pwd = null) { return urlRequest14.AddComment(comment); }
         public string UpdateComment(Comment comment, string username = null, string pwd = null) { return urlRequest14.UpdateComment(comment); }
         public string DeleteComment(Comment comment, string username = null, string pwd = null) { return urlRequest14.DeleteComment(comment); }
-        public string AddStar(string subjId, string username = null, string pwd = null) { return null; }
-        public string DeleteStar(string subjId, string username = null, string pwd = null) { return null; }
+        public string AddStar(string subjId, string username = null, string pwd = null) { return urlRequest14.AddStar(subjId); }
+        public string DeleteStar(string subjId, string username = null, string pwd = null) { return urlRequest14.DeleteStar(subjId); }
 
         public string GetActions() { return urlRequest14.GetActions(); }
 

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using SQLite;
-using FenbeTor.Common;
-using FenbeTor.BooksPM;
 
 namespace FenbeTor.Logic.RCLibrary
 {

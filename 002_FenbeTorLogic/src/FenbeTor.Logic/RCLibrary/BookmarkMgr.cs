@@ -1,0 +1,183 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+
+namespace FenbeTor.Logic.RCLibrary
+{
+    public class BookmarkMgr
+    {
+        private static volatile BookmarkMgr instance;
+        private static object syncRoot = new Object();
+
+        private bool serviceStopped;
+
+        private BookmarkMgr() { }
+
+        public static BookmarkMgr Instance
+        {
+            get
+            {
+                if (instance == null)
+                {
+                    lock (syncRoot)
+                    {
+                        if (instance == null)
+                            instance = new BookmarkMgr();
+                    }
+                }
+
+                return instance;
+            }
+        }
+
+        public void StartService()
+        {
+            serviceStopped = false;
+            SendUpdateBookmarks();
+        }
+
+        public void StopService()
+        {
+            serviceStopped = true;
+        }
+
+        public List<RCBookmark> GetBookmarks(string cloudId, string bookId, string version)
+        {
+            return DbMgr.Instance.GetBookmarks(cloudId, bookId, version);
+        }
+
+        public void AddBookmarkFromRC2(Dictionary<string, object> payload)
+        {
+            var dbBookmark = new DbBookmark(payload);
+
+            var bookResult = DataMgr.Instance.GetBookResult();
+            if (bookResult != null)
+            {
+                var cloudBook = bookResult.FindById(dbBookmark.bookId);
+                if (cloudBook == null || cloudBook.isLocalBook())
+                {
+                    DbMgr.Instance.SetOperation(dbBookmark, DbObject.OperationTypes.local);
+                    SendUpdateBookmarks();
+                    return;
+                }
+            }
+
+            RunRequest("add", dbBookmark);
+        }
+
+        public void UpdateBookmarkFromRC2(Dictionary<string, object> payload)
+        {
+            var dbBookmark = DbMgr.Instance.FindObject(typeof(DbBookmark), (string)payload["id"]) as DbBookmark;
+            if (dbBookmark == null)
+                return;
+            dbBookmark.SetValuesFromDict(payload);
+
+            if (DbObject.OperationTypes.local.ToString().Equals(dbBookmark.operation) || DbObject.OperationTypes.addLater.ToString().Equals(dbBookmark.operation))
+            {
+                DbMgr.Instance.SaveObject(dbBookmark);
+                SendUpdateBookmarks();
+                return;
+            }
+
+            RunRequest("update", dbBookmark);
+        }
+
+        public void DeleteBookmark(string id)
+        {
+            var dbBookmark = DbMgr.Instance.FindObject(typeof(DbBookmark), id) as DbBookmark;
+            if (dbBookmark == null)
+                return;
+
+            if (DbObject.OperationTypes.local.ToString().Equals(dbBookmark.operation) || DbObject.OperationTypes.addLater.ToString().Equals(dbBookmark.operation))
+            {
+                DbMgr.Instance.DeleteObjectById<DbBookmark>(id);
+                SendUpdateBookmarks();
+                return;
+            }
+
+            RunRequest("delete", dbBookmark);
+        }
+
+        public void RemoveBookmarkById(string id)
+        {
+            DbMgr.Instance.DeleteObjectById<DbBookmark>(id);
+        }
+
+        private void RunRequest(string operation, DbBookmark dbBookmark)
+        {
+            BackgroundWorker bWorker = new BackgroundWorker();
+            bWorker.DoWork += new DoWorkEventHandler(bWorker_DoWorkRequest);
+            bWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(bWorker_CompletedRequest);
+            bWorker.RunWorkerAsync(new Dictionary<string, object> { { "operation", operation }, { "dbo", dbBookmark } });
+        }
+
+        private void bWorker_DoWorkRequest(object sender, DoWorkEventArgs e)
+        {
+            Dictionary<string, object> pms = e.Argument as Dictionary<string, object>;
+            var dbBookmark = pms["dbo"] as DbBookmark;
+            var operation = pms["operation"] as string;
+
+            string ret = "";
+            if ("add".Equals(operation))
+                ret = new URLRequest().AddBookmark(dbBookmark.toRCBookmark(), null, null);
+            else if ("update".Equals(operation))
+                ret = new URLRequest().UpdateBookmark(dbBookmark.toRCBookmark(), null, null);
+            else if ("delete".Equals(operation))
+                ret = new URLRequest().DeleteBookmark(dbBookmark.id, null, null);
+
+            e.Result = new Dictionary<string, object> { { "operation", operation }, { "ret", ret }, { "dbo", dbBookmark } };
+        }
+
+        private void bWorker_CompletedRequest(object sender, RunWorkerCompletedEventArgs e)
+        {
+            if (serviceStopped || e.Error != null)
+                return;
+
+            var eResult = e.Result as Dictionary<string, object>;
+            var ret = eResult["ret"] as string;
+            var operation = eResult["operation"] as string;
+            var dbBookmark = eResult["dbo"] as DbBookmark;
+
+            if (ret != null && ret.Contains("\"error\""))
+            {
+                DbMgr.Instance.DeleteObjectById<DbBookmark>(dbBookmark.id);
+                SendUpdateBookmarks();
+                return;
+            }
+
+            if ("add".Equals(operation))
+            {
+                if (string.IsNullOrEmpty(ret))
+                {
+                    DbMgr.Instance.SetOperation(dbBookmark, DbObject.OperationTypes.addLater);
+                }
+                else
+                {
+                    string id = Utility.GetIdFromResponse(ret);
+                    if (!string.IsNullOrEmpty(id))
+                        DbMgr.Instance.SetId(dbBookmark, id);
+                    DbMgr.Instance.SetOperation(dbBookmark, DbObject.OperationTypes.none);
+                }
+            }
+            else if ("update".Equals(operation))
+            {
+                DbMgr.Instance.SetOperation(dbBookmark, string.IsNullOrEmpty(ret) ? DbObject.OperationTypes.updateLater : DbObject.OperationTypes.none);
+            }
+            else if ("delete".Equals(operation))
+            {
+                if (string.IsNullOrEmpty(ret))
+                    DbMgr.Instance.SetOperation(dbBookmark, DbObject.OperationTypes.deleteLater);
+                else
+                    DbMgr.Instance.DeleteObjectById<DbBookmark>(dbBookmark.id);
+            }
+
+            SendUpdateBookmarks();
+        }
+
+        private void SendUpdateBookmarks()
+        {
+            if (Messenger.SendUpdateBookmarks != null)
+                Messenger.SendUpdateBookmarks();
+        }
+    }
+}
