@@ -48,7 +48,9 @@ namespace FenbeTor.Logic.RCLibrary
 
         public void AddBookmarkFromRC2(Dictionary<string, object> payload)
         {
-            var dbBookmark = new DbBookmark(payload);
+            if (!payload.ContainsKey("created"))
+                payload["created"] = payload.ContainsKey("clientCreated") ? payload["clientCreated"] : DateTime.UtcNow;
+            var dbBookmark = new DbBookmark(FromRC2(payload));
 
             var bookResult = DataMgr.Instance.GetBookResult();
             if (bookResult != null)
@@ -70,7 +72,9 @@ namespace FenbeTor.Logic.RCLibrary
             var dbBookmark = DbMgr.Instance.FindObject(typeof(DbBookmark), (string)payload["id"]) as DbBookmark;
             if (dbBookmark == null)
                 return;
-            dbBookmark.SetValuesFromDict(payload);
+            if (!payload.ContainsKey("created"))
+                payload["created"] = dbBookmark.created;
+            dbBookmark.SetValuesFromDict(FromRC2(payload));
 
             if (DbObject.OperationTypes.local.ToString().Equals(dbBookmark.operation) || DbObject.OperationTypes.addLater.ToString().Equals(dbBookmark.operation))
             {
@@ -101,6 +105,16 @@ namespace FenbeTor.Logic.RCLibrary
         public void RemoveBookmarkById(string id)
         {
             DbMgr.Instance.DeleteObjectById<DbBookmark>(id);
+        }
+
+        // DbBookmark reads created/updated first and pageNum as double
+        private Dictionary<string, object> FromRC2(Dictionary<string, object> payload)
+        {
+            if (!payload.ContainsKey("updated"))
+                payload["updated"] = payload.ContainsKey("clientUpdated") ? payload["clientUpdated"] : DateTime.UtcNow;
+            if (payload.ContainsKey("pageNum") && payload["pageNum"] != null)
+                payload["pageNum"] = Convert.ToDouble(payload["pageNum"]);
+            return payload;
         }
 
         private void RunRequest(string operation, DbBookmark dbBookmark)
