@@ -287,7 +287,7 @@ namespace FenbeTor.Logic.RCLibrary
                 JToken t = JToken.Parse(json);
                 if (t is JObject && t["id"] != null && t["id"].Type == JTokenType.String)
                     return (string)t["id"];
-                JProperty p = t.Descendants().OfType<JProperty>()
+                JProperty p = ((JContainer)t).Descendants().OfType<JProperty>()
                     .FirstOrDefault(x => (x.Name == "id" || x.Name == "_id") && x.Value.Type == JTokenType.String);
                 return p != null ? (string)p.Value : null;
             }
