@@ -668,8 +668,16 @@ namespace FenbeTor.Logic.RCLibrary
         // True while one of the application's windows is the active one
         public static bool IsApplicationActivated()
         {
-            return System.Windows.Application.Current != null &&
-                System.Windows.Application.Current.Windows.Cast<System.Windows.Window>().Any(w => w.IsActive);
+            // no lambda here: its cached delegate would sit in the class shared by all lambdas of Utility and
+            // make them fail without WPF
+            if (System.Windows.Application.Current == null)
+                return false;
+            foreach (System.Windows.Window w in System.Windows.Application.Current.Windows)
+            {
+                if (w.IsActive)
+                    return true;
+            }
+            return false;
         }
 
         // First element of the given type below element in the visual tree (element itself included)
