@@ -1,0 +1,42 @@
+using FenbeTor.Logic.RCLibrary;
+using Xunit;
+
+namespace FenbeTor.Tests
+{
+    [Collection("AppData")]
+    public class IniFileTests
+    {
+        [Fact]
+        public void DeleteSectionRemovesOnlyThatSection()
+        {
+            var ini = new IniFile();
+            ini.Write("Proxy", "none", "Settings");
+            ini.Write("LastPage", "12", "Book");
+
+            ini.DeleteSection("Book");
+
+            Assert.False(ini.KeyExists("LastPage", "Book"));
+            Assert.Equal("none", ini.Read("Proxy", "Settings"));
+            ini.DeleteKey("Proxy", "Settings");
+        }
+
+        [Fact]
+        public void LoginOfTheSessionComesBeforeTheStoredOne()
+        {
+            var ini = new IniFile();
+            ini.Write("DalreNorLogin", "stored-user", "Settings");
+            try
+            {
+                URLRequest.dalreNorLogin = "session-user";
+                Assert.Equal("session-user", ini.Read("DalreNorLogin", "Settings"));
+                URLRequest.dalreNorLogin = null;
+                Assert.Equal("stored-user", ini.Read("DalreNorLogin", "Settings"));
+            }
+            finally
+            {
+                URLRequest.dalreNorLogin = null;
+                ini.DeleteKey("DalreNorLogin", "Settings");
+            }
+        }
+    }
+}
