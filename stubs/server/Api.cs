@@ -424,7 +424,10 @@ namespace BookCloud
             if (b == null)
                 return Error(error);
             foreach (string key in new[] { "bookId", "location", "text", "version", "clientCreated", "clientUpdated" })
-                b[key] = body[key];
+            {
+                if (body[key] != null && body[key].Type != JTokenType.Null)
+                    b[key] = body[key];
+            }
             b["pageNum"] = body["pageNum"] == null ? 0.0 : (double)body["pageNum"];
             b["cloudIds"] = body["cloudIds"] as JArray ?? new JArray();
             State.Touch(b);
