@@ -228,7 +228,7 @@ namespace FenbeTor.Logic.RCLibrary {
 
         public string GetClouds() {
             try {
-                string url = StateWatcher.getServerUrl(true) + "list/cloud";
+                string url = StateWatcher.getServerUrl(true) + "list/cloud?";
                 if (!string.IsNullOrEmpty(URLRequest.userForResellerAdmin))
                     url += "&userEmail=" + URLRequest.userForResellerAdmin;
                 return PerformRequest(url, "", "GET");
@@ -242,7 +242,7 @@ namespace FenbeTor.Logic.RCLibrary {
 
         public string GetBooks() {
             try {
-                string url = StateWatcher.getServerUrl(true) + "list/book";
+                string url = StateWatcher.getServerUrl(true) + "list/book?";
                 if (!string.IsNullOrEmpty(URLRequest.userForResellerAdmin))
                     url += "&userEmail=" + URLRequest.userForResellerAdmin;
                 return PerformRequest(url, "", "GET");
@@ -256,7 +256,7 @@ namespace FenbeTor.Logic.RCLibrary {
 
         public string GetUsers(string ids = null) {
             try {
-                string url = StateWatcher.getServerUrl(true) + "list/user";
+                string url = StateWatcher.getServerUrl(true) + "list/user?";
                 if (!string.IsNullOrEmpty(URLRequest.userForResellerAdmin))
                     url += "&userEmail=" + URLRequest.userForResellerAdmin;
                 if (!string.IsNullOrEmpty(ids))
@@ -438,9 +438,9 @@ namespace FenbeTor.Logic.RCLibrary {
 
         public string AddBook(AddBookRequest req) {
             try {
-                string url = StateWatcher.getServerUrl(true) + "add/book";
+                string url = StateWatcher.getServerUrl(true) + "add/book?";
                 if (!string.IsNullOrEmpty(req.bookbytesUploadId))
-                    url = StateWatcher.getServerUrl(true) + "update/book/wc";
+                    url = StateWatcher.getServerUrl(true) + "update/book/wc?";
                 if (!string.IsNullOrEmpty(URLRequest.userForResellerAdmin))
                     url += "&userEmail=" + URLRequest.userForResellerAdmin;
                 string result = PerformRequest(url, new ReqParser().AddBookReqToStr(req), "POST");
@@ -604,7 +604,7 @@ namespace FenbeTor.Logic.RCLibrary {
 
         public string AddCloud(AddCloudRequest req) {
             try {
-                string url = StateWatcher.getServerUrl(true) + "add/cloud";
+                string url = StateWatcher.getServerUrl(true) + "add/cloud?";
                 if (!string.IsNullOrEmpty(URLRequest.userForResellerAdmin))
                     url += "&userEmail=" + URLRequest.userForResellerAdmin;
                 string result = PerformRequest(url, new ReqParser().AddCloudReqToStr(req), "POST");
@@ -792,7 +792,7 @@ namespace FenbeTor.Logic.RCLibrary {
 
         public string ChangePwd(string newPwd) {
             try {
-                string url = StateWatcher.getServerUrl(true) + "setpassword";
+                string url = StateWatcher.getServerUrl(true) + "setpassword?";
                 string email = URLRequest.dalreNorLogin;
                 if (!string.IsNullOrEmpty(URLRequest.userForResellerAdmin)) {
                     url += "&userEmail=" + URLRequest.userForResellerAdmin;
