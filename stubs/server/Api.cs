@@ -155,7 +155,7 @@ namespace BookCloud
         private string SetPassword(Req r)
         {
             JObject body = r.Json();
-            JObject user = State.FindUserByEmail((string)body["email"]);
+            JObject user = string.IsNullOrEmpty((string)body["email"]) ? r.Actor : State.FindUserByEmail((string)body["email"]);
             if (user == null)
                 return Error("User not found");
             if (user != r.Actor && !State.MayActFor(r.User, user))

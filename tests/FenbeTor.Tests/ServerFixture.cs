@@ -1,0 +1,76 @@
+// Test fixture: starts the book-cloud server stand-in (stubs/server) in this process on a free loopback port and points the
+// client at it through its own ServerUrl setting (Settings.ini, section Settings), as ApiUrlControl writes it.
+// Use it as IClassFixture<ServerFixture>: each test class gets a server with fresh seed state.
+using System;
+using System.Linq;
+using BookCloud;
+using FenbeTor.Logic.RCLibrary;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+// the client keeps its session in static state (CacheHolder, URLRequest, StateWatcher), so test classes run one after another
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace FenbeTor.Tests
+{
+    public class ServerFixture : IDisposable
+    {
+        public const string StudentEmail = "student@example.com", StudentPwd = "student-pass";
+        public const string TeacherEmail = "teacher@example.com", TeacherPwd = "teacher-pass";
+        public const string AdminEmail = "admin@example.com", AdminPwd = "admin-pass";
+
+        public BookCloudServer Server { get; private set; }
+
+        public ServerFixture()
+        {
+            Server = new BookCloudServer();
+            Server.Start(0);
+            PointClientAt(Server.ApiUrl);
+            StateWatcher.isOnline = true;
+        }
+
+        public static void PointClientAt(string apiUrl)
+        {
+            CacheHolder.Instance.SetValue("ServerUrl", apiUrl, "Settings");
+        }
+
+        /// <summary>Signs in through the client (URLRequest.GetToken, TryLogin); null or the server's error.</summary>
+        public string SignIn(string email, string pwd)
+        {
+            URLRequest.userForResellerAdmin = null;
+            new URLRequest().EnableRequests();
+            string err = new URLRequest().GetToken(email, pwd, null);
+            if (err == null)
+                new URLRequest().TryLogin();
+            return err;
+        }
+
+        /// <summary>The activity records the server received from a user, waiting a little for the client's thread pool.</summary>
+        public JObject WaitForActivity(string email, string type)
+        {
+            for (int i = 0; i < 50; i++)
+            {
+                lock (Server.State.Sync)
+                {
+                    string uid = (string)Server.State.FindUserByEmail(email)["id"];
+                    JObject a = Server.State.Activities.LastOrDefault(x => (string)x["_user"] == uid && (string)x["type"] == type);
+                    if (a != null)
+                        return a;
+                }
+                System.Threading.Thread.Sleep(100);
+            }
+            return null;
+        }
+
+        public void SetPassword(string email, string pwd)
+        {
+            lock (Server.State.Sync)
+                Server.State.SetPassword(Server.State.FindUserByEmail(email), pwd);
+        }
+
+        public void Dispose()
+        {
+            Server.Stop();
+        }
+    }
+}
