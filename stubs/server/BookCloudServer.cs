@@ -84,7 +84,10 @@ namespace BookCloud
         public BookCloudServer(string dataDir = null)
         {
             if (dataDir == null)
-                dataDir = Path.Combine(Path.GetDirectoryName(typeof(BookCloudServer).Assembly.Location), "data");
+            {
+                // beside the program; CodeBase is the original place when a test runner shadow-copies the assembly
+                dataDir = Path.Combine(Path.GetDirectoryName(new Uri(typeof(BookCloudServer).Assembly.CodeBase).LocalPath), "data");
+            }
             State.Load(dataDir);
             AddRoutes();
         }
