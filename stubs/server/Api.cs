@@ -69,6 +69,8 @@ namespace BookCloud
             On("DELETE", "delete/cloud", DeleteCloud);
             On("GET", "lti_launch_data", LtiLaunchData);
             On("GET", "lti_launch", LtiLaunch, false);
+            On("GET", "sso/login", SsoPage, false);
+            On("POST", "sso/login", SsoLogin, false);
 
             // admin
             On("GET", "list/institution", ListInstitution);
@@ -687,6 +689,33 @@ namespace BookCloud
                 return "<html><body><p>LTI launch refused: " + HttpUtility.HtmlEncode(error ?? "Book not found") + "</p></body></html>";
             return "<html><body><h1>" + HttpUtility.HtmlEncode((string)book["title"]) + "</h1><p>LTI launch for " + HttpUtility.HtmlEncode((string)user["firstName"] + " " + (string)user["lastName"])
                 + " (" + HttpUtility.HtmlEncode((string)user["email"]) + ")</p></body></html>";
+        }
+
+        // ---------------------------------------------------------------- SSO (the provider's destinationUrl from username_validation)
+
+        private string SsoPage(Req r)
+        {
+            r.ContentType = "text/html";
+            JObject provider = State.Institutions.Where(i => i["ssoProviders"] is JArray).SelectMany(i => i["ssoProviders"].Children<JObject>()).FirstOrDefault(p => (string)p["id"] == r.Q("provider"));
+            if (provider == null)
+                return "<html><body><p>Unknown provider</p></body></html>";
+            return "<html><body><h1>" + HttpUtility.HtmlEncode((string)provider["name"]) + "</h1><form method=\"post\">"
+                + "<input name=\"email\" value=\"" + HttpUtility.HtmlEncode(r.Q("email") ?? "") + "\"/><input name=\"password\" type=\"password\"/><input type=\"submit\"/></form></body></html>";
+        }
+
+        /// <summary>Ends the flow where the client's SSO window waits: dalrenor://rc/token?TOKEN=&lt;tokens as JSON&gt; or TOKEN=fail.</summary>
+        private string SsoLogin(Req r)
+        {
+            var form = ParseQuery(r.Body);
+            JObject user = State.FindUserByEmail(form["email"]);
+            string token = "fail";
+            if (user != null && State.CheckPassword(user, form["password"]))
+            {
+                string[] tokens = State.IssueTokens(user);
+                token = Uri.EscapeDataString(Json(new JObject { ["access_token"] = tokens[0], ["refresh_token"] = tokens[1] }));
+            }
+            r.Redirect = "dalrenor://rc/token?TOKEN=" + token;
+            return "";
         }
 
         // ---------------------------------------------------------------- admin

@@ -30,6 +30,7 @@ namespace BookCloud
             public JObject User;   // owner of the access token
             public JObject Actor;  // the user the request is for (userEmail when an admin acts for a user)
             public string ContentType = "application/json";
+            public string Redirect;
 
             public string Q(string key)
             {
@@ -175,7 +176,9 @@ namespace BookCloud
                     reply = Error("Unknown request");
                 }
                 byte[] bytes = Encoding.UTF8.GetBytes(reply ?? "");
-                ctx.Response.StatusCode = 200;
+                ctx.Response.StatusCode = r.Redirect == null ? 200 : 302;
+                if (r.Redirect != null)
+                    ctx.Response.RedirectLocation = r.Redirect;
                 ctx.Response.ContentType = r.ContentType + "; charset=utf-8";
                 ctx.Response.ContentLength64 = bytes.Length;
                 ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);

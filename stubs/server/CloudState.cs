@@ -67,7 +67,7 @@ namespace BookCloud
         private RandomNumberGenerator rng = RandomNumberGenerator.Create();
 
         public static readonly string[] AdminRoles = { "Admin", "ResellerAdmin", "SchoolAdmin" };
-        private static readonly string[] UrlKeys = { "downloadURI", "imageURI", "imageThumbnailURI", "url", "thumbnailURI", "photo" };
+        private static readonly string[] UrlKeys = { "downloadURI", "imageURI", "imageThumbnailURI", "url", "thumbnailURI", "photo", "destinationUrl" };
 
         public static JToken Parse(string json)
         {
@@ -372,7 +372,7 @@ namespace BookCloud
 
         // ---------------------------------------------------------------- output
 
-        /// <summary>A copy for the reply: internal keys dropped, stored file names ("files/...") made absolute from the request's base.</summary>
+        /// <summary>A copy for the reply: internal keys dropped, stored relative URLs ("files/...", "api/...") made absolute from the request's base.</summary>
         public static JObject Out(JObject o, string baseUrl)
         {
             JObject r = (JObject)o.DeepClone();
@@ -381,7 +381,7 @@ namespace BookCloud
             foreach (JValue v in r.Descendants().OfType<JValue>().ToList())
             {
                 var p = v.Parent is JArray ? v.Parent.Parent as JProperty : v.Parent as JProperty;
-                if (p != null && (UrlKeys.Contains(p.Name) || p.Name == "urls") && v.Type == JTokenType.String && ((string)v).StartsWith("files/"))
+                if (p != null && (UrlKeys.Contains(p.Name) || p.Name == "urls") && v.Type == JTokenType.String && (((string)v).StartsWith("files/") || ((string)v).StartsWith("api/")))
                     v.Value = baseUrl + (string)v;
             }
             return r;
