@@ -68,7 +68,7 @@ namespace FenbeTor.Tests
             fx.Server.AccessTokenLifetime = TimeSpan.FromMinutes(-1);
             try
             {
-                Assert.Null(fx.SignIn(ServerFixture.StudentEmail, ServerFixture.StudentPwd));
+                Assert.Null(new URLRequest().GetToken(ServerFixture.StudentEmail, ServerFixture.StudentPwd, null));
             }
             finally
             {
