@@ -257,7 +257,7 @@ namespace FenbeTor.Logic.RCLibrary {
             try
             {
                 string root = System.IO.Path.GetFullPath(String.IsNullOrEmpty(baseDir) ? "." : baseDir);
-                if (!root.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()) && !root.EndsWith(System.IO.Path.AltDirectorySeparatorChar.ToString()))
+                if (!root.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()) && !root.EndsWith(System.IO.Path.AltDirectorySeparatorChar.ToString()) && !root.EndsWith("\\"))
                 {
                     root += System.IO.Path.DirectorySeparatorChar;
                 }
