@@ -55,8 +55,8 @@ namespace FenbeTor.Tests
                 services.StartAllRunningServices("");
                 Assert.True(ClientProcess.WaitFor(() => DataMgr.Instance.GetBookResult() != null
                     && DataMgr.Instance.GetBookResult().FindById("64a1b2c300000000000000b2") != null));
-                Assert.True(DataMgr.Instance.GetCloudResult().FindByName("Reading Club") != null, string.Join(",", DataMgr.Instance.GetCloudResult().cloud.Select(c => c.name)));
-                Assert.True(DataMgr.Instance.GetUserResult().FindByEmail(ServerFixture.TeacherEmail) != null, string.Join(",", DataMgr.Instance.GetUserResult().user.Select(c => c.email)));
+                Assert.NotNull(DataMgr.Instance.GetCloudResult().FindByName("Reading Club"));
+                Assert.NotNull(DataMgr.Instance.GetUserResult().FindByEmail(ServerFixture.TeacherEmail));
                 Assert.NotNull(DbMgr.Instance.GetBookmarks("64a1b2c300000000000000c1", "64a1b2c300000000000000b2", "2").SingleOrDefault());
                 Assert.Contains("64a1b2c300000000000000a1", DbMgr.Instance.GetAnnotationsIdsForBook("64a1b2c300000000000000b1"));
                 Assert.True(File.Exists(Utility.GetAppDataDalreNorDir() + "\\datamgr.cache"));
@@ -84,13 +84,179 @@ namespace FenbeTor.Tests
                 bool stopped = false;
                 Messenger.ReportAllServicesStopped = () => stopped = true;
                 services.StopAllRunningServices("reportAllServicesStopped");
-                Assert.True(ClientProcess.WaitFor(() => stopped), "stopped");
+                Assert.True(ClientProcess.WaitFor(() => stopped));
             }
             finally
             {
                 Messenger.SendUpdateClouds = null;
                 Messenger.ReportAllServicesStopped = null;
                 PollMgr.Reset();
+            }
+        }
+
+        [Fact]
+        public void ConfigAndWebComponentUpdate()
+        {
+            ConfigMgr.Instance.requestConfigFromApi();
+
+            Assert.Equal(300.0, Convert.ToDouble(ConfigMgr.Instance.getParam("deltaPollingIntervalSec")));
+            Assert.Equal(50.0, Convert.ToDouble(ConfigMgr.Instance.getSubParam("comments", "portionSize", 10)));
+            Assert.Equal(7, ConfigMgr.Instance.getSubParam("comments", "missing", 7));
+            Assert.Contains("webComponents", File.ReadAllText(Utility.GetAppDataDalreNorDir() + "\\config.cache"));
+
+            string dir = Utility.GetAppDataDalreNorDir();
+            foreach (string f in Directory.GetFiles(dir, "reader_*.html"))
+                File.Delete(f);
+            Assert.Equal("reader.html", Utility.GetLatestWCFileName("reader"));
+            Assert.True(PollMgr.Instance.ProcessWebComponentUpdate());
+            Assert.True(ClientProcess.WaitFor(() => File.Exists(Path.Combine(dir, "reader_1.0.0.html"))));
+            Assert.Equal("reader_1.0.0.html", Utility.GetLatestWCFileName("reader"));
+            Assert.False(PollMgr.Instance.ProcessWebComponentUpdate());
+
+            // a bundle older than the one on disk is not fetched; a newer one is, and becomes the latest
+            lock (fx.Server.State.Sync)
+                fx.Server.State.Config["webComponents"][0]["version"] = "0.9.0";
+            ConfigMgr.Instance.requestConfigFromApi();
+            Assert.True(Utility.isGreaterBundleVersionAlreadyOnDisk("reader", "0.9.0"));
+            Assert.False(PollMgr.Instance.ProcessWebComponentUpdate());
+            lock (fx.Server.State.Sync)
+                fx.Server.State.Config["webComponents"][0]["version"] = "1.10.0";
+            ConfigMgr.Instance.requestConfigFromApi();
+            Assert.True(PollMgr.Instance.ProcessWebComponentUpdate());
+            Assert.True(ClientProcess.WaitFor(() => Utility.GetLatestWCFileName("reader") == "reader_1.10.0.html"));
+            lock (fx.Server.State.Sync)
+                fx.Server.State.Config["webComponents"][0]["version"] = "1.0.0";
+            ConfigMgr.Instance.requestConfigFromApi();
+        }
+
+        [Fact]
+        public void CoversAndBrandingImages()
+        {
+            string result;
+            Assert.True(new URLRequest().UsernameValidation(ServerFixture.StudentEmail, out result));
+            DataMgr.Instance.ProcessGetAllResponse(new URLRequest().GetAll());
+            var messages = new List<string>();
+            DownloadManager.SendMessage = (category, message) => { lock (messages) messages.Add(category + ":" + message); };
+            try
+            {
+                DownloadManager.Instance.StartDownloadBrandingImgsAsync();
+                string big = Path.Combine(URLRequest.validationResult.GetUserBrandingDir(), "logo-big.png");
+                Assert.True(ClientProcess.WaitFor(() => { lock (messages) return messages.Contains("BrandingDownloadedSmall:" + Path.Combine(URLRequest.validationResult.GetUserBrandingDir(), "logo-small.png")); }));
+                Assert.True(File.Exists(big));
+                Assert.Equal(big, URLRequest.validationResult.branding.GetDownloadedImgBig());
+
+                RCBook book = DataMgr.Instance.GetBookResult().FindById("64a1b2c300000000000000b2");
+                Assert.True(ClientProcess.WaitFor(() =>
+                {
+                    DownloadManager.Instance.StartDownloadCoverAsync(book.id);
+                    return book.getDownloadedCoverFilePath() != null;
+                }));
+                Assert.Equal(Utility.GetSharedCoversDir() + "\\" + book.id + ".png", book.getDownloadedCoverFilePath());
+                Assert.Equal(File.ReadAllBytes(Path.Combine(fx.Server.State.FilesDir, "cover-field-notes.png")), File.ReadAllBytes(book.getDownloadedCoverFilePath()));
+            }
+            finally
+            {
+                DownloadManager.SendMessage = null;
+            }
+        }
+
+        [Fact]
+        public void ServiceNotificationsForThisVersionAreShown()
+        {
+            lock (fx.Server.State.Sync)
+                fx.Server.State.ServiceNotifications.Add(new JObject { ["type"] = "TEST", ["message"] = "Maintenance tonight", ["level"] = "info",
+                    ["osName"] = "Windows", ["minAppVersion"] = "1.0", ["params"] = new JObject { ["mandatory"] = false } });
+            var shown = new List<string>();
+            Messenger.DisplayServiceNotification = (type, message, prms) => { lock (shown) shown.Add(type + ":" + message); };
+            try
+            {
+                ServiceNotificationMgr.Instance.StartService();
+                Assert.True(ClientProcess.WaitFor(() => { lock (shown) return shown.Count > 0; }));
+                Assert.Equal(new[] { "TEST:Maintenance tonight" }, shown);
+            }
+            finally
+            {
+                ServiceNotificationMgr.Instance.StopService();
+                Messenger.DisplayServiceNotification = null;
+            }
+        }
+
+        [Fact]
+        public void ReadingStateIsSentKeptAcrossRestartAndTakenFromTheServer()
+        {
+            ConfigMgr.Instance.requestConfigFromApi();
+            var tags = new Dictionary<string, string> { { "webComponent", "Reader" }, { "realm", "ViewState" }, { "bookId", "64a1b2c300000000000000b1" } };
+            AppStateMgr.Instance.StartService();
+            AppStateMgr.Instance.Add(tags, new Dictionary<string, object> { { "page", 4L } }, "64a1b2c300000000000000b1");
+            AppStateMgr.Instance.SaveToCache();
+
+            // restart: the unsent state comes back from appstate.dat and is sent when the book closes
+            AppStateMgr.Instance.StopService();
+            Assert.Null(AppStateMgr.Instance.GetStateForBook("64a1b2c300000000000000b1"));
+            AppStateMgr.Instance.StartService();
+            Assert.Equal(4L, AppStateMgr.Instance.GetStateForBook("64a1b2c300000000000000b1")["page"]);
+            AppStateMgr.Instance.SendToServerOnBookClosing();
+            Func<JObject> onServer = () =>
+            {
+                lock (fx.Server.State.Sync)
+                    return fx.Server.State.AppStates.FirstOrDefault(a => (string)a["tags"]["bookId"] == "64a1b2c300000000000000b1");
+            };
+            Assert.True(ClientProcess.WaitFor(() => onServer() != null && (long)onServer()["state"]["page"] == 4));
+
+            // a newer state from another device arrives with the next get/all
+            lock (fx.Server.State.Sync)
+            {
+                JObject s = onServer();
+                s["state"] = new JObject { ["page"] = 9 };
+                s["date"] = Utility.DateToServerStr(DateTime.Now.AddMinutes(1));
+                fx.Server.State.Touch(s);
+            }
+            DataMgr.Instance.ProcessGetAllResponse(new URLRequest().GetAll());
+            Assert.Equal(9L, AppStateMgr.Instance.GetStateForBook("64a1b2c300000000000000b1")["page"]);
+            AppStateMgr.Instance.StopService();
+        }
+
+        [Fact]
+        public void ActivityRecordsCarryDeviceAndSession()
+        {
+            DataMgr.Instance.ProcessGetAllResponse(new URLRequest().GetAll());
+            ActivityLogMgr.Instance.AddActivityBookOpen("64a1b2c300000000000000b2", "64a1b2c300000000000000c1", null, null, "Success");
+
+            JObject a = fx.WaitForActivity(ServerFixture.StudentEmail, "BookOpen");
+            Assert.Equal("Field Notes", (string)a["data"]["Title"]);
+            Assert.Equal("64a1b2c300000000000000c1", (string)a["data"]["Cloud ID"]);
+            Assert.Equal(Utility.GetDeviceId()[0], (string)a["deviceId"]);
+            Assert.Equal(StateWatcher.sessionId, (string)a["sessionId"]);
+            Assert.Equal(Utility.GetOSFriendlyName(), (string)a["osVersion"]);
+            Assert.EndsWith(".000Z", (string)a["date"]);
+        }
+
+        [Fact]
+        public void ReadingStatisticsFollowTheConfig()
+        {
+            ConfigMgr.Instance.requestConfigFromApi();
+            StatisticsMgr.SetFromConfigurableParams(ConfigMgr.Instance.getParam("readStat"));
+            Func<int> sent = () => { lock (fx.Server.State.Sync) return fx.Server.State.ReadStats.Count(s => (string)s["bookID"] == "64a1b2c300000000000000b2"); };
+
+            StatisticsMgr.Instance.Add(1, 2, "64a1b2c300000000000000b2");
+            StatisticsMgr.Instance.Add(3, 3, "64a1b2c300000000000000b2");
+            StatisticsMgr.Instance.Save(false);   // within readStat.flushIntervalSec: kept
+            System.Threading.Thread.Sleep(300);
+            Assert.Equal(0, sent());
+            StatisticsMgr.Instance.Save(true);    // book closed
+            Assert.True(ClientProcess.WaitFor(() => sent() == 3));
+
+            StatisticsMgr.SetFromConfigurableParams(JObject.Parse("{\"enabled\":false}"));
+            try
+            {
+                StatisticsMgr.Instance.Add(5, 5, "64a1b2c300000000000000b2");
+                StatisticsMgr.Instance.Save(true);
+                System.Threading.Thread.Sleep(300);
+                Assert.Equal(3, sent());
+            }
+            finally
+            {
+                StatisticsMgr.SetFromConfigurableParams(ConfigMgr.Instance.getParam("readStat"));
             }
         }
 
