@@ -249,10 +249,10 @@ namespace DalreNor
                     {
                         if (word.IndexOf("http") != 0 && word.IndexOf("file://")!=0)
                         {
-                            tabsCtrl.AddTab(DataMgr.GetStringForConfigurableParam(ConfigurableParams.ConfigurableParamGoogleSearchUrl, word), "", true);
+                            tabsCtrl.AddTab(DataMgr.GetStringForConfigurableParam(ConfigurableParams.SEARCH_LINKS_GOOGLE, word), "", true);
                             tabsCtrl.AddTab(GetSearchProvider(word), "", true);
-                            tabsCtrl.AddTab(DataMgr.GetStringForConfigurableParam(ConfigurableParams.ConfigurableParamYoutubeUrl, word), "", true);
-                            tabsCtrl.AddTab(DataMgr.GetStringForConfigurableParam(ConfigurableParams.ConfigurableParamWiktionaryUrl, word), "", true);
+                            tabsCtrl.AddTab(DataMgr.GetStringForConfigurableParam(ConfigurableParams.SEARCH_LINKS_YOUTUBE, word), "", true);
+                            tabsCtrl.AddTab(DataMgr.GetStringForConfigurableParam(ConfigurableParams.SEARCH_LINKS_AMADEUS, word), "", true);
                             tabsCtrl.SelectFirstTab();
                         }
                         else
@@ -428,10 +428,10 @@ namespace DalreNor
                     {
                         if (word.IndexOf("http") != 0 && word.IndexOf("file://") != 0)
                         {
-                            tabsCtrl.AddTab(DataMgr.GetStringForConfigurableParam(ConfigurableParams.ConfigurableParamGoogleSearchUrl, word), "", true);
+                            tabsCtrl.AddTab(DataMgr.GetStringForConfigurableParam(ConfigurableParams.SEARCH_LINKS_GOOGLE, word), "", true);
                             tabsCtrl.AddTab(GetSearchProvider(word), "", true);
-                            tabsCtrl.AddTab(DataMgr.GetStringForConfigurableParam(ConfigurableParams.ConfigurableParamYoutubeUrl, word), "", true);
-                            tabsCtrl.AddTab(DataMgr.GetStringForConfigurableParam(ConfigurableParams.ConfigurableParamWiktionaryUrl, word), "", true);
+                            tabsCtrl.AddTab(DataMgr.GetStringForConfigurableParam(ConfigurableParams.SEARCH_LINKS_YOUTUBE, word), "", true);
+                            tabsCtrl.AddTab(DataMgr.GetStringForConfigurableParam(ConfigurableParams.SEARCH_LINKS_AMADEUS, word), "", true);
                             tabsCtrl.SelectFirstTab();
                         }
                         else
@@ -786,7 +786,7 @@ namespace DalreNor
 
         private string GetSearchProvider(string word)
         {
-            string str = "searchp:" + DataMgr.GetStringForConfigurableParam(ConfigurableParams.ConfigurableParamWikipediaSearchUrl, word);
+            string str = "searchp:" + DataMgr.GetStringForConfigurableParam(ConfigurableParams.SEARCH_LINKS_SEARCH_PROVIDER, word);
             string val = (string)Registry.GetValue(@"HKEY_CURRENT_USER\Software\Microsoft\Internet Explorer\SearchScopes", "DefaultScope", null);
             if(val==null)
                 return str;
