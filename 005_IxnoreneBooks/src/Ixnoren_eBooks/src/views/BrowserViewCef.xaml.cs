@@ -20,14 +20,9 @@ using Microsoft.Win32;
 
 using FenbeTor.Presentation;
 using FenbeTor.Views;
-using FenbeTor.src.Views.Dialogs;
 using FenbeTor.Logic.RCLibrary;
-using FenbeTor.Logic.Views.helper;
 using FenbeTor.Logic;
-using FenbeTor.Logic.RCLibrary.Resource;
 using System.Drawing;
-using FenbeTor.Logic.CommonInterfaces;
-using FenbeTor.Presentation.VideoService;
 using FenbeTor.Views.Dialogs;
 using CefSharp.DevTools;
 using System.Linq;
