@@ -6,7 +6,7 @@ using System.Windows.Input;
 using FenbeTor.Logic.RCLibrary;
 using FenbeTor.Logic.RCLibrary.controllers;
 using FenbeTor.Presentation;
-using FenbeTor.Resources;
+using Res = FenbeTor.Resources.Resources;
 
 namespace DalreNor
 {
@@ -22,13 +22,13 @@ namespace DalreNor
         {
             InitializeComponent();
 
-            emailLabel.Text = Resources.STR_EMAIL_ADDRESS;
-            nextBtn.Content = Resources.STR_NEXT;
-            pwdLabel.Text = Resources.STR_PASSWORD;
-            loginBtn.Content = Resources.STR_LOGIN;
-            forgotPwdLink.Text = Resources.STR_FORGOT_PASSWORD;
-            orText.Text = Resources.STR_OR;
-            helpBtn.Content = Resources.STR_HELP;
+            emailLabel.Text = Res.STR_EMAIL_ADDRESS;
+            nextBtn.Content = Res.STR_NEXT;
+            pwdLabel.Text = Res.STR_PASSWORD;
+            loginBtn.Content = Res.STR_LOGIN;
+            forgotPwdLink.Text = Res.STR_FORGOT_PASSWORD;
+            orText.Text = Res.STR_OR;
+            helpBtn.Content = Res.STR_HELP;
         }
 
         private void Page_Loaded(object sender, RoutedEventArgs e)
@@ -64,7 +64,7 @@ namespace DalreNor
             string email = emailField.Text.Trim();
             if (string.IsNullOrEmpty(email))
             {
-                new InfoMsgWindow(Resources.STR_ERROR, Resources.STR_ENTER_USERID_PWD, Resources.STR_OK).ShowDialog();
+                new InfoMsgWindow(Res.STR_ERROR, Res.STR_ENTER_USERID_PWD, Res.STR_OK).ShowDialog();
                 return;
             }
 
@@ -74,7 +74,7 @@ namespace DalreNor
             Mouse.OverrideCursor = null;
             if (!ok)
             {
-                new InfoMsgWindow(Resources.STR_ERROR, Resources.STR_FAIL_VALIDATE_USERNAME + " " + result, Resources.STR_OK).ShowDialog();
+                new InfoMsgWindow(Res.STR_ERROR, Res.STR_FAIL_VALIDATE_USERNAME + " " + result, Res.STR_OK).ShowDialog();
                 return;
             }
 
@@ -132,12 +132,12 @@ namespace DalreNor
         {
             if (string.IsNullOrEmpty(login))
             {
-                new InfoMsgWindow(Resources.STR_ERROR, Resources.STR_ENTER_USERID_PWD, Resources.STR_OK).ShowDialog();
+                new InfoMsgWindow(Res.STR_ERROR, Res.STR_ENTER_USERID_PWD, Res.STR_OK).ShowDialog();
                 return;
             }
             if (string.IsNullOrEmpty(pwd))
             {
-                new InfoMsgWindow(Resources.STR_ERROR, Resources.STR_PWD_CANT_BE_EMPTY, Resources.STR_OK).ShowDialog();
+                new InfoMsgWindow(Res.STR_ERROR, Res.STR_PWD_CANT_BE_EMPTY, Res.STR_OK).ShowDialog();
                 return;
             }
 
@@ -149,7 +149,7 @@ namespace DalreNor
             {
                 Mouse.OverrideCursor = null;
                 ControllerLogin.SendActivityManualLogin(err, null);
-                new InfoMsgWindow(Resources.STR_ERROR, Resources.STR_FAILED_LOG_IN + " " + err, Resources.STR_OK).ShowDialog();
+                new InfoMsgWindow(Res.STR_ERROR, Res.STR_FAILED_LOG_IN + " " + err, Res.STR_OK).ShowDialog();
                 return;
             }
             FinishLogin(login, pwd, null);
@@ -162,9 +162,9 @@ namespace DalreNor
             Mouse.OverrideCursor = null;
             if (res == null || res.login == null || !string.IsNullOrEmpty(res.error))
             {
-                string err = (res != null && !string.IsNullOrEmpty(res.error)) ? res.error : Resources.STR_CANT_LOGIN;
+                string err = (res != null && !string.IsNullOrEmpty(res.error)) ? res.error : Res.STR_CANT_LOGIN;
                 ControllerLogin.SendActivityManualLogin(err, ssoProvider);
-                new InfoMsgWindow(Resources.STR_ERROR, Resources.STR_FAILED_LOG_IN + " " + err, Resources.STR_OK).ShowDialog();
+                new InfoMsgWindow(Res.STR_ERROR, Res.STR_FAILED_LOG_IN + " " + err, Res.STR_OK).ShowDialog();
                 return;
             }
 
@@ -196,11 +196,11 @@ namespace DalreNor
         {
             if (string.IsNullOrEmpty(loginStr))
             {
-                new InfoMsgWindow(Resources.STR_ERROR, Resources.STR_ENTER_USERID_PWD, Resources.STR_OK).ShowDialog();
+                new InfoMsgWindow(Res.STR_ERROR, Res.STR_ENTER_USERID_PWD, Res.STR_OK).ShowDialog();
                 return;
             }
 
-            InfoMsgWindow question = new InfoMsgWindow(Resources.STR_FORGOT_PASSWORD, Resources.STR_Q_EMAIL_TMP_PWD, Resources.STR_OK, Resources.STR_CANCEL);
+            InfoMsgWindow question = new InfoMsgWindow(Res.STR_FORGOT_PASSWORD, Res.STR_Q_EMAIL_TMP_PWD, Res.STR_OK, Res.STR_CANCEL);
             question.ShowDialog();
             if (question.DialogResult != true)
                 return;
@@ -211,7 +211,7 @@ namespace DalreNor
             string err;
             if (!ReqParser.IsResponceOk(response, out err))
             {
-                new InfoMsgWindow(Resources.STR_ERROR, Resources.STR_FAIL_OPERATION + " " + err, Resources.STR_OK).ShowDialog();
+                new InfoMsgWindow(Res.STR_ERROR, Res.STR_FAIL_OPERATION + " " + err, Res.STR_OK).ShowDialog();
                 return;
             }
 
