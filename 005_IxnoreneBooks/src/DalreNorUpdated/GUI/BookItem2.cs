@@ -244,13 +244,13 @@ namespace DalreNor
                     {
                         if (book.IsNonBook())
                         {
-                            return "&#xf38c;";
+                            return "\uf38c";
                         }
                         var bookFileName = CloudsHolder.Instance.GetBookPath(this.id);
                         if (File.Exists(bookFileName))
-                            return "&#xf3e8;";
+                            return "\uf3e8";
                         else
-                            return "&#xf3e7;";
+                            return "\uf3e7";
                     }
                 }
                 return "";
