@@ -567,6 +567,9 @@ namespace DalreNor
 
         public void HandleAlias()
         {
+            bool isAdmin = URLRequest.loginResult != null && URLRequest.loginResult.hasAdminRole();
+            alias.Visibility = isAdmin ? Visibility.Visible : Visibility.Collapsed;
+            alias.Content = String.IsNullOrEmpty(URLRequest.userForResellerAdmin) ? FenbeTor.Resources.Resources.STR_SHOW_USERS : URLRequest.userForResellerAdmin;
         }
 
         public void ClearClouds()
