@@ -442,7 +442,7 @@ namespace FenbeTor.Logic
                 URLRequest.dalreNorPassword = pwd;
             }
 
-            public static void SendActivityManualLogin(string err, string ssoLoginProvider)
+            public static void SendActivityManualLogin(string err = null, string ssoLoginProvider = null)
             { 
                 string name = StateWatcher.GetBrandData("app_name");
                 string reader = Utility.GetLatestWCFileName("reader");

@@ -49,7 +49,7 @@ namespace FenbeTor.Logic.RCLibrary
             }
         }
 
-        public void StartAllRunningServices(string operationAfterStarted)
+        public void StartAllRunningServices(string operationAfterStarted = null)
         {
             try
             {
