@@ -149,7 +149,7 @@ namespace DalreNor
                     }
                     
                 }
-                else if (infoSendNow.thirdSelected) //dont send 
+                else if (infoSendNow.thirdSelected || (reportViaEmail && infoSendNow.DialogResult != true)) //dont send 
                 {
                     Console.WriteLine("dont send");
                     //do nothing

@@ -150,7 +150,7 @@ namespace DalreNor
         {
             string linkUrl = LinkUrl.Text;
             if (linkUrl.IndexOf("http") != 0)
-                linkUrl = @"http:\" + linkUrl;
+                linkUrl = "http://" + linkUrl;
             FenbeTorApplication._self.GotoWebBrowserView(new Dictionary<string, string>() { { "url", linkUrl } });
         }
     }
