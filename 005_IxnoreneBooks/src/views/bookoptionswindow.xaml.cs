@@ -243,7 +243,7 @@ namespace DalreNor {
 		private void cloudsList_SelectionChanged (object sender, SelectionChangedEventArgs e) {
 			ExtensibleActionItem item = actionsList.SelectedItem as ExtensibleActionItem;
 			actionsList.SelectedIndex = -1;
-			Close();
+			if (item != null) Close();
 			if (item != null && item.type != null && item.type.Equals("Web")) {
 				var url = item.url
 					.Replace("%CID%", this.cloudId)
