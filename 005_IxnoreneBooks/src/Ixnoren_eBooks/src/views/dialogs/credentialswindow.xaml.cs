@@ -53,7 +53,7 @@ namespace DalreNor
         private void emailBox_KeyUp(object sender, KeyEventArgs e)
         {
             if (emailBox.IsFocused) loginValidation.Visibility = Visibility.Collapsed;
-            if (passwordBox.IsFocused) passwordValidation.Visibility = Visibility.Collapsed;
+            if (passwordBox.IsKeyboardFocusWithin) passwordValidation.Visibility = Visibility.Collapsed;
 
             if (e.Key == Key.Return) {
                 login_Click(sender, e);

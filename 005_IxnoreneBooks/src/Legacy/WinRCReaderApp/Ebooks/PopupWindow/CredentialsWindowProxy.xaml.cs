@@ -52,7 +52,7 @@ namespace DalreNor
         {
             if (emailBox.IsFocused)
                 loginValidation.Visibility = Visibility.Hidden;
-            if (passwordBox.IsFocused)
+            if (passwordBox.IsKeyboardFocusWithin)
                 passwordValidation.Visibility = Visibility.Hidden;
 
             if (e.Key != System.Windows.Input.Key.Enter)
