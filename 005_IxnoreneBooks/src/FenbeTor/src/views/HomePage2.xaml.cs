@@ -276,8 +276,8 @@ namespace DalreNor
             resizeTimer.Start();
             if (SendSizeChanged != null)
             {
-                if (Math.Abs(e.NewSize.Height - oldSize.Height) > 50 ||
-                    Math.Abs(e.NewSize.Width - oldSize.Width) > 50)
+                if (Math.Abs(e.NewSize.Height - oldSize.Height) > deltaSizeChanged ||
+                    Math.Abs(e.NewSize.Width - oldSize.Width) > deltaSizeChanged)
                 {
                     oldSize = e.NewSize;
                     SendSizeChanged(e.NewSize);
