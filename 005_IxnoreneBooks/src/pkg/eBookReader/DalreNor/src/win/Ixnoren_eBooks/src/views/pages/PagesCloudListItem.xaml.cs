@@ -66,7 +66,7 @@ namespace DalreNor
             System.Windows.Point TopLeft = MainWindow._self.PointToScreen(new System.Windows.Point(0, 0));
             System.Windows.Point p = new System.Windows.Point(ratio1 * (x - TopLeft.X), ratio2 * (y - TopLeft.Y));
 
-            OnBookScrollBookList(HomePage2._self, p, tilt > 0);
+            OnBookScrollBookList(PagesPage._self, p, tilt > 0);
         }
 
         // ---------------------------------------------------------------------
