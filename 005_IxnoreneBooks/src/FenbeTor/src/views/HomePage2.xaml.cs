@@ -276,8 +276,8 @@ namespace DalreNor
             resizeTimer.Start();
             if (SendSizeChanged != null)
             {
-                if (Math.Abs(e.NewSize.Height - oldSize.Height) > 50 ||
-                    Math.Abs(e.NewSize.Width - oldSize.Width) > 50)
+                if (Math.Abs(e.NewSize.Height - oldSize.Height) > deltaSizeChanged ||
+                    Math.Abs(e.NewSize.Width - oldSize.Width) > deltaSizeChanged)
                 {
                     oldSize = e.NewSize;
                     SendSizeChanged(e.NewSize);
@@ -567,6 +567,9 @@ namespace DalreNor
 
         public void HandleAlias()
         {
+            bool isAdmin = URLRequest.loginResult != null && URLRequest.loginResult.hasAdminRole();
+            alias.Visibility = isAdmin ? Visibility.Visible : Visibility.Collapsed;
+            alias.Content = String.IsNullOrEmpty(URLRequest.userForResellerAdmin) ? FenbeTor.Resources.Resources.STR_SHOW_USERS : URLRequest.userForResellerAdmin;
         }
 
         public void ClearClouds()
