@@ -5,7 +5,7 @@ using Xunit;
 namespace FenbeTor.Tests
 {
     // Tests that write Settings.ini run one after another, with the per-user app data folder moved into a temporary folder
-    // (Mono takes ApplicationData from XDG_CONFIG_HOME).
+    // (Mono takes ApplicationData from XDG_CONFIG_HOME); the folder is put back afterwards.
     [CollectionDefinition("AppData")]
     public class AppDataCollection : ICollectionFixture<AppDataFixture>
     {
@@ -14,6 +14,7 @@ namespace FenbeTor.Tests
     public class AppDataFixture : IDisposable
     {
         readonly string dir = Path.Combine(Path.GetTempPath(), "FenbeTor.Tests." + Guid.NewGuid().ToString("N"));
+        readonly string previous = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
 
         public AppDataFixture()
         {
@@ -23,6 +24,7 @@ namespace FenbeTor.Tests
 
         public void Dispose()
         {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", previous);
             Directory.Delete(dir, true);
         }
     }

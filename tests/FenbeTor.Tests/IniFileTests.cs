@@ -1,3 +1,4 @@
+using System.IO;
 using FenbeTor.Logic.RCLibrary;
 using Xunit;
 
@@ -36,6 +37,22 @@ namespace FenbeTor.Tests
             {
                 URLRequest.dalreNorLogin = null;
                 ini.DeleteKey("DalreNorLogin", "Settings");
+            }
+        }
+
+        [Fact]
+        public void PlainValueOfAnEncryptedKeyIsReadAsItIs()
+        {
+            var ini = new IniFile();
+            ini.Write("Proxy", "none", "Legacy");
+            File.AppendAllText(ini.Path, "ProxyPassword=old-password\n");
+            try
+            {
+                Assert.Equal("old-password", ini.Read("ProxyPassword", "Legacy"));
+            }
+            finally
+            {
+                ini.DeleteSection("Legacy");
             }
         }
     }
