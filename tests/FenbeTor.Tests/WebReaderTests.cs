@@ -1,0 +1,93 @@
+using System.Collections.Specialized;
+using System.IO;
+using CaldaDor;
+using CefSharp;
+using DalreNor.CEFIntegration.Handlers;
+using FenbeTor.Logic.RCLibrary;
+using Xunit;
+
+namespace FenbeTor.Tests
+{
+    // The reader's request rules (CaldaDor.RequestHandler -> ReaderResourceRequestHandler): which URLs are served locally and from where.
+    [Collection("AppData")]
+    public class WebReaderTests
+    {
+        private class Request : IRequest
+        {
+            public string Url { get; set; }
+            public string Method { get; set; } = "GET";
+            public NameValueCollection Headers { get; set; } = new NameValueCollection();
+        }
+
+        private static IResourceRequestHandler HandlerFor(string url)
+        {
+            bool disableDefaultHandling = false;
+            return new RequestHandler(null).GetResourceRequestHandler(null, null, null, new Request { Url = url }, true, false, null, ref disableDefaultHandling);
+        }
+
+        private static byte[] Serve(IResourceRequestHandler handler, string url, out IResourceHandler response)
+        {
+            response = handler.GetResourceHandler(null, null, null, new Request { Url = url });
+            using (MemoryStream ms = new MemoryStream())
+            {
+                response.Stream.CopyTo(ms);
+                return ms.ToArray();
+            }
+        }
+
+        [Fact]
+        public void BookbytesUrlOfTheApiHostServesTheBookFile()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "webreader-test book.epub");
+            byte[] bytes = { 0x50, 0x4b, 3, 4, 1, 2, 3 };
+            File.WriteAllBytes(path, bytes);
+            // as CaldaDorMgr.SetBookData forms it
+            string url = "https://" + StateWatcher.getApiHostName() + "/rcreader/bookbytes/" + path;
+
+            IResourceRequestHandler handler = HandlerFor(url);
+            IResourceHandler response;
+            byte[] served = Serve(handler, url, out response);
+
+            Assert.IsType<ReaderResourceRequestHandler>(handler);
+            Assert.Equal(200, response.StatusCode);
+            Assert.Equal("application/epub+zip", response.MimeType);
+            Assert.Equal(bytes, served);
+            File.Delete(path);
+        }
+
+        [Fact]
+        public void MissingBookFileGivesNotFound()
+        {
+            string url = "https://rcreader/bookbytes/" + Path.Combine(Path.GetTempPath(), "no-such-book.pdf");
+            IResourceHandler response;
+            Serve(HandlerFor(url), url, out response);
+
+            Assert.Equal(404, response.StatusCode);
+        }
+
+        [Fact]
+        public void UnversionedContentUrlServesTheNewestContentBundle()
+        {
+            string dir = Utility.GetAppDataDalreNorDir();
+            File.WriteAllText(Path.Combine(dir, "content_3.0.9.html"), "old");
+            File.WriteAllText(Path.Combine(dir, "content_3.0.13.html"), "new");
+            // as CloudsBrowserController.GetGenericContentUrl forms it
+            string url = "https://" + StateWatcher.getApiHostName() + "/rcreader/resources/content.html";
+            IResourceHandler response;
+            byte[] served = Serve(HandlerFor(url), url, out response);
+
+            Assert.Equal("text/html", response.MimeType);
+            Assert.Equal("new", System.Text.Encoding.UTF8.GetString(served));
+        }
+
+        [Fact]
+        public void OtherHostsAreNotServedLocally()
+        {
+            string url = "https://example.org/rcreader/bookbytes/book.epub";
+            IResourceRequestHandler handler = HandlerFor(url);
+
+            Assert.IsNotType<ReaderResourceRequestHandler>(handler);
+            Assert.Null(handler.GetResourceHandler(null, null, null, new Request { Url = url }));
+        }
+    }
+}
