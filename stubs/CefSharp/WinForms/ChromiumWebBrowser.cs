@@ -112,7 +112,7 @@ namespace CefSharp.WinForms
 
         private void DoLoad(string url, bool newEntry, int generation)
         {
-            if (string.IsNullOrEmpty(url))
+            if (string.IsNullOrEmpty(url) || generation != loadGeneration)
                 return;
             LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs(browser, browser.CanGoBack, browser.CanGoForward, true));
 
