@@ -68,6 +68,7 @@ namespace BookCloud
         {
             public Handler Run;
             public bool NeedsToken;
+            public bool TakesUserEmail;
         }
 
         public CloudState State = new CloudState();
@@ -93,9 +94,13 @@ namespace BookCloud
             AddRoutes();
         }
 
+        // Requests the client tags with userEmail when an admin acts for a user; the others are answered for the user named last.
+        private static readonly string[] UserEmailRequests = { "config", "delta/all", "list/cloud", "list/book", "list/user", "my_actions",
+            "add/book", "update/book/wc", "delete/book", "add/cloud", "update/cloud", "delete/cloud", "setpassword" };
+
         private void On(string method, string path, Handler h, bool needsToken = true)
         {
-            routes[method + " " + path] = new Route { Run = h, NeedsToken = needsToken };
+            routes[method + " " + path] = new Route { Run = h, NeedsToken = needsToken, TakesUserEmail = Array.IndexOf(UserEmailRequests, path) >= 0 };
         }
 
         /// <summary>Starts listening on 127.0.0.1:port (0 = a free port).</summary>
@@ -229,6 +234,13 @@ namespace BookCloud
                         return Error(error);
                     r.Actor = r.User;
                     string userEmail = r.Q("userEmail");
+                    string session = State.SessionOf(token);
+                    if (route.TakesUserEmail && string.IsNullOrEmpty(userEmail))
+                        State.ActingFor.Remove(session);
+                    else if (route.TakesUserEmail)
+                        State.ActingFor[session] = userEmail;
+                    else if (State.ActingFor.ContainsKey(session))
+                        userEmail = State.ActingFor[session];
                     if (!string.IsNullOrEmpty(userEmail) && !userEmail.Equals((string)r.User["email"], StringComparison.OrdinalIgnoreCase))
                     {
                         r.Actor = State.FindUserByEmail(userEmail);

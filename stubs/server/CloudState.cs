@@ -20,6 +20,7 @@ namespace BookCloud
             public string Value;
             public string UserId;
             public DateTime Expires;
+            public string Session;  // the refresh token an access token came from
         }
 
         public class Upload
@@ -62,6 +63,9 @@ namespace BookCloud
         private Dictionary<string, Token> accessTokens = new Dictionary<string, Token>();
         private Dictionary<string, Token> refreshTokens = new Dictionary<string, Token>();
         private Dictionary<string, Token> tempPasswords = new Dictionary<string, Token>();
+
+        /// <summary>Per session: the e-mail of the user an admin acts for (the last userEmail the client sent).</summary>
+        public Dictionary<string, string> ActingFor = new Dictionary<string, string>();
         private long lastStamp;
         private long idCounter = new Random().Next(1 << 24);
         private RandomNumberGenerator rng = RandomNumberGenerator.Create();
@@ -217,12 +221,12 @@ namespace BookCloud
         {
             var refresh = new Token { Value = RandomString(16), UserId = (string)user["id"], Expires = DateTime.UtcNow + RefreshTokenLifetime };
             refreshTokens[refresh.Value] = refresh;
-            return new[] { IssueAccessToken(refresh.UserId), refresh.Value };
+            return new[] { IssueAccessToken(refresh), refresh.Value };
         }
 
-        private string IssueAccessToken(string userId)
+        private string IssueAccessToken(Token refresh)
         {
-            var access = new Token { Value = RandomString(16), UserId = userId, Expires = DateTime.UtcNow + AccessTokenLifetime };
+            var access = new Token { Value = RandomString(16), UserId = refresh.UserId, Expires = DateTime.UtcNow + AccessTokenLifetime, Session = refresh.Value };
             accessTokens[access.Value] = access;
             return access.Value;
         }
@@ -242,7 +246,7 @@ namespace BookCloud
                 error = "Refresh token expired";
                 return null;
             }
-            return IssueAccessToken(t.UserId);
+            return IssueAccessToken(t);
         }
 
         /// <summary>The user of an access token; error "Token is absent" or "Invalid token" (unknown or expired) otherwise.</summary>
@@ -262,6 +266,13 @@ namespace BookCloud
                 return null;
             }
             return user;
+        }
+
+        /// <summary>The session (refresh token) of a valid access token.</summary>
+        public string SessionOf(string accessToken)
+        {
+            Token t;
+            return accessTokens.TryGetValue(accessToken ?? "", out t) ? t.Session : null;
         }
 
         public string NewTempPassword(JObject user)

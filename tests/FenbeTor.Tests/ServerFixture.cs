@@ -1,15 +1,15 @@
 // Test fixture: starts the book-cloud server stand-in (stubs/server) in this process on a free loopback port and points the
 // client at it through its own ServerUrl setting (Settings.ini, section Settings), as ApiUrlControl writes it.
-// Use it as IClassFixture<ServerFixture>: each test class gets a server with fresh seed state.
+// Use it as IClassFixture<ServerFixture> in [Collection("AppData")]: each test class gets a server with fresh seed state, and the
+// classes that touch the client's static session (CacheHolder, URLRequest, StateWatcher) run one after another.
 using System;
 using System.Linq;
+using System.Reflection;
 using BookCloud;
 using FenbeTor.Logic.RCLibrary;
+using FenbeTor.Logic.RCLibrary.controllers;
 using Newtonsoft.Json.Linq;
 using Xunit;
-
-// the client keeps its session in static state (CacheHolder, URLRequest, StateWatcher), so test classes run one after another
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace FenbeTor.Tests
 {
@@ -23,6 +23,10 @@ namespace FenbeTor.Tests
 
         public ServerFixture()
         {
+            // In the test runner's AppDomain Mono has no entry assembly, and the client reads its version from
+            // Assembly.GetEntryAssembly(): run the stand-in's Main once (it only prints its usage) so this domain has one.
+            if (Assembly.GetEntryAssembly() == null)
+                AppDomain.CurrentDomain.ExecuteAssembly(new Uri(typeof(BookCloudServer).Assembly.CodeBase).LocalPath);
             Server = new BookCloudServer();
             Server.Start(0);
             PointClientAt(Server.ApiUrl);
@@ -34,14 +38,17 @@ namespace FenbeTor.Tests
             CacheHolder.Instance.SetValue("ServerUrl", apiUrl, "Settings");
         }
 
-        /// <summary>Signs in through the client (URLRequest.GetToken, TryLogin); null or the server's error.</summary>
+        /// <summary>Signs in through the client as the login view does (GetToken, SaveCredentials, TryLogin); null or the server's error.</summary>
         public string SignIn(string email, string pwd)
         {
             URLRequest.userForResellerAdmin = null;
             new URLRequest().EnableRequests();
             string err = new URLRequest().GetToken(email, pwd, null);
             if (err == null)
+            {
+                ControllerLogin.SaveCredentials(email, pwd);
                 new URLRequest().TryLogin();
+            }
             return err;
         }
 

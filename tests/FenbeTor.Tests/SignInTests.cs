@@ -11,6 +11,7 @@ using Xunit;
 
 namespace FenbeTor.Tests
 {
+    [Collection("AppData")]
     public class SignInTests : IClassFixture<ServerFixture>
     {
         private readonly ServerFixture fx;
