@@ -1,0 +1,23 @@
+using FenbeTor.Logic.RCLibrary;
+using Xunit;
+
+namespace FenbeTor.Tests
+{
+    // Logic that the WPF views run and that runs under Mono
+    public class ViewsLogicTests
+    {
+        // EditBookDlg.url_TextChanged: a YouTube link typed in the book editor fills the thumbnail box
+        [Fact]
+        public void YouTubeLinkInTheBookEditorGivesItsThumbnail()
+        {
+            var parser = new ReqParser();
+            string url = "https://www.youtube.com/watch?v=abc123XYZ";
+
+            Assert.True(parser.IsYouTubeUrl(url));
+            string thumbnail = DataMgr.GetStringForConfigurableParam(ConfigurableParams.Misc_YouTube_ThumbnailURL, parser.GetYouTubeVideoId(url), false);
+
+            Assert.Equal("https://img.youtube.com/vi/abc123XYZ/0.jpg", thumbnail);
+        }
+
+    }
+}
