@@ -606,6 +606,11 @@ namespace DalreNor
             new HelpRcWnd(URLRequest.loginResult.GetEmail(), false, false, "cloudview").ShowDialog();
         }
 
+        private void cogBtn_Click(object sender, RoutedEventArgs e)
+        {
+            cogPopup.IsOpen = true;
+        }
+
         private void headerGrid_MouseUp(object sender, MouseButtonEventArgs e)
         {
             cloudSearchControl.Visibility = cloudActionsControl.Visibility = Visibility.Hidden;
