@@ -228,7 +228,7 @@ namespace FenbeTor.Logic.RCLibrary {
 
         public string GetClouds() {
             try {
-                string url = StateWatcher.getServerUrl(true) + "list/cloud";
+                string url = StateWatcher.getServerUrl(true) + "list/cloud?";
                 if (!string.IsNullOrEmpty(URLRequest.userForResellerAdmin))
                     url += "&userEmail=" + URLRequest.userForResellerAdmin;
                 return PerformRequest(url, "", "GET");
@@ -242,7 +242,7 @@ namespace FenbeTor.Logic.RCLibrary {
 
         public string GetBooks() {
             try {
-                string url = StateWatcher.getServerUrl(true) + "list/book";
+                string url = StateWatcher.getServerUrl(true) + "list/book?";
                 if (!string.IsNullOrEmpty(URLRequest.userForResellerAdmin))
                     url += "&userEmail=" + URLRequest.userForResellerAdmin;
                 return PerformRequest(url, "", "GET");
@@ -256,7 +256,7 @@ namespace FenbeTor.Logic.RCLibrary {
 
         public string GetUsers(string ids = null) {
             try {
-                string url = StateWatcher.getServerUrl(true) + "list/user";
+                string url = StateWatcher.getServerUrl(true) + "list/user?";
                 if (!string.IsNullOrEmpty(URLRequest.userForResellerAdmin))
                     url += "&userEmail=" + URLRequest.userForResellerAdmin;
                 if (!string.IsNullOrEmpty(ids))
@@ -438,9 +438,9 @@ namespace FenbeTor.Logic.RCLibrary {
 
         public string AddBook(AddBookRequest req) {
             try {
-                string url = StateWatcher.getServerUrl(true) + "add/book";
+                string url = StateWatcher.getServerUrl(true) + "add/book?";
                 if (!string.IsNullOrEmpty(req.bookbytesUploadId))
-                    url = StateWatcher.getServerUrl(true) + "update/book/wc";
+                    url = StateWatcher.getServerUrl(true) + "update/book/wc?";
                 if (!string.IsNullOrEmpty(URLRequest.userForResellerAdmin))
                     url += "&userEmail=" + URLRequest.userForResellerAdmin;
                 string result = PerformRequest(url, new ReqParser().AddBookReqToStr(req), "POST");
@@ -604,7 +604,7 @@ namespace FenbeTor.Logic.RCLibrary {
 
         public string AddCloud(AddCloudRequest req) {
             try {
-                string url = StateWatcher.getServerUrl(true) + "add/cloud";
+                string url = StateWatcher.getServerUrl(true) + "add/cloud?";
                 if (!string.IsNullOrEmpty(URLRequest.userForResellerAdmin))
                     url += "&userEmail=" + URLRequest.userForResellerAdmin;
                 string result = PerformRequest(url, new ReqParser().AddCloudReqToStr(req), "POST");
@@ -767,6 +767,27 @@ namespace FenbeTor.Logic.RCLibrary {
             return null;
         }
 
+        public string AddStar(string subjId) {
+            try {
+                string objStr = JsonConvert.SerializeObject(new { subjectId = subjId });
+                return PerformRequest(StateWatcher.getServerUrl(true) + "add/star", objStr, "POST");
+            } catch(Exception ex) {
+                if (StateWatcher.isOnline)
+                    LogWriter.Instance.WriteToLog("Exception while adding star: " + ex.Message);
+            }
+            return null;
+        }
+
+        public string DeleteStar(string subjId) {
+            try {
+                return PerformRequest(StateWatcher.getServerUrl(true) + "delete/star?subjectId=" + subjId, "", "DELETE");
+            } catch(Exception ex) {
+                if (StateWatcher.isOnline)
+                    LogWriter.Instance.WriteToLog("Exception while deleting star: " + ex.Message);
+            }
+            return null;
+        }
+
         public string ResetPwdGen(string email) {
             try {
                 email = HttpUtility.UrlEncode(email);
@@ -792,7 +813,7 @@ namespace FenbeTor.Logic.RCLibrary {
 
         public string ChangePwd(string newPwd) {
             try {
-                string url = StateWatcher.getServerUrl(true) + "setpassword";
+                string url = StateWatcher.getServerUrl(true) + "setpassword?";
                 string email = URLRequest.dalreNorLogin;
                 if (!string.IsNullOrEmpty(URLRequest.userForResellerAdmin)) {
                     url += "&userEmail=" + URLRequest.userForResellerAdmin;
