@@ -28,6 +28,7 @@ namespace DalreNor
             Owner = MainWindow._self;
 
             RCLibrary.Messenger.ReportAllServicesStopped += OnAllServicesStopped;
+            Closed += (s, e) => { if (action != Action.ClearCache) RCLibrary.Messenger.ReportAllServicesStopped -= OnAllServicesStopped; };
         }
 
         //-----------------------------------------------------------------

@@ -24,6 +24,7 @@ namespace FenbeTor.Views.Dialogs
       this.Owner = MainWindow._self;
       Messenger.DoLogout += DoLogout;
       Messenger.ReportAllServicesStopped += OnAllServicesStopped;
+      Closed += (s, e) => Messenger.ReportAllServicesStopped -= OnAllServicesStopped;
     }
 
     void OnAllServicesStopped()
