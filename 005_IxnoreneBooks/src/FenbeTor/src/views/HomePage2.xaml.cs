@@ -330,6 +330,7 @@ namespace DalreNor
 
             FenbeTor.InterceptMouse.EnableHook();
 
+            MainWindow._self.SendKeyDown -= CloudList_OnKeyDown;
             MainWindow._self.SendKeyDown += CloudList_OnKeyDown;
             Messenger.SendOpenExternalUrl += OnOpenExternalUrl;
             omLogo.Visibility = Visibility.Hidden;

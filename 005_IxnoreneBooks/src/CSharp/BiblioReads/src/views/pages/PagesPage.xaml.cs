@@ -338,6 +338,7 @@ namespace DalreNor
         private void Page_Loaded(object sender, RoutedEventArgs e)
         {
             _self = this;
+            MainWindow._self.SendKeyDown -= this.CloudList_OnKeyDown;
             MainWindow._self.SendKeyDown += this.CloudList_OnKeyDown;
 
             if (this.cloudList.Items.SortDescriptions.Count == 0)
