@@ -330,6 +330,7 @@ namespace DalreNor
 
             FenbeTor.InterceptMouse.EnableHook();
 
+            MainWindow._self.SendKeyDown -= CloudList_OnKeyDown;
             MainWindow._self.SendKeyDown += CloudList_OnKeyDown;
             Messenger.SendOpenExternalUrl += OnOpenExternalUrl;
             omLogo.Visibility = Visibility.Hidden;
@@ -604,6 +605,11 @@ namespace DalreNor
         private void questionBtn_Click(object sender, RoutedEventArgs e)
         {
             new HelpRcWnd(URLRequest.loginResult.GetEmail(), false, false, "cloudview").ShowDialog();
+        }
+
+        private void cogBtn_Click(object sender, RoutedEventArgs e)
+        {
+            cogPopup.IsOpen = true;
         }
 
         private void headerGrid_MouseUp(object sender, MouseButtonEventArgs e)
