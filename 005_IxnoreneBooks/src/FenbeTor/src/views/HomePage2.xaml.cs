@@ -276,8 +276,8 @@ namespace DalreNor
             resizeTimer.Start();
             if (SendSizeChanged != null)
             {
-                if (Math.Abs(e.NewSize.Height - oldSize.Height) > 50 ||
-                    Math.Abs(e.NewSize.Width - oldSize.Width) > 50)
+                if (Math.Abs(e.NewSize.Height - oldSize.Height) > deltaSizeChanged ||
+                    Math.Abs(e.NewSize.Width - oldSize.Width) > deltaSizeChanged)
                 {
                     oldSize = e.NewSize;
                     SendSizeChanged(e.NewSize);
@@ -330,6 +330,7 @@ namespace DalreNor
 
             FenbeTor.InterceptMouse.EnableHook();
 
+            MainWindow._self.SendKeyDown -= CloudList_OnKeyDown;
             MainWindow._self.SendKeyDown += CloudList_OnKeyDown;
             Messenger.SendOpenExternalUrl += OnOpenExternalUrl;
             omLogo.Visibility = Visibility.Hidden;
@@ -567,6 +568,9 @@ namespace DalreNor
 
         public void HandleAlias()
         {
+            bool isAdmin = URLRequest.loginResult != null && URLRequest.loginResult.hasAdminRole();
+            alias.Visibility = isAdmin ? Visibility.Visible : Visibility.Collapsed;
+            alias.Content = String.IsNullOrEmpty(URLRequest.userForResellerAdmin) ? FenbeTor.Resources.Resources.STR_SHOW_USERS : URLRequest.userForResellerAdmin;
         }
 
         public void ClearClouds()
@@ -601,6 +605,11 @@ namespace DalreNor
         private void questionBtn_Click(object sender, RoutedEventArgs e)
         {
             new HelpRcWnd(URLRequest.loginResult.GetEmail(), false, false, "cloudview").ShowDialog();
+        }
+
+        private void cogBtn_Click(object sender, RoutedEventArgs e)
+        {
+            cogPopup.IsOpen = true;
         }
 
         private void headerGrid_MouseUp(object sender, MouseButtonEventArgs e)

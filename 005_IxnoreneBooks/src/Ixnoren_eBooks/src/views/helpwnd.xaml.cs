@@ -28,6 +28,7 @@ namespace DalreNor
             Owner = MainWindow._self;
 
             RCLibrary.Messenger.ReportAllServicesStopped += OnAllServicesStopped;
+            Closed += (s, e) => { if (action != Action.ClearCache) RCLibrary.Messenger.ReportAllServicesStopped -= OnAllServicesStopped; };
         }
 
         //-----------------------------------------------------------------
@@ -149,7 +150,7 @@ namespace DalreNor
                     }
                     
                 }
-                else if (infoSendNow.thirdSelected) //dont send 
+                else if (infoSendNow.thirdSelected || (reportViaEmail && infoSendNow.DialogResult != true)) //dont send 
                 {
                     Console.WriteLine("dont send");
                     //do nothing
