@@ -4,24 +4,16 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using FenbeTor.Logic.RCLibrary;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace FenbeTor.Tests
 {
-    // The client names its version with Assembly.GetEntryAssembly(), which is null in the domain xunit runs tests in:
-    // run the client's own program (welvonex) once in this domain, as the process would, so Mono takes it as the entry assembly.
-    static class ClientProcess
+    // the client works on timers and thread-pool threads: tests wait (briefly) for its results
+    static class Wait
     {
-        public static void Enter()
-        {
-            if (Assembly.GetEntryAssembly() == null)
-                AppDomain.CurrentDomain.ExecuteAssembly(Assembly.Load("welvonex").Location, new string[0]);
-        }
-
-        public static bool WaitFor(Func<bool> done, int seconds = 10)
+        public static bool For(Func<bool> done, int seconds = 10)
         {
             for (int i = 0; i < seconds * 20 && !done(); i++)
                 System.Threading.Thread.Sleep(50);
@@ -36,7 +28,6 @@ namespace FenbeTor.Tests
 
         public SyncTests(ServerFixture fx)
         {
-            ClientProcess.Enter();
             this.fx = fx;
             ServerFixture.PointClientAt(fx.Server.ApiUrl);
             StateWatcher.isOnline = true;
@@ -53,7 +44,7 @@ namespace FenbeTor.Tests
             try
             {
                 services.StartAllRunningServices("");
-                Assert.True(ClientProcess.WaitFor(() => DataMgr.Instance.GetBookResult() != null
+                Assert.True(Wait.For(() => DataMgr.Instance.GetBookResult() != null
                     && DataMgr.Instance.GetBookResult().FindById("64a1b2c300000000000000b2") != null));
                 Assert.NotNull(DataMgr.Instance.GetCloudResult().FindByName("Reading Club"));
                 Assert.NotNull(DataMgr.Instance.GetUserResult().FindByEmail(ServerFixture.TeacherEmail));
@@ -76,15 +67,15 @@ namespace FenbeTor.Tests
                 }
                 PollMgr.Instance.ForceDeltaPolling();
 
-                Assert.True(ClientProcess.WaitFor(() => DataMgr.Instance.GetBookResult().FindById(newBook) != null));
+                Assert.True(Wait.For(() => DataMgr.Instance.GetBookResult().FindById(newBook) != null));
                 Assert.Contains(newBook, DataMgr.Instance.GetCloudResult().FindById("64a1b2c300000000000000c1").books);
-                Assert.True(ClientProcess.WaitFor(() => !DbMgr.Instance.GetAnnotationsIdsForBook("64a1b2c300000000000000b1").Contains("64a1b2c300000000000000a1")));
-                Assert.True(ClientProcess.WaitFor(() => updates >= 2));
+                Assert.True(Wait.For(() => !DbMgr.Instance.GetAnnotationsIdsForBook("64a1b2c300000000000000b1").Contains("64a1b2c300000000000000a1")));
+                Assert.True(Wait.For(() => updates >= 2));
 
                 bool stopped = false;
                 Messenger.ReportAllServicesStopped = () => stopped = true;
                 services.StopAllRunningServices("reportAllServicesStopped");
-                Assert.True(ClientProcess.WaitFor(() => stopped));
+                Assert.True(Wait.For(() => stopped));
             }
             finally
             {
@@ -109,7 +100,7 @@ namespace FenbeTor.Tests
                 File.Delete(f);
             Assert.Equal("reader.html", Utility.GetLatestWCFileName("reader"));
             Assert.True(PollMgr.Instance.ProcessWebComponentUpdate());
-            Assert.True(ClientProcess.WaitFor(() => File.Exists(Path.Combine(dir, "reader_1.0.0.html"))));
+            Assert.True(Wait.For(() => File.Exists(Path.Combine(dir, "reader_1.0.0.html"))));
             Assert.Equal("reader_1.0.0.html", Utility.GetLatestWCFileName("reader"));
             Assert.False(PollMgr.Instance.ProcessWebComponentUpdate());
 
@@ -123,7 +114,7 @@ namespace FenbeTor.Tests
                 fx.Server.State.Config["webComponents"][0]["version"] = "1.10.0";
             ConfigMgr.Instance.requestConfigFromApi();
             Assert.True(PollMgr.Instance.ProcessWebComponentUpdate());
-            Assert.True(ClientProcess.WaitFor(() => Utility.GetLatestWCFileName("reader") == "reader_1.10.0.html"));
+            Assert.True(Wait.For(() => Utility.GetLatestWCFileName("reader") == "reader_1.10.0.html"));
             lock (fx.Server.State.Sync)
                 fx.Server.State.Config["webComponents"][0]["version"] = "1.0.0";
             ConfigMgr.Instance.requestConfigFromApi();
@@ -141,12 +132,12 @@ namespace FenbeTor.Tests
             {
                 DownloadManager.Instance.StartDownloadBrandingImgsAsync();
                 string big = Path.Combine(URLRequest.validationResult.GetUserBrandingDir(), "logo-big.png");
-                Assert.True(ClientProcess.WaitFor(() => { lock (messages) return messages.Contains("BrandingDownloadedSmall:" + Path.Combine(URLRequest.validationResult.GetUserBrandingDir(), "logo-small.png")); }));
+                Assert.True(Wait.For(() => { lock (messages) return messages.Contains("BrandingDownloadedSmall:" + Path.Combine(URLRequest.validationResult.GetUserBrandingDir(), "logo-small.png")); }));
                 Assert.True(File.Exists(big));
                 Assert.Equal(big, URLRequest.validationResult.branding.GetDownloadedImgBig());
 
                 RCBook book = DataMgr.Instance.GetBookResult().FindById("64a1b2c300000000000000b2");
-                Assert.True(ClientProcess.WaitFor(() =>
+                Assert.True(Wait.For(() =>
                 {
                     DownloadManager.Instance.StartDownloadCoverAsync(book.id);
                     return book.getDownloadedCoverFilePath() != null;
@@ -171,7 +162,7 @@ namespace FenbeTor.Tests
             try
             {
                 ServiceNotificationMgr.Instance.StartService();
-                Assert.True(ClientProcess.WaitFor(() => { lock (shown) return shown.Count > 0; }));
+                Assert.True(Wait.For(() => { lock (shown) return shown.Count > 0; }));
                 Assert.Equal(new[] { "TEST:Maintenance tonight" }, shown);
             }
             finally
@@ -201,7 +192,7 @@ namespace FenbeTor.Tests
                 lock (fx.Server.State.Sync)
                     return fx.Server.State.AppStates.FirstOrDefault(a => (string)a["tags"]["bookId"] == "64a1b2c300000000000000b1");
             };
-            Assert.True(ClientProcess.WaitFor(() => onServer() != null && (long)onServer()["state"]["page"] == 4));
+            Assert.True(Wait.For(() => onServer() != null && (long)onServer()["state"]["page"] == 4));
 
             // a newer state from another device arrives with the next get/all
             lock (fx.Server.State.Sync)
@@ -244,7 +235,7 @@ namespace FenbeTor.Tests
             System.Threading.Thread.Sleep(300);
             Assert.Equal(0, sent());
             StatisticsMgr.Instance.Save(true);    // book closed
-            Assert.True(ClientProcess.WaitFor(() => sent() == 3));
+            Assert.True(Wait.For(() => sent() == 3));
 
             StatisticsMgr.SetFromConfigurableParams(JObject.Parse("{\"enabled\":false}"));
             try
