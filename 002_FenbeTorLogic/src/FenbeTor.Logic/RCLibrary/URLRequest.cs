@@ -320,7 +320,7 @@ namespace FenbeTor.Logic.RCLibrary
             try
             {
                 var _proxy_abs = CacheHolder.Instance.GetValue("Proxy");
-                var _proxy_rel = new System.Uri(_proxy_abs).Host;
+                var _proxy_rel = Uri.IsWellFormedUriString(_proxy_abs, UriKind.Absolute) ? new System.Uri(_proxy_abs).Host : _proxy_abs;
 
                 var r = ((HttpWebResponse)we.Response);
                 ExtendedLogger.WriteLog("URLRequest.ResponseHasWrongProxy, message: " + we.Message + ", status: " + we.Status.ToString());
