@@ -172,11 +172,12 @@ namespace FenbeTor.Tests
                 {
                     RCBook book = Book(id);
                     string dest = Path.Combine(Utility.GetSharedBooksDir(), book.id + Path.GetExtension(book.downloadURI));
+                    byte[] served = File.ReadAllBytes(Path.Combine(State.FilesDir, Path.GetFileName(book.downloadURI)));
                     progress = 0;
 
                     new FileDownloader3().StartDownload(book.id, book.downloadURI, dest);
 
-                    Assert.Equal(File.ReadAllBytes(Path.Combine(State.FilesDir, Path.GetFileName(book.downloadURI))), File.ReadAllBytes(dest));
+                    Assert.Equal(served, File.ReadAllBytes(dest));
                     Assert.Equal(100, progress);
                     Assert.Equal(dest, CloudsHolder.Instance.GetBookPath(book.id));
                     Assert.Equal(dest, book.rcGetProperties()["k_downloadedFilePath"]);
@@ -431,7 +432,9 @@ namespace FenbeTor.Tests
             Assert.Null(fx.SignIn(ServerFixture.TeacherEmail, ServerFixture.TeacherPwd));
             try
             {
-                string upload = new URLRequest().UploadFile(Path.Combine(State.FilesDir, "field-notes.pdf"), "Book", "");
+                string file = Path.Combine(Utility.GetAppDataDalreNorDir(), "pond-life.pdf");
+                File.Copy(Path.Combine(State.FilesDir, "field-notes.pdf"), file, true);
+                string upload = new URLRequest().UploadFile(file, "Book", "");
                 string uploadId = (string)JObject.Parse(upload)["result"]["userUploadId"];
                 Assert.False(string.IsNullOrEmpty(uploadId));
 

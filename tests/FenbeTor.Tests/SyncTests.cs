@@ -44,8 +44,8 @@ namespace FenbeTor.Tests
             try
             {
                 services.StartAllRunningServices("");
-                Assert.True(Wait.For(() => DataMgr.Instance.GetBookResult() != null
-                    && DataMgr.Instance.GetBookResult().FindById("64a1b2c300000000000000b2") != null));
+                Assert.True(Wait.For(() => updates >= 1));
+                Assert.NotNull(DataMgr.Instance.GetBookResult().FindById("64a1b2c300000000000000b2"));
                 Assert.NotNull(DataMgr.Instance.GetCloudResult().FindByName("Reading Club"));
                 Assert.NotNull(DataMgr.Instance.GetUserResult().FindByEmail(ServerFixture.TeacherEmail));
                 Assert.NotNull(DbMgr.Instance.GetBookmarks("64a1b2c300000000000000c1", "64a1b2c300000000000000b2", "2").SingleOrDefault());
