@@ -217,16 +217,16 @@ namespace FenbeTor.Tests
             // online: the server's id replaces the reader's one
             string localId = Guid.NewGuid().ToString();
             AnnotationsHolder.Instance.AddAnnotation(FromReader(Highlight(localId, "calm water")));
-            Assert.True(Wait.For(() => onServer("calm water") != null));
+            Assert.True(Wait.For(() => onServer("calm water") != null), "step 1");
             string serverId = (string)onServer("calm water")["id"];
-            Assert.True(Wait.For(() => AnnotationsHolder.Instance.GetAnnotationById(serverId) != null));
+            Assert.True(Wait.For(() => AnnotationsHolder.Instance.GetAnnotationById(serverId) != null), "step 2");
             Assert.Null(AnnotationsHolder.Instance.GetAnnotationById(localId));
             Assert.Contains(serverId, AnnotationsHolder.Instance.GetFilteredAnnotations(new List<string> { Class7A }, null, ShortStory));
 
             AnnotationsHolder.Instance.UpdateAnnotation(FromReader(Highlight(serverId, "very calm water")));
-            Assert.True(Wait.For(() => onServer("very calm water") != null));
+            Assert.True(Wait.For(() => onServer("very calm water") != null), "step 3");
             AnnotationsHolder.Instance.DeleteAnnotation(serverId);
-            Assert.True(Wait.For(() => AnnotationsHolder.Instance.GetAnnotationById(serverId) == null));
+            Assert.True(Wait.For(() => AnnotationsHolder.Instance.GetAnnotationById(serverId) == null), "step 4");
             Assert.True(CloudState.IsDeleted(OnServer(State.Annotations, a => (string)a["id"] == serverId)));
 
             // offline: kept as addLater, replayed on the next poll under the server's id
@@ -234,7 +234,7 @@ namespace FenbeTor.Tests
             Offline(fx, () =>
             {
                 AnnotationsHolder.Instance.AddAnnotation(FromReader(Highlight(offlineId, "written on the train")));
-                Assert.True(Wait.For(() => AnnotationsHolder.Instance.GetAnnotationById(offlineId) != null, 30));
+                Assert.True(Wait.For(() => AnnotationsHolder.Instance.GetAnnotationById(offlineId) != null, 30), "step 5");
             });
             Assert.Null(onServer("written on the train"));
             NextPoll();
@@ -248,7 +248,7 @@ namespace FenbeTor.Tests
             var note = FromReader(Highlight(TeachersNote, "my own words"));
             note["author"] = "64a1b2c30000000000000002";
             AnnotationsHolder.Instance.UpdateAnnotation(note);
-            Assert.True(Wait.For(() => AnnotationsHolder.Instance.GetAnnotationById(TeachersNote) == null));
+            Assert.True(Wait.For(() => AnnotationsHolder.Instance.GetAnnotationById(TeachersNote) == null), "step 6");
             Assert.Equal("Notice the setting.", (string)OnServer(State.Annotations, a => (string)a["id"] == TeachersNote)["text"]);
         }
 
