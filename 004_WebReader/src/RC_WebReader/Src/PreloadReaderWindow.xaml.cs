@@ -31,6 +31,7 @@ namespace CaldaDor
             {
                 FenbeTor.Logic.RCLibrary.StateWatcher.isReaderPreloading = false;
                 FenbeTor.Logic.RCLibrary.Messenger.SendReaderPreloadChanged?.Invoke();
+                this.Content = null;
                 this.Close();
             });
         }
