@@ -80,7 +80,14 @@ namespace DalreNor
 
             loginStr = email;
             List<SSOProvider> providers = GetSsoProviders();
-            ssoButtons.ItemsSource = providers;
+            // SSOProvider holds fields, which a binding cannot read: one button per provider
+            ssoButtons.Children.Clear();
+            foreach (SSOProvider p in providers)
+            {
+                Button b = new Button() { Content = string.IsNullOrEmpty(p.buttonText) ? p.name : p.buttonText, Tag = p, Margin = new Thickness(0, 0, 0, 6) };
+                b.Click += ssoBtn_Click;
+                ssoButtons.Children.Add(b);
+            }
             bool noPasswordLogin = new ReqParser().GetNoPasswordLoginFromJsonString(result);
             ShowPasswordStep(!noPasswordLogin, providers.Count > 0);
             if (!noPasswordLogin)
