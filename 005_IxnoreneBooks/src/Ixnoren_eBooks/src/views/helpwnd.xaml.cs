@@ -192,7 +192,7 @@ namespace DalreNor
                 //restart application
                 Process procCurrent = null;
                 foreach (Process proc in Process.GetProcesses()) {
-                    if (proc.ProcessName.Equals("EVSATIX eBooks") || proc.ProcessName.Equals("DalreNor")) {
+                    if (proc.ProcessName.Equals("EVSATIX eBooks") || proc.ProcessName.Equals("DalreNor") || proc.Id == Process.GetCurrentProcess().Id) {
                         procCurrent = proc;
                         break;
                     }
