@@ -72,15 +72,16 @@ namespace FenbeTor.Tests
                 Assert.True(Wait.For(() => !DbMgr.Instance.GetAnnotationsIdsForBook("64a1b2c300000000000000b1").Contains("64a1b2c300000000000000a1")));
                 Assert.True(Wait.For(() => updates >= 2));
 
-                bool stopped = false;
-                Messenger.ReportAllServicesStopped = () => stopped = true;
-                services.StopAllRunningServices("reportAllServicesStopped");
-                Assert.True(Wait.For(() => stopped));
+                // sign-out, as the home page does it
+                bool loggedOut = false;
+                Messenger.DoLogout = () => loggedOut = true;
+                new ServicesMgr().StopAllRunningServices("logout");
+                Assert.True(Wait.For(() => loggedOut));
             }
             finally
             {
                 Messenger.SendUpdateClouds = null;
-                Messenger.ReportAllServicesStopped = null;
+                Messenger.DoLogout = null;
                 PollMgr.Reset();
             }
         }
