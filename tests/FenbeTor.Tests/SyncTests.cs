@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using BookCloud;
 using FenbeTor.Logic.RCLibrary;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -39,19 +40,22 @@ namespace FenbeTor.Tests
         {
             PollMgr.Reset();
             var services = new ServicesMgr();
-            int updates = 0;
+            int polls = 0, updates = 0;
+            Messenger.SendUpdateAnnotations = () => polls++;
             Messenger.SendUpdateClouds = () => updates++;
             try
             {
                 services.StartAllRunningServices("");
-                Assert.True(Wait.For(() => updates >= 1));
+                Assert.True(Wait.For(() => polls >= 1));
                 Assert.NotNull(DataMgr.Instance.GetBookResult().FindById("64a1b2c300000000000000b2"));
                 Assert.NotNull(DataMgr.Instance.GetCloudResult().FindByName("Reading Club"));
                 Assert.NotNull(DataMgr.Instance.GetUserResult().FindByEmail(ServerFixture.TeacherEmail));
                 Assert.NotNull(DbMgr.Instance.GetBookmarks("64a1b2c300000000000000c1", "64a1b2c300000000000000b2", "2").SingleOrDefault());
                 Assert.Contains("64a1b2c300000000000000a1", DbMgr.Instance.GetAnnotationsIdsForBook("64a1b2c300000000000000b1"));
                 Assert.True(File.Exists(Utility.GetAppDataDalreNorDir() + "\\datamgr.cache"));
+                Assert.Equal("Book page", DataMgr.Instance.GetActionResult().FindActions(null, "Book").Single().name);
 
+                int updatesBefore = updates;
                 string newBook;
                 lock (fx.Server.State.Sync)
                 {
@@ -60,17 +64,17 @@ namespace FenbeTor.Tests
                     fx.Server.State.Touch(book);
                     fx.Server.State.Books.Add(book);
                     newBook = (string)book["id"];
-                    JObject cloud = CloudStateFind(fx.Server.State.Clouds, "64a1b2c300000000000000c1");
+                    JObject cloud = CloudState.FindById(fx.Server.State.Clouds, "64a1b2c300000000000000c1");
                     ((JArray)cloud["books"]).Add(newBook);
                     fx.Server.State.Touch(cloud);
-                    fx.Server.State.MarkDeleted(CloudStateFind(fx.Server.State.Annotations, "64a1b2c300000000000000a1"));
+                    fx.Server.State.MarkDeleted(CloudState.FindById(fx.Server.State.Annotations, "64a1b2c300000000000000a1"));
                 }
                 PollMgr.Instance.ForceDeltaPolling();
 
                 Assert.True(Wait.For(() => DataMgr.Instance.GetBookResult().FindById(newBook) != null));
                 Assert.Contains(newBook, DataMgr.Instance.GetCloudResult().FindById("64a1b2c300000000000000c1").books);
                 Assert.True(Wait.For(() => !DbMgr.Instance.GetAnnotationsIdsForBook("64a1b2c300000000000000b1").Contains("64a1b2c300000000000000a1")));
-                Assert.True(Wait.For(() => updates >= 2));
+                Assert.True(Wait.For(() => updates > updatesBefore));
 
                 // sign-out, as the home page does it
                 bool loggedOut = false;
@@ -80,6 +84,7 @@ namespace FenbeTor.Tests
             }
             finally
             {
+                Messenger.SendUpdateAnnotations = null;
                 Messenger.SendUpdateClouds = null;
                 Messenger.DoLogout = null;
                 PollMgr.Reset();
@@ -250,11 +255,6 @@ namespace FenbeTor.Tests
             {
                 StatisticsMgr.SetFromConfigurableParams(ConfigMgr.Instance.getParam("readStat"));
             }
-        }
-
-        static JObject CloudStateFind(List<JObject> list, string id)
-        {
-            return BookCloud.CloudState.FindById(list, id);
         }
     }
 }
