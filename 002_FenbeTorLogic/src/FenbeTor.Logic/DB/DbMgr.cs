@@ -347,6 +347,43 @@ namespace FenbeTor.Logic.RCLibrary
             GetDb().Delete<T>(id);
         }
 
+        // What the server's answer to an add/update/delete leaves of a synced object: a rejected one goes, an unanswered one
+        // waits as addLater/updateLater/deleteLater, an added one takes the server's id
+        public void ApplyServerResult<T>(string operation, string ret, DbObject o)
+        {
+            if (ret != null && ret.Contains("\"error\""))
+            {
+                DeleteObjectById<T>(o.id);
+                return;
+            }
+
+            if ("add".Equals(operation))
+            {
+                if (string.IsNullOrEmpty(ret))
+                {
+                    SetOperation(o, DbObject.OperationTypes.addLater);
+                }
+                else
+                {
+                    string id = Utility.GetIdFromResponse(ret);
+                    if (!string.IsNullOrEmpty(id))
+                        SetId(o, id);
+                    SetOperation(o, DbObject.OperationTypes.none);
+                }
+            }
+            else if ("update".Equals(operation))
+            {
+                SetOperation(o, string.IsNullOrEmpty(ret) ? DbObject.OperationTypes.updateLater : DbObject.OperationTypes.none);
+            }
+            else if ("delete".Equals(operation))
+            {
+                if (string.IsNullOrEmpty(ret))
+                    SetOperation(o, DbObject.OperationTypes.deleteLater);
+                else
+                    DeleteObjectById<T>(o.id);
+            }
+        }
+
         public List<RCAnnotation> GetRcAnnotationsByIds(List<String> aids)
         {
             IEnumerable<DbAnnotation> query = from a in GetDb().Table<DbAnnotation>().ToList()

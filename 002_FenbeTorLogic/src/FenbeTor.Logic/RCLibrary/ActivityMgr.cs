@@ -186,44 +186,8 @@ namespace FenbeTor.Logic.RCLibrary
                 return;
 
             var eResult = e.Result as Dictionary<string, object>;
-            ProcessResult(eResult["operation"] as string, eResult["ret"] as string, eResult["dbo"] as DbTag);
+            DbMgr.Instance.ApplyServerResult<DbTag>(eResult["operation"] as string, eResult["ret"] as string, eResult["dbo"] as DbTag);
             SendUpdateTags();
-        }
-
-        private void ProcessResult(string operation, string ret, DbTag dbTag)
-        {
-            if (ret != null && ret.Contains("\"error\""))
-            {
-                DbMgr.Instance.DeleteObjectById<DbTag>(dbTag.id);
-                return;
-            }
-
-            if ("add".Equals(operation))
-            {
-                if (string.IsNullOrEmpty(ret))
-                {
-                    DbMgr.Instance.SetOperation(dbTag, DbObject.OperationTypes.addLater);
-                }
-                else
-                {
-                    // the server gives the tag its id
-                    string id = Utility.GetIdFromResponse(ret);
-                    if (!string.IsNullOrEmpty(id))
-                        DbMgr.Instance.SetId(dbTag, id);
-                    DbMgr.Instance.SetOperation(dbTag, DbObject.OperationTypes.none);
-                }
-            }
-            else if ("update".Equals(operation))
-            {
-                DbMgr.Instance.SetOperation(dbTag, string.IsNullOrEmpty(ret) ? DbObject.OperationTypes.updateLater : DbObject.OperationTypes.none);
-            }
-            else if ("delete".Equals(operation))
-            {
-                if (string.IsNullOrEmpty(ret))
-                    DbMgr.Instance.SetOperation(dbTag, DbObject.OperationTypes.deleteLater);
-                else
-                    DbMgr.Instance.DeleteObjectById<DbTag>(dbTag.id);
-            }
         }
 
         private void bWorker_DoWorkOffline(object sender, DoWorkEventArgs e)
@@ -249,7 +213,7 @@ namespace FenbeTor.Logic.RCLibrary
 
             var results = e.Result as List<object[]>;
             foreach (object[] r in results)
-                ProcessResult(r[0] as string, r[1] as string, r[2] as DbTag);
+                DbMgr.Instance.ApplyServerResult<DbTag>(r[0] as string, r[1] as string, r[2] as DbTag);
             if (results.Count > 0)
                 SendUpdateTags();
         }

@@ -148,43 +148,7 @@ namespace FenbeTor.Logic.RCLibrary
                 return;
 
             var eResult = e.Result as Dictionary<string, object>;
-            var ret = eResult["ret"] as string;
-            var operation = eResult["operation"] as string;
-            var dbBookmark = eResult["dbo"] as DbBookmark;
-
-            if (ret != null && ret.Contains("\"error\""))
-            {
-                DbMgr.Instance.DeleteObjectById<DbBookmark>(dbBookmark.id);
-                SendUpdateBookmarks();
-                return;
-            }
-
-            if ("add".Equals(operation))
-            {
-                if (string.IsNullOrEmpty(ret))
-                {
-                    DbMgr.Instance.SetOperation(dbBookmark, DbObject.OperationTypes.addLater);
-                }
-                else
-                {
-                    string id = Utility.GetIdFromResponse(ret);
-                    if (!string.IsNullOrEmpty(id))
-                        DbMgr.Instance.SetId(dbBookmark, id);
-                    DbMgr.Instance.SetOperation(dbBookmark, DbObject.OperationTypes.none);
-                }
-            }
-            else if ("update".Equals(operation))
-            {
-                DbMgr.Instance.SetOperation(dbBookmark, string.IsNullOrEmpty(ret) ? DbObject.OperationTypes.updateLater : DbObject.OperationTypes.none);
-            }
-            else if ("delete".Equals(operation))
-            {
-                if (string.IsNullOrEmpty(ret))
-                    DbMgr.Instance.SetOperation(dbBookmark, DbObject.OperationTypes.deleteLater);
-                else
-                    DbMgr.Instance.DeleteObjectById<DbBookmark>(dbBookmark.id);
-            }
-
+            DbMgr.Instance.ApplyServerResult<DbBookmark>(eResult["operation"] as string, eResult["ret"] as string, eResult["dbo"] as DbBookmark);
             SendUpdateBookmarks();
         }
 
