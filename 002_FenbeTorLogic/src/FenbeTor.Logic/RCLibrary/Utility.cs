@@ -314,29 +314,20 @@ namespace FenbeTor.Logic.RCLibrary
             return source.Remove(pos, find.Length).Insert(pos, replace);
         }
 
-        public static object GetValueDict(Dictionary<object, object> d, object key)
+        // Value of key, null when the dictionary or the key is absent
+        private static TValue Lookup<TKey, TValue>(Dictionary<TKey, TValue> d, TKey key) where TValue : class
         {
-            object value;
+            TValue value;
             if (d == null || key == null || !d.TryGetValue(key, out value))
                 return null;
             return value;
         }
 
-        public static object GetValueDictStr(Dictionary<string, object> d, string key)
-        {
-            object value;
-            if (d == null || key == null || !d.TryGetValue(key, out value))
-                return null;
-            return value;
-        }
+        public static object GetValueDict(Dictionary<object, object> d, object key) { return Lookup(d, key); }
 
-        public static string GetValueDictStrStr(Dictionary<string, string> d, string key)
-        {
-            string value;
-            if (d == null || key == null || !d.TryGetValue(key, out value))
-                return null;
-            return value;
-        }
+        public static object GetValueDictStr(Dictionary<string, object> d, string key) { return Lookup(d, key); }
+
+        public static string GetValueDictStrStr(Dictionary<string, string> d, string key) { return Lookup(d, key); }
 
         // Value as text: strings as they are, anything else (lists, objects, numbers) as JSON; null if absent
         public static string GetValueDictToString(Dictionary<string, object> d, string key)
