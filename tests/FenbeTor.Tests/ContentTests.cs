@@ -67,24 +67,6 @@ namespace FenbeTor.Tests
             return JsonConvert.DeserializeObject<Dictionary<string, object>>(JsonConvert.SerializeObject(payload));
         }
 
-        // the server cannot be reached while the action runs (a closed port)
-        static void Offline(ServerFixture fx, Action action)
-        {
-            var closed = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            closed.Start();
-            int port = ((System.Net.IPEndPoint)closed.LocalEndpoint).Port;
-            closed.Stop();
-            ServerFixture.PointClientAt("http://127.0.0.1:" + port + "/api/v14/");
-            try
-            {
-                action();
-            }
-            finally
-            {
-                ServerFixture.PointClientAt(fx.Server.ApiUrl);
-            }
-        }
-
         // the next poll of the running services: it replays the offline queue, then syncs
         static void NextPoll()
         {
@@ -231,7 +213,7 @@ namespace FenbeTor.Tests
 
             // offline: kept as addLater, replayed on the next poll under the server's id
             string offlineId = Guid.NewGuid().ToString();
-            Offline(fx, () =>
+            fx.Offline(() =>
             {
                 AnnotationsHolder.Instance.AddAnnotation(FromReader(Highlight(offlineId, "written on the train")));
                 Assert.True(Wait.For(() => AnnotationsHolder.Instance.GetAnnotationById(offlineId) != null, 30), "step 5");
@@ -278,7 +260,7 @@ namespace FenbeTor.Tests
             Assert.True(Wait.For(() => onServer("Great birds and fish") == null && CommentMgr.Instance.FindById(id) == null));
 
             // offline, then replayed by the next poll
-            Offline(fx, () =>
+            fx.Offline(() =>
             {
                 CommentMgr.Instance.AddComment(FieldNotes, "Seen from the bus", new List<string> { Class7A });
                 Assert.True(Wait.For(() => CommentMgr.Instance.GetCommentsForSubject(FieldNotes).Any(c => c.text == "Seen from the bus"), 30));
@@ -309,7 +291,7 @@ namespace FenbeTor.Tests
             BookmarkMgr.Instance.DeleteBookmark(id);
             Assert.True(Wait.For(() => onServer("Grey herons") == null && !mine().Any(b => b.id == id)));
 
-            Offline(fx, () =>
+            fx.Offline(() =>
             {
                 BookmarkMgr.Instance.AddBookmarkFromRC2(FromReader(new { id = Guid.NewGuid().ToString(), bookId = FieldNotes, authorId = StudentId, location = "9",
                     text = "Kingfisher", pageNum = 8, cloudIds = new[] { Class7A }, version = "2", clientCreated = DateTime.UtcNow, clientUpdated = DateTime.UtcNow }));

@@ -38,6 +38,24 @@ namespace FenbeTor.Tests
             CacheHolder.Instance.SetValue("ServerUrl", apiUrl, "Settings");
         }
 
+        /// <summary>Runs the action while the client's server cannot be reached (ServerUrl on a closed loopback port).</summary>
+        public void Offline(Action action)
+        {
+            var closed = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            closed.Start();
+            int port = ((System.Net.IPEndPoint)closed.LocalEndpoint).Port;
+            closed.Stop();
+            PointClientAt("http://127.0.0.1:" + port + "/api/v14/");
+            try
+            {
+                action();
+            }
+            finally
+            {
+                PointClientAt(Server.ApiUrl);
+            }
+        }
+
         /// <summary>Signs in through the client as the login view does (GetToken, SaveCredentials, TryLogin); null or the server's error.</summary>
         public string SignIn(string email, string pwd)
         {

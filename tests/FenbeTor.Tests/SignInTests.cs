@@ -174,19 +174,7 @@ namespace FenbeTor.Tests
         public void ServerStatus()
         {
             Assert.True(new URLRequest().IsServerStatusOk());
-            var closed = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            closed.Start();
-            int port = ((System.Net.IPEndPoint)closed.LocalEndpoint).Port;
-            closed.Stop();
-            ServerFixture.PointClientAt("http://127.0.0.1:" + port + "/api/v14/");
-            try
-            {
-                Assert.False(new URLRequest().IsServerStatusOk());
-            }
-            finally
-            {
-                ServerFixture.PointClientAt(fx.Server.ApiUrl);
-            }
+            fx.Offline(() => Assert.False(new URLRequest().IsServerStatusOk()));
         }
 
         [Fact]
