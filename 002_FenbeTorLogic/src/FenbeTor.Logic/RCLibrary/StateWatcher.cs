@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Reflection;
 using System.Threading;
-using Newtonsoft.Json;
 
 namespace FenbeTor.Logic.RCLibrary
 {
@@ -30,7 +28,6 @@ namespace FenbeTor.Logic.RCLibrary
         public static bool activityFullyLoaded;
         public static bool activationWarningGiven;
 
-        private static Dictionary<string, string> brandData;
         private static bool lastOnline;
         private static DateTime lastOnlineCheck = DateTime.MinValue;
         private static Timer networkTimer;
@@ -133,35 +130,18 @@ namespace FenbeTor.Logic.RCLibrary
             return new Uri(getServerUrl(true)).Authority;
         }
 
-        // Brand strings: "app_name", "small_brand", "brand_code", "helprc", "app_folder".
-        // An installation can set them in brand.json beside the program.
+        // Brand strings: "app_name", "small_brand", "brand_code", "helprc", "app_folder"
+        private static readonly Dictionary<string, string> brandData = new Dictionary<string, string>()
+        {
+            { "app_name", "DalreNor" },
+            { "small_brand", "DalreNor" },
+            { "brand_code", "dalrenor" },
+            { "helprc", "dalrenor" },
+            { "app_folder", "DalreNor" }
+        };
+
         public static string GetBrandData(string key)
         {
-            if (brandData == null)
-            {
-                var data = new Dictionary<string, string>()
-                {
-                    { "app_name", "DalreNor" },
-                    { "small_brand", "DalreNor" },
-                    { "brand_code", "dalrenor" },
-                    { "helprc", "dalrenor" },
-                    { "app_folder", "DalreNor" }
-                };
-                try
-                {
-                    string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "brand.json");
-                    if (File.Exists(path))
-                    {
-                        var fromFile = JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(path));
-                        foreach (var kv in fromFile)
-                            data[kv.Key] = kv.Value;
-                    }
-                }
-                catch (Exception)
-                {
-                }
-                brandData = data;
-            }
             string value;
             return brandData.TryGetValue(key, out value) ? value : "";
         }
