@@ -100,7 +100,6 @@ namespace FenbeTor.Logic.RCLibrary
                 if (force)
                 {
                     CloseOpened(Utility.DateToServerStr(DateTime.UtcNow));
-                    opened = null;
                 }
                 else if ((DateTime.UtcNow - lastSaved).TotalSeconds < flushIntervalSec)
                 {
