@@ -95,6 +95,20 @@ namespace FenbeTor.Logic.RCLibrary
                         resultDeltas.result.cloud, resultDeltas.result.book, null, null, null, null, null, resultDeltas.result.appState,
                         resultDeltas.result.serverMillisec);
                 }
+
+                if (resultDeltas.result.star.Count > 0)
+                {
+                    if (starResult == null)
+                    {
+                        starResult = new RCResult<RCStarResult> { result = new RCStarResult() };
+                    }
+                    foreach (RCStar star in resultDeltas.result.star)
+                    {
+                        starResult.result.stars.RemoveAll(s => s.subject == star.subject);
+                        starResult.result.stars.Add(star);
+                    }
+                    this.SyncStars();
+                }
                 return resultDeltas.result.serverMillisec;
             }
             catch (Exception)
@@ -125,6 +139,9 @@ namespace FenbeTor.Logic.RCLibrary
                 this.SynchronizeResults(
                     resultAll.result.clouds, resultAll.result.books, resultAll.result.users, null, null, null, null, resultAll.result.appStates,
                     resultAll.result.serverMillisec, true);
+
+                starResult = new RCResult<RCStarResult> { result = new RCStarResult { stars = resultAll.result.stars } };
+                this.SyncStars();
 
                 return resultAll.result.serverMillisec;
             }
@@ -207,6 +224,12 @@ namespace FenbeTor.Logic.RCLibrary
             {
                 this.SaveToCache();
             }
+        }
+
+        private void SyncStars()
+        {
+            StarMgr.Instance.SyncWithDataMgr(starResult.result.stars);
+            this.SaveToCache();
         }
 
         public void ProcessMoreAnnotResponse(string rannot)

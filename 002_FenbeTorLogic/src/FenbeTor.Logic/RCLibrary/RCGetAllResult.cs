@@ -13,6 +13,7 @@ namespace FenbeTor.Logic.RCLibrary
         public List<RCBook> books = new List<RCBook>();
         public List<RCUser> users = new List<RCUser>();
         public List<AppState> appStates = new List<AppState>();
+        public List<RCStar> stars = new List<RCStar>();
 
         public bool cloudsIsFullList = false;
         public bool booksIsFullList = false;
