@@ -47,6 +47,14 @@ namespace FenbeTor.Tests
             JObject activity = fx.WaitForActivity(ServerFixture.StudentEmail, "Login");
             Assert.Equal("Success", (string)activity["result"]);
             ControllerLogin.OnLoginFinished();
+
+            // sign-out as the home page does it: the next start finds no login and no tokens, so it opens the login view
+            foreach (string key in new[] { "DalreNorLogin", "AccessToken", "RefreshToken" })
+                CacheHolder.Instance.SetValue(key, "", "Settings");
+            CacheHolder.Instance.ClearValues();
+            URLRequest.dalreNorLogin = null;
+            Assert.Equal("", CacheHolder.Instance.GetValue("DalreNorLogin"));
+            Assert.Equal("", CacheHolder.Instance.GetValue("AccessToken"));
         }
 
         [Fact]

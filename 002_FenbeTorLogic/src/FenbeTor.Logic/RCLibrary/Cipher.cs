@@ -31,8 +31,8 @@ namespace FenbeTor.Logic.RCLibrary
 
         public static string Encrypt(string plain, string key = null)
         {
-            if (plain == null)
-                return null;
+            if (string.IsNullOrEmpty(plain))
+                return plain;
             return Convert.ToBase64String(Encrypt(Encoding.UTF8.GetBytes(plain), key));
         }
 
