@@ -629,7 +629,7 @@ namespace FenbeTor.Logic.RCLibrary
             Func<DbTag, bool> func = a =>
             {
                 if (String.IsNullOrEmpty(bookId)) return (!DbObject.OperationTypes.deleteLater.ToString().Equals(a.operation));
-                return a.bookIds.IndexOf(bookId) > 0;
+                return a.bookIds.IndexOf(bookId) > 0 && !DbObject.OperationTypes.deleteLater.ToString().Equals(a.operation);
             };
             IEnumerable<DbTag> query = from a in GetDb().Table<DbTag>().ToList()
                                        where (func(a))
