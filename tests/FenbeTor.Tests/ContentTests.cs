@@ -259,12 +259,18 @@ namespace FenbeTor.Tests
             CommentMgr.Instance.DeleteComment(id, false);
             Assert.True(Wait.For(() => onServer("Great birds and fish") == null && CommentMgr.Instance.FindById(id) == null));
 
-            // offline, then replayed by the next poll
+            // offline: marked local until sent; one never sent is deleted from the panel at once, the other replayed by the next poll
             fx.Offline(() =>
             {
                 CommentMgr.Instance.AddComment(FieldNotes, "Seen from the bus", new List<string> { Class7A });
-                Assert.True(Wait.For(() => CommentMgr.Instance.GetCommentsForSubject(FieldNotes).Any(c => c.text == "Seen from the bus"), 30));
+                CommentMgr.Instance.AddComment(FieldNotes, "Never sent", new List<string> { Class7A });
+                Assert.True(Wait.For(() => CommentMgr.Instance.GetCommentsForSubject(FieldNotes).Count(c => c.addLater) == 2, 30));
             });
+            bool reloaded = false;
+            CommentMgr.SendUpdateComments = () => reloaded = true;
+            CommentMgr.Instance.DeleteComment(CommentMgr.Instance.GetCommentsForSubject(FieldNotes).Single(c => c.text == "Never sent").id, true);
+            CommentMgr.SendUpdateComments = null;
+            Assert.True(reloaded);
             NextPoll();
             Assert.NotNull(onServer("Seen from the bus"));
             Assert.Equal(new[] { (string)onServer("Seen from the bus")["id"] },
@@ -321,6 +327,17 @@ namespace FenbeTor.Tests
 
             ActivityMgr.Instance.DeleteTag(id);
             Assert.True(Wait.For(() => onServer("Water birds") == null && !ActivityMgr.Instance.GetTagsForBook(FieldNotes).Any(t => t.id == id)));
+
+            // deleted offline: no longer listed for its book, and sent when the service starts again
+            string homework = ActivityMgr.Instance.GetTagsForBook(FieldNotes).Single().id;
+            fx.Offline(() =>
+            {
+                ActivityMgr.Instance.DeleteTag(homework);
+                Assert.True(Wait.For(() => !ActivityMgr.Instance.GetTagsForBook(FieldNotes).Any(), 30));
+            });
+            Assert.Equal("deleteLater", (DbMgr.Instance.FindObject(typeof(DbTag), homework) as DbTag).operation);
+            ActivityMgr.Instance.StartService();
+            Assert.True(Wait.For(() => onServer("Homework") == null));
             ActivityMgr.Instance.StopService();
         }
 
@@ -337,6 +354,25 @@ namespace FenbeTor.Tests
             Assert.False(StarMgr.Instance.IsStarredByMe(FieldNotes));
             Assert.Equal("0", StarMgr.Instance.FindStarNum(FieldNotes));
             Assert.Empty(OnServer(State.Stars, s => (string)s["subject"] == FieldNotes)["userIds"]);
+
+            // stars made elsewhere: the student's own come with the first sync, the teacher's with a delta poll
+            lock (State.Sync)
+            {
+                var mine = new JObject { ["subject"] = LockedTitle, ["userIds"] = new JArray(StudentId) };
+                State.Touch(mine);
+                State.Stars.Add(mine);
+            }
+            long since = DataMgr.Instance.ProcessGetAllResponse(new URLRequest().GetAll());
+            Assert.True(StarMgr.Instance.IsStarredByMe(LockedTitle));
+            lock (State.Sync)
+            {
+                var teachers = new JObject { ["subject"] = ShortStory, ["userIds"] = new JArray("64a1b2c30000000000000002") };
+                State.Touch(teachers);
+                State.Stars.Add(teachers);
+            }
+            Assert.True(DataMgr.Instance.ProcessDeltaResponse(new URLRequest().GetDeltaAll(since, null, null), null) > 0);
+            Assert.Equal("1", StarMgr.Instance.FindStarNum(ShortStory));
+            Assert.False(StarMgr.Instance.IsStarredByMe(ShortStory));
         }
 
         [Fact]

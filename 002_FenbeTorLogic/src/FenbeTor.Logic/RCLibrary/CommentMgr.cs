@@ -207,6 +207,8 @@ namespace FenbeTor.Logic.RCLibrary
             if (DbObject.OperationTypes.local.ToString().Equals(dbComment.operation) || DbObject.OperationTypes.addLater.ToString().Equals(dbComment.operation))
             {
                 DbMgr.Instance.DeleteObjectById<DbComment>(_id);
+                if (reloadComments && SendUpdateComments != null)
+                    SendUpdateComments();
                 return;
             }
 

@@ -228,6 +228,8 @@ namespace FenbeTor.Logic.RCLibrary
                 result.subjectType = subjectType;
                 result.text = text;
                 result.visibleInClouds = new ReqParser().JsonStringToListString(visibleInClouds);
+                result.addLater = OperationTypes.addLater.ToString().Equals(operation);
+                result.updateLater = OperationTypes.updateLater.ToString().Equals(operation);
             }
             catch (Exception)
             {
