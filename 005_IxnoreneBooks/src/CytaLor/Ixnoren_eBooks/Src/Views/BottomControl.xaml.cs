@@ -152,7 +152,7 @@ namespace DalreNor
       settingsGrid.Visibility = settingsGrid.IsVisible
         ? Visibility.Collapsed : Visibility.Visible;
 
-      Thickness margin = new Thickness(7, -283, 0, 45);
+      Thickness margin = new Thickness(7, -323, 0, 45);
       if(URLRequest.loginResult.hasPublicRole())
       {
         margin.Top += 40;
