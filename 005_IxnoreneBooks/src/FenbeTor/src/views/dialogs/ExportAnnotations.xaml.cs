@@ -27,7 +27,7 @@ namespace FenbeTor.Views.Dialogs
             cancelBtn.Content = Res.STR_CANCEL;
             List<string> ids = AnnotationsHolder.Instance.GetFilteredAnnotations(null,
                 new List<string>() { URLRequest.loginResult.GetUserId() }, null, true);
-            annotations = AnnotationsHolder.Instance.GetAnnotationsByIds(ids);
+            annotations = AnnotationsHolder.Instance.GetAnnotationsByIds(ids).FindAll(a => a.author.Equals(URLRequest.loginResult.GetUserId()));
             countText.Text = annotations.Count + " " + Res.STR_ACTIVITY;
             exportBtn.IsEnabled = annotations.Count > 0;
         }
