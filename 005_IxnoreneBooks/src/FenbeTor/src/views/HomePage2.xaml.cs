@@ -143,7 +143,7 @@ namespace DalreNor
         {
             try
             {
-                if (isTouched)
+                if (isTouched || cloudSearchControl.IsMouseOver)
                     return;
                 wasMoving = false;
                 System.Windows.Point ptCurMouse = e.GetPosition(this);
@@ -173,7 +173,7 @@ namespace DalreNor
 
         private void mainGrid_PreviewMouseMove(object sender, MouseEventArgs e)
         {
-            if (isTouched)
+            if (isTouched || cloudSearchControl.IsMouseOver)
                 return;
             if (e.LeftButton == MouseButtonState.Pressed)
             {
@@ -193,6 +193,8 @@ namespace DalreNor
         private void mainGrid_PreviewMouseUp(object sender, MouseButtonEventArgs e)
         {
             bottomControl.HideSettingsPopup();
+            if (cloudSearchControl.IsMouseOver)
+                return;
             cloudSearchControl.Visibility = cloudActionsControl.Visibility = Visibility.Hidden;
             if (isTouched)
                 return;
