@@ -6,11 +6,13 @@ namespace DalreNor
 {
     /// <summary>
     /// Popups of a browser page: with tabs shown (BrowserViewCef.showMenuOpenNewTab) the link opens as a new tab,
-    /// otherwise as a popup window (closed by ActionPerformer.CloseCefWindows), once per URL until the next page load (Reset).
+    /// otherwise as a popup window (closed by ActionPerformer.CloseCefWindows), once per URL while its popup is open (or until Reset).
     /// </summary>
     public class LifeSpanHandler : ILifeSpanHandler
     {
         private static List<string> openedPopups = new List<string>();
+        private string newPopupUrl;
+        private Dictionary<IBrowser, string> popupUrls = new Dictionary<IBrowser, string>();
 
         public static void Reset()
         {
@@ -33,11 +35,15 @@ namespace DalreNor
                     return true;
                 openedPopups.Add(targetUrl);
             }
+            newPopupUrl = targetUrl;
             return false;
         }
 
         public void OnAfterCreated(IWebBrowser chromiumWebBrowser, IBrowser browser)
         {
+            if (newPopupUrl != null)
+                popupUrls[browser] = newPopupUrl;
+            newPopupUrl = null;
         }
 
         public bool DoClose(IWebBrowser chromiumWebBrowser, IBrowser browser)
@@ -47,6 +53,12 @@ namespace DalreNor
 
         public void OnBeforeClose(IWebBrowser chromiumWebBrowser, IBrowser browser)
         {
+            string url;
+            if (!popupUrls.TryGetValue(browser, out url))
+                return;
+            popupUrls.Remove(browser);
+            lock (openedPopups)
+                openedPopups.Remove(url);
         }
     }
 }
