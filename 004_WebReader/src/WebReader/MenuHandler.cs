@@ -16,7 +16,7 @@ namespace FenbeTor.Logic.RCLibrary
         public void OnBeforeContextMenu(IWebBrowser chromiumWebBrowser, IBrowser browser, IFrame frame, IContextMenuParams parameters, IMenuModel model)
         {
             model.Clear();
-            if (DalreNor.BrowserViewCef.showMenuOpenNewTab && !string.IsNullOrEmpty(parameters.LinkUrl))
+            if (DalreNor.BrowserViewCef.showMenuOpenNewTab && SendOpenInNewTab != null && !string.IsNullOrEmpty(parameters.LinkUrl))
                 model.AddItem(OpenInNewTab, "Open in new tab");
         }
 
