@@ -142,6 +142,18 @@ namespace FenbeTor.Tests
         }
 
         [Fact]
+        public void RcsBookbytesWithoutExtensionInTheUrlAreStoredWithTheTypeOfTheirMimeType()
+        {
+            RCBook book = new RCBook { id = "64a1b2c300000000000000ba", type = "EBook", rcsData = new RCSBookData { licenceToken = "licence", productToken = "product",
+                resources = new List<RCSBookData.Resource> { new RCSBookData.Resource { type = "Bookbytes", index = 1, mimeType = "application/pdf",
+                    urls = new List<string> { "files/rcs/1b4e28ba-2fa1-11d2-883f-0016d3cca427" } } } } };
+            DataMgr.Instance.SynchronizeResults(null, new List<RCBook> { book }, null, null, null, null, null, null);
+            string downloadedTo = RcsMgr.getDownloadCandidates(book, new RcsMgr.ResourceType(RcsMgr.ResourceType.Bookbytes))[0].filePath;
+            Assert.Equal(downloadedTo, CloudsHolder.Instance.GetBookPath(book.id));
+            Assert.Equal(".pdf", Path.GetExtension(downloadedTo));
+        }
+
+        [Fact]
         public void DownloadTwoBooksOneAfterTheOtherThenRemoveOne()
         {
             var finished = new List<DownloadResult>();

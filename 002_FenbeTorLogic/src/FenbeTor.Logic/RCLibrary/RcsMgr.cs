@@ -9,7 +9,8 @@ namespace FenbeTor.Logic.RCLibrary
 {
     /// <summary>
     /// RCS content system: licence state and resources (book bytes, thumbnail) of a book, worked out from book.rcsData.
-    /// A resource file is kept as resourceDir\&lt;last part of its URL&gt; (a GUID file name in a folder without '-').
+    /// A resource file is kept as resourceDir\&lt;last part of its URL&gt; (a GUID file name in a folder without '-'),
+    /// with .pdf or .epub from its mimeType when that part has no extension (the reader tells the book type by it).
     /// </summary>
     public static class RcsMgr
     {
@@ -109,7 +110,7 @@ namespace FenbeTor.Logic.RCLibrary
                 string fullUrl = env.ResolveUrl(url);
                 if (string.IsNullOrEmpty(fullUrl))
                     continue;
-                candidates.Add(new RCBook.DownloadVariant(fullUrl, getFilePath(resourceType.type, fullUrl),
+                candidates.Add(new RCBook.DownloadVariant(fullUrl, getFilePath(resourceType.type, fullUrl, res.mimeType),
                     res.fileSize > 0 ? res.fileSize : -1));
             }
             return candidates;
@@ -124,7 +125,7 @@ namespace FenbeTor.Logic.RCLibrary
                     continue;
                 foreach (string url in res.urls)
                 {
-                    string path = getFilePath(resourceType.type, url);
+                    string path = getFilePath(resourceType.type, url, res.mimeType);
                     if (path != null && File.Exists(path) && !candidates.Any(c => c.filePath.Equals(path)))
                         candidates.Add(new RCBook.DownloadVariant(url, path));
                 }
@@ -229,16 +230,19 @@ namespace FenbeTor.Logic.RCLibrary
         {
             if (res.urls == null || res.urls.Count == 0)
                 return null;
-            return getFilePath(type, res.urls[0]);
+            return getFilePath(type, res.urls[0], res.mimeType);
         }
 
-        private static string getFilePath(int type, string url)
+        private static string getFilePath(int type, string url, string mimeType)
         {
             if (string.IsNullOrEmpty(url))
                 return null;
             string fileName = url.Split('/').Last();
             if (string.IsNullOrEmpty(fileName))
                 return null;
+            string mime = (mimeType ?? "").ToLower();
+            if (!Path.HasExtension(fileName))
+                fileName += mime.Contains("pdf") ? ".pdf" : mime.Contains("epub") ? ".epub" : "";
             return Path.Combine(getResourceDirectory(type), fileName);
         }
     }
