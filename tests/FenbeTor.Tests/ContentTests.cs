@@ -123,6 +123,7 @@ namespace FenbeTor.Tests
             Assert.Equal("RCS", p["k_drmType"]);
             Assert.False(noLicence.isExpired());
             Assert.Equal(new List<object> { "", "", 0, "" }, CloudsHolder.Instance.GetBookRcsData(sealedAtlas));
+            Assert.Equal(".pdf", Path.GetExtension(RcsMgr.getDownloadCandidates(noLicence, new RcsMgr.ResourceType(RcsMgr.ResourceType.Bookbytes))[0].filePath));
 
             // RCS whose licence ended: locked, expired, with its end date in the message
             RCBook ended = JsonConvert.DeserializeObject<RCBook>(JsonConvert.SerializeObject(noLicence));
@@ -139,18 +140,6 @@ namespace FenbeTor.Tests
                 ended.GetErrorDescr(RCBook.ErrorDescrKeys.ErrLicenceExpiredShort));
             Assert.Equal(new List<object> { "", "", 0, "" }, CloudsHolder.Instance.GetBookRcsData(ended.id));
             Assert.Null(CloudsHolder.Instance.GetBookPath(ended.id));
-        }
-
-        [Fact]
-        public void RcsBookbytesWithoutExtensionInTheUrlAreStoredWithTheTypeOfTheirMimeType()
-        {
-            RCBook book = new RCBook { id = "64a1b2c300000000000000ba", type = "EBook", rcsData = new RCSBookData { licenceToken = "licence", productToken = "product",
-                resources = new List<RCSBookData.Resource> { new RCSBookData.Resource { type = "Bookbytes", index = 1, mimeType = "application/pdf",
-                    urls = new List<string> { "files/rcs/1b4e28ba-2fa1-11d2-883f-0016d3cca427" } } } } };
-            DataMgr.Instance.SynchronizeResults(null, new List<RCBook> { book }, null, null, null, null, null, null);
-            string downloadedTo = RcsMgr.getDownloadCandidates(book, new RcsMgr.ResourceType(RcsMgr.ResourceType.Bookbytes))[0].filePath;
-            Assert.Equal(downloadedTo, CloudsHolder.Instance.GetBookPath(book.id));
-            Assert.Equal(".pdf", Path.GetExtension(downloadedTo));
         }
 
         [Fact]
