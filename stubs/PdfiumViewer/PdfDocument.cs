@@ -24,8 +24,6 @@ namespace PdfiumViewer
             this.pageSizes = pageSizes;
         }
 
-        public int PageCount { get { return pageSizes.Count; } }
-
         public static PdfDocument Load(Stream stream)
         {
             byte[] data = new byte[stream.Length];

@@ -1,22 +1,19 @@
 using System;
-using System.Collections.Generic;
 
 namespace FenbeTor.Logic.RCLibrary
 {
     /// <summary>
-    /// The server the client talks to now (API base URL from the ServerUrl setting) and the school servers;
+    /// The server the client talks to now (API base URL from the ServerUrl setting);
     /// RcsMgr resolves the resource URLs against it.
     /// </summary>
     public class ServerEnvironment
     {
         public string serverUrl;
-        public List<string> schoolUrls;
 
         public static ServerEnvironment get()
         {
             ServerEnvironment env = new ServerEnvironment();
             env.serverUrl = StateWatcher.getServerUrl(true);
-            env.schoolUrls = RcsMgr.GetSchoolUrls();
             return env;
         }
 
