@@ -71,11 +71,7 @@ namespace CefSharp
         public bool IsLoading { get; private set; }
     }
 
-    public class TitleChangedEventArgs : EventArgs
-    {
-        public TitleChangedEventArgs(string title) { Title = title; }
-        public string Title { get; private set; }
-    }
+    public class TitleChangedEventArgs : EventArgs { }
 
     public interface IWebBrowser : IDisposable
     {
@@ -163,15 +159,12 @@ namespace CefSharp
     public interface IContextMenuParams
     {
         string LinkUrl { get; }
-        string PageUrl { get; }
     }
 
     public interface IMenuModel
     {
-        int Count { get; }
         bool Clear();
         bool AddItem(CefMenuCommand commandId, string label);
-        bool AddSeparator();
     }
 
     public interface IRequestHandler
@@ -228,15 +221,9 @@ namespace CefSharp
 
     public class DownloadItem
     {
-        public int Id { get; set; }
         public string Url { get; set; }
         public string SuggestedFileName { get; set; }
-        public string MimeType { get; set; }
         public string FullPath { get; set; }
-        public long TotalBytes { get; set; }
-        public long ReceivedBytes { get; set; }
-        public int PercentComplete { get; set; }
-        public bool IsInProgress { get; set; }
         public bool IsComplete { get; set; }
         public bool IsCancelled { get; set; }
     }
@@ -276,7 +263,6 @@ namespace CefSharp
     public interface IJavascriptObjectRepository
     {
         void Register(string name, object objectToBind, bool isAsync = false, BindingOptions options = null);
-        bool IsBound(string name);
     }
 
     /// <summary>Keeps the objects bound by name. The stand-in runs no page script, so nothing calls them from a page here.</summary>
@@ -292,12 +278,6 @@ namespace CefSharp
                     throw new ArgumentException("Object already bound with name: " + name, "name");
                 objects[name] = objectToBind;
             }
-        }
-
-        public bool IsBound(string name)
-        {
-            lock (objects)
-                return objects.ContainsKey(name);
         }
     }
 

@@ -5,13 +5,6 @@ using System.Threading.Tasks;
 
 namespace CefSharp.DevTools
 {
-    public class DevToolsMethodResponse
-    {
-        public int MessageId { get; set; }
-        public bool Success { get; set; }
-        public string ResponseAsJsonString { get; set; }
-    }
-
     public class DevToolsClient : IDisposable
     {
         public DevToolsClient(WinForms.ChromiumWebBrowser browser)
@@ -29,11 +22,6 @@ namespace CefSharp.DevTools
 
 namespace CefSharp.DevTools.Emulation
 {
-    public class UserAgentMetadata
-    {
-        public string Platform { get; set; }
-    }
-
     public class EmulationClient
     {
         private readonly WinForms.ChromiumWebBrowser browser;
@@ -43,12 +31,11 @@ namespace CefSharp.DevTools.Emulation
             this.browser = browser;
         }
 
-        public Task<DevToolsMethodResponse> SetUserAgentOverrideAsync(string userAgent, string acceptLanguage = null, string platform = null, UserAgentMetadata userAgentMetadata = null)
+        public Task SetUserAgentOverrideAsync(string userAgent)
         {
-            bool ok = browser != null;
-            if (ok)
+            if (browser != null)
                 browser.UserAgentOverride = userAgent;
-            return Task.FromResult(new DevToolsMethodResponse { Success = ok, ResponseAsJsonString = "{}" });
+            return Task.CompletedTask;
         }
     }
 }

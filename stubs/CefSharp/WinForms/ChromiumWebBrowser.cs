@@ -43,7 +43,6 @@ namespace CefSharp.WinForms
         public event EventHandler<TitleChangedEventArgs> TitleChanged;
 
         public bool IsBrowserInitialized { get { return isBrowserInitialized; } }
-        public string Address { get { return address; } }
         public IRequestContext RequestContext
         {
             get { return requestContext ?? globalContext; }
@@ -136,7 +135,7 @@ namespace CefSharp.WinForms
             else if (response.Error == CefErrorCode.None)
             {
                 browser.Commit(url, newEntry);
-                TitleChanged?.Invoke(this, new TitleChangedEventArgs(response.Title ?? url));
+                TitleChanged?.Invoke(this, new TitleChangedEventArgs());
                 RenderProcessMessageHandler?.OnContextCreated(this, browser, browser.MainFrame);
                 RequestHandler?.OnDocumentAvailableInMainFrame(this, browser);
             }
@@ -158,10 +157,10 @@ namespace CefSharp.WinForms
             {
                 using (resourceHandler)
                 {
-                    Response r = new Response { MimeType = resourceHandler.MimeType, Status = resourceHandler.StatusCode };
+                    Response r = new Response { MimeType = resourceHandler.MimeType };
                     if (resourceHandler.Stream != null)
                         r.Body = ReadAll(resourceHandler.Stream);
-                    return r.Parsed();
+                    return r;
                 }
             }
 
@@ -175,14 +174,14 @@ namespace CefSharp.WinForms
                     case "about":
                         return new Response { Body = new byte[0], MimeType = "text/html" };
                     case "data":
-                        return FromDataUrl(request.Url).Parsed();
+                        return FromDataUrl(request.Url);
                     case "file":
                         if (!File.Exists(uri.LocalPath))
                             return new Response { Error = CefErrorCode.FileNotFound, ErrorText = "ERR_FILE_NOT_FOUND" };
-                        return new Response { Body = File.ReadAllBytes(uri.LocalPath), MimeType = MimeFromExtension(uri.LocalPath) }.Parsed();
+                        return new Response { Body = File.ReadAllBytes(uri.LocalPath), MimeType = MimeFromExtension(uri.LocalPath) };
                     case "http":
                     case "https":
-                        return FetchHttp(uri, request, null).Parsed();
+                        return FetchHttp(uri, request, null);
                     default:
                         return new Response { Error = CefErrorCode.UnknownUrlScheme, ErrorText = "ERR_UNKNOWN_URL_SCHEME" };
                 }
@@ -254,7 +253,7 @@ namespace CefSharp.WinForms
 
         private static Response FromHttpResponse(HttpWebResponse resp)
         {
-            Response r = new Response { Status = (int)resp.StatusCode, MimeType = resp.ContentType };
+            Response r = new Response { MimeType = resp.ContentType };
             using (Stream s = resp.GetResponseStream())
                 r.Body = ReadAll(s);
             string disposition = resp.Headers["Content-Disposition"];
@@ -285,11 +284,7 @@ namespace CefSharp.WinForms
 
         private void Download(string url, Response response)
         {
-            DownloadItem item = new DownloadItem
-            {
-                Id = Interlocked.Increment(ref downloadIds), Url = url, SuggestedFileName = response.FileName, MimeType = response.MimeType,
-                TotalBytes = response.Body.Length, IsInProgress = true
-            };
+            DownloadItem item = new DownloadItem { Url = url, SuggestedFileName = response.FileName };
             BeforeDownloadCallback before = new BeforeDownloadCallback();
             DownloadHandler.OnBeforeDownload(this, browser, item, before);
             if (string.IsNullOrEmpty(before.Path))
@@ -299,19 +294,14 @@ namespace CefSharp.WinForms
             {
                 File.WriteAllBytes(before.Path, response.Body);
                 item.FullPath = before.Path;
-                item.ReceivedBytes = response.Body.Length;
-                item.PercentComplete = 100;
                 item.IsComplete = true;
             }
             catch (Exception)
             {
                 item.IsCancelled = true;
             }
-            item.IsInProgress = false;
             DownloadHandler.OnDownloadUpdated(this, browser, item, callback);
         }
-
-        private static int downloadIds;
 
         private static byte[] ReadAll(Stream s)
         {
@@ -342,23 +332,10 @@ namespace CefSharp.WinForms
         {
             public CefErrorCode Error;
             public string ErrorText;
-            public int Status = 200;
             public string MimeType;
             public byte[] Body = new byte[0];
-            public string Title;
             public bool IsDownload;
             public string FileName;
-
-            public Response Parsed()
-            {
-                if (MimeType != null && MimeType.Contains("html") && Body.Length > 0)
-                {
-                    Match m = Regex.Match(Encoding.UTF8.GetString(Body), "<title[^>]*>([^<]*)</title>", RegexOptions.IgnoreCase);
-                    if (m.Success)
-                        Title = WebUtility.HtmlDecode(m.Groups[1].Value.Trim());
-                }
-                return this;
-            }
         }
 
         private class CefRequest : IRequest
