@@ -76,9 +76,6 @@ namespace BookCloud
         public string BaseUrl { get { return "http://127.0.0.1:" + Port + "/"; } }
         public string ApiUrl { get { return BaseUrl + "api/v14/"; } }
 
-        /// <summary>Lifetime of new access tokens (requests with an expired one get "Invalid token").</summary>
-        public TimeSpan AccessTokenLifetime { get { return State.AccessTokenLifetime; } set { State.AccessTokenLifetime = value; } }
-
         private HttpListener listener;
         private Thread loop;
         private Dictionary<string, Route> routes = new Dictionary<string, Route>();

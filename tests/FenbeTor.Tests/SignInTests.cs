@@ -66,14 +66,14 @@ namespace FenbeTor.Tests
         [Fact]
         public void ExpiredAccessTokenIsRefreshedOnceAndTheRequestRepeated()
         {
-            fx.Server.AccessTokenLifetime = TimeSpan.FromMinutes(-1);
+            fx.Server.State.AccessTokenLifetime = TimeSpan.FromMinutes(-1);
             try
             {
                 Assert.Null(new URLRequest().GetToken(ServerFixture.StudentEmail, ServerFixture.StudentPwd, null));
             }
             finally
             {
-                fx.Server.AccessTokenLifetime = TimeSpan.FromHours(1);
+                fx.Server.State.AccessTokenLifetime = TimeSpan.FromHours(1);
             }
             string expired = CacheHolder.Instance.GetValue("AccessToken");
             string refresh = CacheHolder.Instance.GetValue("RefreshToken");
