@@ -30,7 +30,7 @@ namespace FenbeTor.Tests
             Server = new BookCloudServer();
             Server.Start(0);
             PointClientAt(Server.ApiUrl);
-            StateWatcher.isOnline = true;
+            CacheHolder.Instance.SetValue("BypassWindowsConnectivity", "True");     // online without asking the machine's network
         }
 
         public static void PointClientAt(string apiUrl)

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Net;
 using System.Net.NetworkInformation;
 using System.Reflection;
 using System.Threading;
@@ -74,8 +73,6 @@ namespace FenbeTor.Logic.RCLibrary
                 bool bypass;
                 if (bool.TryParse(CacheHolder.Instance.GetValue("BypassWindowsConnectivity"), out bypass) && bypass)
                     return true;
-                if (IsServerOnLoopback())
-                    return true;
                 if (Environment.OSVersion.Platform == PlatformID.Win32NT)
                     return IsConnectedToInternetWindows();
                 return NetworkInterface.GetIsNetworkAvailable();
@@ -84,16 +81,6 @@ namespace FenbeTor.Logic.RCLibrary
             {
                 return NetworkInterface.GetIsNetworkAvailable();
             }
-        }
-
-        // A server on this machine is reachable without any network
-        private static bool IsServerOnLoopback()
-        {
-            Uri uri;
-            if (!Uri.TryCreate(getServerUrl(true), UriKind.Absolute, out uri))
-                return false;
-            IPAddress ip;
-            return uri.IsLoopback || (IPAddress.TryParse(uri.Host, out ip) && IPAddress.IsLoopback(ip));
         }
 
         // Windows Network List Manager (NETWORKLIST.INetworkListManager.IsConnectedToInternet, DispId 5), called late-bound
