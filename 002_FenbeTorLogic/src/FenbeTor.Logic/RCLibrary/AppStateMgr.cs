@@ -168,6 +168,9 @@ namespace FenbeTor.Logic.RCLibrary
             if (serviceStarted) dTimer.Start();
         }
 
+        public static void  SetFromConfigurableParams(object readStatPrm)
+        {
+        }
         public void Add(Dictionary<string, string> tags, Dictionary<string, object> state_in, string bookId = null)
         {
             if (!enableAppStates) return;

@@ -208,7 +208,7 @@ namespace CaldaDor
                     }
                     else
                     {
-                        ControllerLogin.SendActivityManualLogin(null, null);
+                        ControllerLogin.SendActivityManualLogin();
                     }
 
                     ControllerWc.UpdateContent(jsBridge, true);
@@ -257,7 +257,7 @@ namespace CaldaDor
             }
             else
             {
-                new ServicesMgr().StartAllRunningServices(null);
+                new ServicesMgr().StartAllRunningServices();
                 ServiceNotificationMgr.Instance.StartService();
                 BookmarkMgr.Instance.StartService();
                 ActivityMgr.Instance.StartService();

@@ -279,7 +279,7 @@ namespace FenbeTor.Views.Dialogs
             {
                 foreach (DalreNor.CloudItem cl in DalreNor.CloudItems._self)
                 {
-                    if (!cl.name.Equals(FenbeTor.Resources.Resources.STR_MY_PURCHASES) && !cl.name.Equals(FenbeTor.Resources.Resources.STR_LOCAL_BOOKS) && !cl.name.Equals(FenbeTor.Resources.Resources.STR_MY_INTLOGINS))
+                    if (!cl.name.Equals("My Purchases") && !cl.name.Equals("Local Books") && !cl.name.Equals("My Interactive Logins"))
                     {
                         if (cl.id.CompareTo(CloudsHolder.cloudId) == 0)
                         {

@@ -79,7 +79,7 @@ namespace DalreNor
                     return;
                 System.Windows.Point TopLeft = bookList.TransformToAncestor(wnd).Transform(new System.Windows.Point(0, 0));
                 if (p.X > TopLeft.X && p.X < TopLeft.X + bookList.ActualWidth && p.Y > TopLeft.Y && p.Y < TopLeft.Y + bookList.ActualHeight) {
-                    ScrollViewer mainBookListScrollviewer = Utility.GetDescendantByType(bookList, typeof(ScrollViewer)) as ScrollViewer;
+                    ScrollViewer mainBookListScrollviewer = bookList.GetDescendantByType(typeof(ScrollViewer)) as ScrollViewer;
 
                     if (mainBookListScrollviewer == null)
                         return;
