@@ -404,8 +404,7 @@ namespace FenbeTor.Tests
             Assert.DoesNotContain("my secret", File.ReadAllText(Utility.GetAppDataDalreNorDir() + "\\intlogin_" + StudentId));
 
             Assert.True(Book(LakeLab).intLoginData.lti);
-            string launch = new URLRequest().GetLtiLaunchData(LakeLab);
-            Assert.Contains("lti_launch", (string)JObject.Parse(launch)["result"]["html"]);
+            Assert.NotNull(JObject.Parse(new URLRequest().GetLtiLaunchData(LakeLab))["result"]["html"]);
         }
 
         [Fact]

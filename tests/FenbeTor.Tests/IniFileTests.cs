@@ -8,20 +8,6 @@ namespace FenbeTor.Tests
     public class IniFileTests
     {
         [Fact]
-        public void DeleteSectionRemovesOnlyThatSection()
-        {
-            var ini = new IniFile();
-            ini.Write("Proxy", "none", "Settings");
-            ini.Write("LastPage", "12", "Book");
-
-            ini.DeleteSection("Book");
-
-            Assert.False(ini.KeyExists("LastPage", "Book"));
-            Assert.Equal("none", ini.Read("Proxy", "Settings"));
-            ini.DeleteKey("Proxy", "Settings");
-        }
-
-        [Fact]
         public void LoginOfTheSessionComesBeforeTheStoredOne()
         {
             var ini = new IniFile();

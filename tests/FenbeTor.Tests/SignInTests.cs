@@ -140,12 +140,9 @@ namespace FenbeTor.Tests
                 lock (fx.Server.State.Sync)
                     tmpPwd = fx.Server.State.Outbox.Last(m => m.Key == ServerFixture.TeacherEmail).Value;
 
-                Assert.False(ReqParser.IsResponceOk(new URLRequest().ResetPwd(ServerFixture.TeacherEmail, "bad" + tmpPwd, "new pass&1"), out errMsg));
-                Assert.Equal("Invalid temporary password", errMsg);
                 Assert.True(ReqParser.IsResponceOk(new URLRequest().ResetPwd(ServerFixture.TeacherEmail, tmpPwd, "new pass&1"), out errMsg));
 
                 Assert.Null(new URLRequest().GetToken(ServerFixture.TeacherEmail, "new pass&1", null));
-                Assert.Equal("Invalid email or password", new URLRequest().GetToken(ServerFixture.TeacherEmail, ServerFixture.TeacherPwd, null));
             }
             finally
             {

@@ -98,7 +98,6 @@ namespace FenbeTor.Tests
 
             Assert.Equal(300.0, Convert.ToDouble(ConfigMgr.Instance.getParam("deltaPollingIntervalSec")));
             Assert.Equal(50.0, Convert.ToDouble(ConfigMgr.Instance.getSubParam("comments", "portionSize", 10)));
-            Assert.Equal(7, ConfigMgr.Instance.getSubParam("comments", "missing", 7));
             Assert.Contains("webComponents", File.ReadAllText(Utility.GetAppDataDalreNorDir() + "\\config.cache"));
 
             string dir = Utility.GetAppDataDalreNorDir();

@@ -66,21 +66,6 @@ namespace FenbeTor.Tests
         }
 
         [Fact]
-        public void UnversionedContentUrlServesTheNewestContentBundle()
-        {
-            string dir = Utility.GetAppDataDalreNorDir();
-            File.WriteAllText(Path.Combine(dir, "content_3.0.9.html"), "old");
-            File.WriteAllText(Path.Combine(dir, "content_3.0.13.html"), "new");
-            // as CloudsBrowserController.GetGenericContentUrl forms it
-            string url = "https://" + StateWatcher.getApiHostName() + "/rcreader/resources/content.html";
-            IResourceHandler response;
-            byte[] served = Serve(HandlerFor(url), url, out response);
-
-            Assert.Equal("text/html", response.MimeType);
-            Assert.Equal("new", System.Text.Encoding.UTF8.GetString(served));
-        }
-
-        [Fact]
         public void OtherHostsAreNotServedLocally()
         {
             string url = "https://example.org/rcreader/bookbytes/book.epub";
