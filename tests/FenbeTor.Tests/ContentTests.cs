@@ -277,19 +277,24 @@ namespace FenbeTor.Tests
             Func<string, JObject> onServer = text => OnServer(State.Bookmarks, b => (string)b["text"] == text && !CloudState.IsDeleted(b));
             Func<List<RCBookmark>> mine = () => BookmarkMgr.Instance.GetBookmarks(Class7A, FieldNotes, "2");
             BookmarkMgr.Instance.StartService();
+            var answered = new System.Threading.AutoResetEvent(false);     // the program's report that the server's answer is applied
+            Messenger.SendUpdateBookmarks = () => answered.Set();
 
             BookmarkMgr.Instance.AddBookmarkFromRC2(FromReader(new { id = Guid.NewGuid().ToString(), bookId = FieldNotes, authorId = StudentId, location = "7",
                 text = "Herons", pageNum = 6, cloudIds = new[] { Class7A }, version = "2", clientCreated = DateTime.UtcNow, clientUpdated = DateTime.UtcNow }));
-            Assert.True(Wait.For(() => onServer("Herons") != null));
+            Assert.True(answered.WaitOne(60000));
             string id = (string)onServer("Herons")["id"];
-            Assert.True(Wait.For(() => mine().Any(b => b.id == id)));
+            Assert.Contains(mine(), b => b.id == id);
             Assert.Equal(6.0, (double)onServer("Herons")["pageNum"]);
 
             BookmarkMgr.Instance.UpdateBookmarkFromRC2(FromReader(new { id, bookId = FieldNotes, authorId = StudentId, location = "7", text = "Grey herons",
                 pageNum = 6, cloudIds = new[] { Class7A }, version = "2", clientUpdated = DateTime.UtcNow }));
-            Assert.True(Wait.For(() => onServer("Grey herons") != null));
+            Assert.True(answered.WaitOne(60000));
+            Assert.NotNull(onServer("Grey herons"));
             BookmarkMgr.Instance.DeleteBookmark(id);
-            Assert.True(Wait.For(() => onServer("Grey herons") == null && !mine().Any(b => b.id == id)));
+            Assert.True(answered.WaitOne(60000));
+            Assert.Null(onServer("Grey herons"));
+            Assert.DoesNotContain(mine(), b => b.id == id);
 
             fx.Offline(() =>
             {
@@ -300,6 +305,7 @@ namespace FenbeTor.Tests
             NextPoll();
             Assert.NotNull(onServer("Kingfisher"));
             Assert.Equal(new[] { (string)onServer("Kingfisher")["id"] }, mine().Where(b => b.text == "Kingfisher").Select(b => b.id));
+            Messenger.SendUpdateBookmarks = null;
             BookmarkMgr.Instance.StopService();
         }
 
@@ -309,18 +315,23 @@ namespace FenbeTor.Tests
             Func<string, JObject> onServer = name => OnServer(State.Tags, t => (string)t["name"] == name && !CloudState.IsDeleted(t));
             ActivityMgr.Instance.StartService();
             Assert.Equal(new[] { "Homework" }, ActivityMgr.Instance.GetTagsForBook(FieldNotes).Select(t => t.name));
+            var answered = new System.Threading.AutoResetEvent(false);     // the program's report that the server's answer is applied
+            Messenger.SendUpdateTags = () => answered.Set();
 
             ActivityMgr.Instance.AddTag(new RCTag { name = "Birds", type = "Book", version = "2", bookIds = new List<string> { FieldNotes } });
-            Assert.True(Wait.For(() => onServer("Birds") != null));
+            Assert.True(answered.WaitOne(60000));
             string id = (string)onServer("Birds")["id"];
-            Assert.True(Wait.For(() => ActivityMgr.Instance.GetTagsForBook(FieldNotes).Any(t => t.id == id)));
+            Assert.Contains(ActivityMgr.Instance.GetTagsForBook(FieldNotes), t => t.id == id);
 
             ActivityMgr.Instance.OnUpdateTagWC(FromReader(new { id, name = "Water birds", type = "Book", version = "2", bookIds = new[] { FieldNotes, ShortStory } }));
-            Assert.True(Wait.For(() => onServer("Water birds") != null));
+            Assert.True(answered.WaitOne(60000));
             Assert.Equal(new[] { FieldNotes, ShortStory }, CloudState.Strings(onServer("Water birds")["bookIds"]));
 
             ActivityMgr.Instance.DeleteTag(id);
-            Assert.True(Wait.For(() => onServer("Water birds") == null && !ActivityMgr.Instance.GetTagsForBook(FieldNotes).Any(t => t.id == id)));
+            Assert.True(answered.WaitOne(60000));
+            Assert.Null(onServer("Water birds"));
+            Assert.DoesNotContain(ActivityMgr.Instance.GetTagsForBook(FieldNotes), t => t.id == id);
+            Messenger.SendUpdateTags = null;
             ActivityMgr.Instance.StopService();
         }
 
