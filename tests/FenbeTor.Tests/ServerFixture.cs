@@ -31,6 +31,7 @@ namespace FenbeTor.Tests
             Server.Start(0);
             PointClientAt(Server.ApiUrl);
             CacheHolder.Instance.SetValue("BypassWindowsConnectivity", "True");     // online without asking the machine's network
+            StateWatcher.isOnline = true;
         }
 
         public static void PointClientAt(string apiUrl)
