@@ -30,6 +30,7 @@ namespace FenbeTor.Tests
             Server = new BookCloudServer();
             Server.Start(0);
             PointClientAt(Server.ApiUrl);
+            CacheHolder.Instance.SetValue("BypassWindowsConnectivity", "True");     // online without asking the machine's network
             StateWatcher.isOnline = true;
         }
 
