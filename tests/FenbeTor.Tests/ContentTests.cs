@@ -370,20 +370,19 @@ namespace FenbeTor.Tests
             Assert.Empty(OnServer(State.Stars, s => (string)s["subject"] == FieldNotes)["userIds"]);
 
             // stars made elsewhere: the student's own come with the first sync, the teacher's with a delta poll
-            lock (State.Sync)
+            Action<string, string> starredOnServer = (subject, userId) =>
             {
-                var mine = new JObject { ["subject"] = LockedTitle, ["userIds"] = new JArray(StudentId) };
-                State.Touch(mine);
-                State.Stars.Add(mine);
-            }
+                lock (State.Sync)
+                {
+                    var star = new JObject { ["subject"] = subject, ["userIds"] = new JArray(userId) };
+                    State.Touch(star);
+                    State.Stars.Add(star);
+                }
+            };
+            starredOnServer(LockedTitle, StudentId);
             long since = DataMgr.Instance.ProcessGetAllResponse(new URLRequest().GetAll());
             Assert.True(StarMgr.Instance.IsStarredByMe(LockedTitle));
-            lock (State.Sync)
-            {
-                var teachers = new JObject { ["subject"] = ShortStory, ["userIds"] = new JArray("64a1b2c30000000000000002") };
-                State.Touch(teachers);
-                State.Stars.Add(teachers);
-            }
+            starredOnServer(ShortStory, "64a1b2c30000000000000002");
             Assert.True(DataMgr.Instance.ProcessDeltaResponse(new URLRequest().GetDeltaAll(since, null, null), null) > 0);
             Assert.Equal("1", StarMgr.Instance.FindStarNum(ShortStory));
             Assert.False(StarMgr.Instance.IsStarredByMe(ShortStory));
