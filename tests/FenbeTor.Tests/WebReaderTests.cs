@@ -41,6 +41,9 @@ namespace FenbeTor.Tests
             string path = Path.Combine(Path.GetTempPath(), "webreader-test book.epub");
             byte[] bytes = { 0x50, 0x4b, 3, 4, 1, 2, 3 };
             File.WriteAllBytes(path, bytes);
+            // a local book (its file where the user keeps it)
+            RCBook book = new RCBook { id = "webreader-test", downloadURI = path };
+            LocalCloudMgr.Instance.GetBooks().Add(book);
             // as CaldaDorMgr.SetBookData forms it
             string url = "https://" + StateWatcher.getApiHostName() + "/rcreader/bookbytes/" + path;
 
@@ -52,6 +55,11 @@ namespace FenbeTor.Tests
             Assert.Equal(200, response.StatusCode);
             Assert.Equal("application/epub+zip", response.MimeType);
             Assert.Equal(bytes, served);
+
+            // a file that is no book of the user's is not served
+            LocalCloudMgr.Instance.GetBooks().Remove(book);
+            Serve(handler, url, out response);
+            Assert.Equal(404, response.StatusCode);
             File.Delete(path);
         }
 

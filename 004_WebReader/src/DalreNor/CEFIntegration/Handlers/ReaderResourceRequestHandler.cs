@@ -16,7 +16,7 @@ namespace DalreNor.CEFIntegration.Handlers
     /// <summary>
     /// Serves the reader's own URLs (https://rcreader/... or https://&lt;api host&gt;/rcreader/...) from local data:
     ///   resources/&lt;file&gt;           web-component bundle in the app data folder ("content.html": the newest content_&lt;version&gt;.html)
-    ///   bookbytes/&lt;local path&gt;     the bytes of the book file, as stored
+    ///   bookbytes/&lt;local path&gt;     the bytes of the book file, as stored (only a path that is the file of one of the user's books)
     ///   render/&lt;page&gt;?width=&amp;height=  PNG of a page of the open PDF (without size: its original size); render/&lt;page&gt;/size: {"width","height"}
     ///   thumbnail/&lt;file name&gt;      the downloaded cover of the book whose cover has that file name
     /// </summary>
@@ -44,7 +44,7 @@ namespace DalreNor.CEFIntegration.Handlers
                 if (route.Equals("resources"))
                     return FromFile(GetResourceFilePath(rest));
                 if (route.Equals("bookbytes"))
-                    return FromFile(rest);
+                    return FromFile(GetBookFilePath(rest));
                 if (route.Equals("thumbnail"))
                     return FromFile(GetThumbnailFilePath(rest));
                 if (route.Equals("render"))
@@ -84,6 +84,25 @@ namespace DalreNor.CEFIntegration.Handlers
                 string coverPath = book.getDownloadedCoverFilePath();
                 if (!string.IsNullOrEmpty(coverPath) && Path.GetFileName(coverPath).Equals(fileName))
                     return coverPath;
+            }
+            return null;
+        }
+
+        private static string GetBookFilePath(string path)
+        {
+            List<RCBook> books = new List<RCBook>();
+            RCBookResult res = DataMgr.Instance.GetBookResult();
+            if (res != null && res.book != null)
+                books.AddRange(res.book);
+            List<RCBook> localBooks = LocalCloudMgr.Instance.GetBooks();
+            if (localBooks != null)
+                books.AddRange(localBooks);
+            string fullPath = Path.GetFullPath(path);
+            foreach (RCBook book in books)
+            {
+                string bookPath = CloudsHolder.Instance.GetBookPath(book.id);
+                if (!string.IsNullOrEmpty(bookPath) && Path.GetFullPath(bookPath).Equals(fullPath))
+                    return bookPath;
             }
             return null;
         }
