@@ -402,7 +402,7 @@ namespace CaldaDor
             }
         }
 
-        private sealed class ContentDataBinder : SerializationBinder
+        internal sealed class ContentDataBinder : SerializationBinder
         {
             public override Type BindToType(string assemblyName, string typeName)
             {

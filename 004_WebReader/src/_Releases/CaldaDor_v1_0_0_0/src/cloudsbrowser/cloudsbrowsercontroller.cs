@@ -132,11 +132,13 @@ namespace CaldaDor
                 var filePath = Path.Combine(FenbeTor.Logic.RCLibrary.URLRequest.loginResult.GetUserSettingsDir(), "rc2.cache");
                 var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
                 var formatter2 = new BinaryFormatter();
+                formatter2.Binder = new CaldaDorMgr.ContentDataBinder();
                 byte[] payload = (byte[])formatter2.Deserialize(fs);
                 fs.Close();
 
                 payload = FenbeTor.Logic.RCLibrary.Cipher.Decrypt(payload);
                 var formatter = new BinaryFormatter();
+                formatter.Binder = new CaldaDorMgr.ContentDataBinder();
                 System.IO.MemoryStream ms = new System.IO.MemoryStream(payload);
                 cache_data = (Dictionary<object, object>)formatter.Deserialize(ms);
             }
@@ -172,11 +174,13 @@ namespace CaldaDor
                 var filePath = Path.Combine(FenbeTor.Logic.RCLibrary.URLRequest.loginResult.GetUserSettingsDir(), "content_wc.cache");
                 var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
                 var formatter2 = new BinaryFormatter();
+                formatter2.Binder = new CaldaDorMgr.ContentDataBinder();
                 byte[] payload = (byte[])formatter2.Deserialize(fs);
                 fs.Close();
 
                 payload = FenbeTor.Logic.RCLibrary.Cipher.Decrypt(payload);
                 var formatter = new BinaryFormatter();
+                formatter.Binder = new CaldaDorMgr.ContentDataBinder();
                 System.IO.MemoryStream ms = new System.IO.MemoryStream(payload);
                 content_data = (Dictionary<object, object>)formatter.Deserialize(ms);
             }
