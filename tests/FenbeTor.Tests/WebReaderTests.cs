@@ -81,6 +81,8 @@ namespace FenbeTor.Tests
 
             Assert.IsNotType<ReaderResourceRequestHandler>(handler);
             Assert.Null(handler.GetResourceHandler(null, null, null, new Request { Url = url }));
+            // a page whose certificate is not trusted (-202) is cancelled, not left waiting for a callback that nobody calls
+            Assert.False(new RequestHandler(null).OnCertificateError(null, null, (CefErrorCode)(-202), url, null, null));
         }
     }
 }

@@ -43,7 +43,7 @@ namespace CaldaDor
 
         public bool OnCertificateError(CefSharp.IWebBrowser browserControl, CefSharp.IBrowser browser, CefErrorCode errorCode, string requestUrl, ISslInfo sslInfo, IRequestCallback callback)
         {
-            return true;
+            return false;
         }
 
         public bool OnOpenUrlFromTab(CefSharp.IWebBrowser browserControl, CefSharp.IBrowser browser, CefSharp.IFrame frame, string targetUrl, CefSharp.WindowOpenDisposition targetDisposition, bool userGesture)
