@@ -313,13 +313,7 @@ namespace CaldaDor
 
         public void OnUpdateUserPrefState(Dictionary<string, object> dict_payload)
         {
-            if (content_data == null)
-                content_data = new Dictionary<object, object>();
-
-            if (!content_data.ContainsKey(URLRequest.loginResult.GetUserId()))
-                content_data.Add(URLRequest.loginResult.GetUserId(), new Dictionary<string, object>());
-
-            Dictionary<string, object> dict = (Dictionary<string, object>)Utility.GetValueDict(content_data, URLRequest.loginResult.GetUserId());
+            Dictionary<string, object> dict = AppStateMgr.Instance.GetStateForBook("userPref");
             if (dict == null)
                 dict = new Dictionary<string, object>();
 
@@ -327,8 +321,6 @@ namespace CaldaDor
             {
                 dict[key] = Utility.GetValueDictStr(dict_payload, key);
             }
-
-            content_data[URLRequest.loginResult.GetUserId()] = dict;
 
             AppStateMgr.Instance.Add(new Dictionary<string, string>
             {
