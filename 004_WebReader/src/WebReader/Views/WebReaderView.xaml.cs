@@ -158,7 +158,6 @@ namespace CaldaDor
                 e.ErrorCode == CefSharp.CefErrorCode.HttpsProxyTunnelResponseRedirect || e.ErrorCode == CefSharp.CefErrorCode.UnexpectedProxyAuth ||
                 e.ErrorCode == CefSharp.CefErrorCode.NoSupportedProxies || e.ErrorCode == CefSharp.CefErrorCode.ProxyAuthRequestedWithNoConnection ||
                 e.ErrorCode == CefSharp.CefErrorCode.NameNotResolved
-                || e.ErrorCode == CefSharp.CefErrorCode.Aborted // rc-6809: MAC: content of book is not loaded with Errorcode: -3
             )
             {
                 browserLoadErrorCounter++;

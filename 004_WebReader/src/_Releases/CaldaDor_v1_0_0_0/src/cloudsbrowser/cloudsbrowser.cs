@@ -111,8 +111,7 @@ namespace CaldaDor
                 e.ErrorCode == CefErrorCode.UnexpectedProxyAuth ||
                 e.ErrorCode == CefErrorCode.NoSupportedProxies ||
                 e.ErrorCode == CefErrorCode.ProxyAuthRequestedWithNoConnection ||
-                e.ErrorCode == CefErrorCode.NameNotResolved ||
-                e.ErrorCode == CefErrorCode.Aborted
+                e.ErrorCode == CefErrorCode.NameNotResolved
                 )
             {
                 browserLoadErrorCounter++;
