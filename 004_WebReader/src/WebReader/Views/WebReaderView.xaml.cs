@@ -101,6 +101,11 @@ namespace CaldaDor
             }
             else
             {
+                if (isOnline != null && !dTimerOnlineStatus.IsEnabled)
+                {
+                    dTimerOnlineStatus.Tick += new EventHandler(dTimerOnlineStatus_Tick);
+                    dTimerOnlineStatus.Start();
+                }
                 string loadUrl = CaldaDorMgr.Instance.GetLatestWCUrl();
                 string loadFile = CaldaDorMgr.Instance.GetLatestWCFileName();
                 
