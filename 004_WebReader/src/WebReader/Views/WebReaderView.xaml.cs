@@ -311,7 +311,8 @@ namespace CaldaDor
                     else if (type.Equals("FETCH_CLIPBOARD"))
                     {
                         fetchClipboardTimer.Interval = TimeSpan.FromSeconds(0.5);
-                        fetchClipboardTimer.Tick += delegate (object s, EventArgs e2)
+                        EventHandler onTick = null;
+                        onTick = delegate (object s, EventArgs e2)
                         {
                             try
                             {
@@ -321,7 +322,9 @@ namespace CaldaDor
                             {
                             }
                             fetchClipboardTimer.Stop();
+                            fetchClipboardTimer.Tick -= onTick;
                         };
+                        fetchClipboardTimer.Tick += onTick;
                         fetchClipboardTimer.Start();
                     }
                     else
