@@ -298,7 +298,7 @@ namespace FenbeTor.Presentation
 			try
 			{
 				var executingAssembly = Assembly.GetEntryAssembly() ?? Assembly.GetAssembly(GetType());
-				Directory.SetCurrentDirectory(System.IO.Path.GetDirectoryName(new Uri(executingAssembly.CodeBase).AbsolutePath));
+				Directory.SetCurrentDirectory(System.IO.Path.GetDirectoryName(new Uri(executingAssembly.CodeBase).LocalPath));
 			}
 			catch (ArgumentException) {}
 			catch (DirectoryNotFoundException) {}
