@@ -20,11 +20,11 @@ namespace welvonex
                     string password = "";
                     for (int i = 0; i < args.Length; i++)
                     {
-                        if (args[i].Equals("-username"))
+                        if (args[i].Equals("-username") && i + 1 < args.Length)
                         {
                             username = args[i + 1];
                         }
-                        else if (args[i].Equals("-password"))
+                        else if (args[i].Equals("-password") && i + 1 < args.Length)
                         {
                             password = args[i + 1];
                         }
