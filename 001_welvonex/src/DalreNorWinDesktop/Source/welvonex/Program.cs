@@ -57,7 +57,7 @@ namespace welvonex
                     System.Console.WriteLine("Unknown arguments. Use -h for help.");
                 }
             }
-            catch (System.Exception) { }
+            catch (System.Exception e) { System.Console.WriteLine(e.Message); }
             return 1;
         }
     }
