@@ -474,7 +474,7 @@ namespace FenbeTor.Views
         {
             ApplicationViewType pagesLastType;
             pagesLastType = viewsHistory.Pop();
-            switch (viewsHistory.Peek())
+            switch (viewsHistory.Count > 0 ? viewsHistory.Peek() : ApplicationViewType.HOME_PAGE)
             {               
                 case ApplicationViewType.LOGIN_VIEW:
                     application.GotoLoginView(null);
@@ -513,7 +513,10 @@ namespace FenbeTor.Views
                             break;
                         }
                     }
-                    GoBack();
+                    if (viewsHistory.Count > 0)
+                        GoBack();
+                    else
+                        application.GotoHomePage();
                     break;
 
                 default:
