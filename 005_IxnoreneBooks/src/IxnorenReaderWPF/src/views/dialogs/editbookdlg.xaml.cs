@@ -506,7 +506,8 @@ namespace FenbeTor.Views.Dialogs
                 new Action(
                     delegate
                     {
-                        DialogResult = true;
+                        if (IsVisible)
+                            DialogResult = true;
                     }
                 )
             );
