@@ -40,6 +40,12 @@ namespace FenbeTor.Views.Dialogs
             FileUploader2.SendUploadPercent += ReceivedUploadPercent;
             FileUploader2.SendUploadError += ReceivedUploadError;
             Messenger.DoLogout += DoLogout;
+            Closed += (s, e) =>
+            {
+                FileUploader2.SendUploadPercent -= ReceivedUploadPercent;
+                FileUploader2.SendUploadError -= ReceivedUploadError;
+                Messenger.DoLogout -= DoLogout;
+            };
         }
 
         public EditBookDlg(EditBookAction action) : this((int)action)
