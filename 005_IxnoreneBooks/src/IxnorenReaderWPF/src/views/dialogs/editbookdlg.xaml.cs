@@ -188,13 +188,14 @@ namespace FenbeTor.Views.Dialogs
                     return;
                 }
 
-                if (actionN == 4)
+                if (actionN == 3 || actionN == 4)
                 {
                     foreach (DalreNor.CloudItem cloud in cloudsListBox.Items)
                     {
                         if (cloud.isChecked)
                         {
                             cloudId = cloud.id;
+                            DialogResult = true;
                             break;
                         }
                     }
@@ -281,7 +282,7 @@ namespace FenbeTor.Views.Dialogs
                 SaveBtn.Content = "ok";
             }
 
-            if (actionN == 1)
+            if (actionN == 1 || actionN == 3 || actionN == 4)
             {
                 foreach (DalreNor.CloudItem cl in DalreNor.CloudItems._self)
                 {
