@@ -419,7 +419,7 @@ namespace DalreNor
                         HideOrShowLoadingIndicator(true);
                         b.Load(UrlBox.Text);
                     }
-                    else
+                    else if (!string.IsNullOrEmpty(word))
                     {
                         if (word.IndexOf("http") != 0 && word.IndexOf("file://") != 0)
                         {
