@@ -59,7 +59,10 @@ namespace DalreNor
             }
 
             Button newTabBtn = FenbeTor.Logic.RCLibrary.Utility.DeepCopy(tab1) as Button;
-            string tabNumber = (Tabs.Children.Count + 1).ToString();
+            int n = Tabs.Children.Count + 1;
+            while (tab_dict.ContainsKey("tab" + n))
+                n++;
+            string tabNumber = n.ToString();
             newTabBtn.Name = "tab" + tabNumber;
             Grid childGrid = FenbeTor.Logic.RCLibrary.Utility.DeepCopy(tab1grid) as Grid;
             foreach (var child in childGrid.Children)
