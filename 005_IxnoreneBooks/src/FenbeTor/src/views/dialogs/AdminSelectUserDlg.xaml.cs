@@ -17,6 +17,7 @@ namespace FenbeTor.Views.Dialogs
     RCResult<RCInstitutionResult> in_res = null;
     RCResult<RCUserResult> u_res = null;
     RCResult<RCCloudResult> c_res = null;
+    bool listedUsers = true; // the list shows users (else clouds), as the last search made it
 
     public AdminSelectUserDlg()
     {
@@ -78,6 +79,7 @@ namespace FenbeTor.Views.Dialogs
         StateWatcher.selectedInstitutionIdx = idx;
         RCInstitution inst = in_res.result.institution[idx];
         bool search_mode_user = searchMode.Text.CompareTo("Cloud") != 0;
+        listedUsers = search_mode_user;
         if (search_mode_user)
         {
           URLRequest req = new URLRequest();
@@ -134,7 +136,7 @@ namespace FenbeTor.Views.Dialogs
     {
       if (userList.SelectedIndex < 0)
         return;
-      bool search_mode_user = searchMode.Text.CompareTo("Cloud") != 0;
+      bool search_mode_user = listedUsers;
       if (search_mode_user)
       {
         URLRequest.userForResellerAdmin = u_res.result.user[userList.SelectedIndex].email;
