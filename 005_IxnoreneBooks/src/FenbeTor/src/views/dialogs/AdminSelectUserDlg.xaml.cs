@@ -181,6 +181,7 @@ namespace FenbeTor.Views.Dialogs
           }
           catch (Exception)
           {
+            u_res = null;
           }
           if (u_res == null || u_res.result == null || u_res.result.user == null || u_res.result.user.Count() == 0)
             return;
