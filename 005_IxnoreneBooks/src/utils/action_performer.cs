@@ -31,6 +31,10 @@ namespace DalreNor
         [DllImport("User32.Dll", EntryPoint = "FindWindow")]
         public static extern IntPtr FindWindow(String lpClassName, String lpWindowName);
 
+        // the next top-level window of a class after a given one
+        [DllImport("user32.dll", EntryPoint = "FindWindowEx")]
+        public static extern IntPtr FindWindowEx(IntPtr hwndParent, IntPtr hwndChildAfter, String lpszClass, String lpszWindow);
+
         // used to send WM_CLOSE
         [DllImport("user32.dll", EntryPoint = "SendMessage")]
         public static extern int SendMessage(IntPtr hwnd, int msg, IntPtr wParam, [MarshalAs(UnmanagedType.LPStr)] string lParam);
@@ -442,12 +446,14 @@ namespace DalreNor
 
         public void CloseCefWindows()
         {
-            IntPtr hwnd;
+            IntPtr hwnd, next = FindWindow("CefBrowserWindow", null);
 
             for (; ; )
             {
-                hwnd = FindWindow("CefBrowserWindow", null);
+                hwnd = next;
                 if (hwnd == IntPtr.Zero) break;
+                // each window gets the close message once: one that does not close at once is not asked again and again
+                next = FindWindowEx(IntPtr.Zero, hwnd, "CefBrowserWindow", null);
 
                 SendMessage(hwnd, 0x0010, IntPtr.Zero, "");
             }
