@@ -15,7 +15,7 @@ namespace FenbeTor.Configuration {
 		private readonly RegistryKey hive;
 		private readonly string keyPath;
 
-		private readonly RegistryKey key;
+		private RegistryKey key;
 		private bool isDisposed;
 
 		/// <summary>
@@ -72,6 +72,7 @@ namespace FenbeTor.Configuration {
 				key.Close();
 				try {
 					hive.DeleteSubKeyTree(keyPath);
+					key = hive.CreateSubKey(keyPath);
 				} catch (ArgumentException) {
 				} catch (IOException) {
 				} catch (SecurityException) {
