@@ -225,10 +225,12 @@ namespace DalreNor
             isTouched = true;
             wasMoving = false;
             System.Windows.Point ptCurMouse = e.TouchDevice.GetTouchPoint(this).Position;
+            timerIgnoreClick = false;
             if (dTimer.Tag != null)
             {
                 dTimer.Tag = null;
                 dTimer.Stop();
+                timerIgnoreClick = true;
                 if (SendClick != null)
                     SendClick(this, new Point(mouseUpX, mouseUpY), true); // previous touch hasn't been completed
             }

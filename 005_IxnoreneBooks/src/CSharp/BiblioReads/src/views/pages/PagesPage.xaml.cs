@@ -227,11 +227,13 @@ namespace DalreNor
             this.isTouched = true;
             this.wasMoving = false;
             Point p = e.TouchDevice.GetTouchPoint(this).Position;
+            this.timerIgnoreClick = false;
 
             if (this.dTimer.Tag != null)
             {
                 this.dTimer.Tag = null;
                 this.dTimer.Stop();
+                this.timerIgnoreClick = true;
 
                 if (SendClick != null)
                 {
