@@ -634,6 +634,12 @@ namespace FenbeTor.Views
             {
                 if (FenbeTor.Properties.Settings.Default.WindowWidth > 0)
                 {
+                    // leaving a full screen saved at the last exit goes back to the window's first place and size
+                    this.LastTop = this.Top;
+                    this.LastLeft = this.Left;
+                    this.LastHeight = this.Height;
+                    this.LastWidth = this.Width;
+                    this.LastState = this.WindowState;
                     this.Top = FenbeTor.Properties.Settings.Default.WindowTop;
                     this.Left = FenbeTor.Properties.Settings.Default.WindowLeft;
                     this.Height = FenbeTor.Properties.Settings.Default.WindowHeight;
