@@ -84,10 +84,7 @@ namespace DalreNor
 					bookItems = new AsyncObservableCollection<BookItem2>()
                 };
 
-                if (cloud.books == null || null == br)
-                    continue;
-
-                if (null != br)
+                if (cloud.books != null && null != br)
                 {
                     var sortedBooks = cloud.customBookSortOrder ? cloud.books.ToList()
                                       : cloud.books.OrderBy(item => item).Reverse().ToList();
