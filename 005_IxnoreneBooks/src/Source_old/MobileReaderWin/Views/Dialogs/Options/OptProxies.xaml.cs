@@ -388,6 +388,8 @@ namespace FenbeTor.Views.Dialogs.Options
         {
             CacheHolder.Instance.SetValue("ProxyUsername", "", "Settings");
             CacheHolder.Instance.SetValue("ProxyPassword", "", "Settings");
+            CacheHolder.Instance.SetValue("SavedProxyUsername", "", "Settings");
+            CacheHolder.Instance.SetValue("SavedProxyPassword", "", "Settings");
 
             this.DetectSettings();
         }
