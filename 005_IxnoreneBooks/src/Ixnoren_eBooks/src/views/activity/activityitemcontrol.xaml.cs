@@ -50,7 +50,7 @@ namespace DalreNor
                     var rcResults = DataMgr.Instance.GetCloudResult();
                     if (rcResults != null)
                         cloudId = rcResults.FindFirstCloudContainingBook(ann.book);
-                    if (cloudId == null && LocalCloudMgr.Instance.FindById(ann.book) != null)
+                    if (string.IsNullOrEmpty(cloudId) && LocalCloudMgr.Instance.FindById(ann.book) != null)
                         cloudId = LocalCloudMgr.Instance.GetLocalCloud().id;
                 }
 
