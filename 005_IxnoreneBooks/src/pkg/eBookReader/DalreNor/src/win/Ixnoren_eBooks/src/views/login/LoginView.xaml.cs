@@ -126,7 +126,7 @@ namespace DalreNor
 
         private void pwdField_KeyUp(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.Return)
+            if (e.Key == Key.Return && !loginBtn.IsDefault) // Enter on the default login button already logged in on key down
                 PerformLogin(loginStr, pwdField.Password);
         }
 
