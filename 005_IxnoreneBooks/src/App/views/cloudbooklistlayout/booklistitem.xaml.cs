@@ -21,7 +21,6 @@ namespace DalreNor {
         {
             InitializeComponent();
             InstanceID = Guid.NewGuid();
-            HomePage2.SendMouseMove += new HomePage2.MouseMoveDelegate(OnMouseMove);
 
             String ss = FenbeTor.Logic.RCLibrary.CacheHolder.Instance.GetTilesSize();
             if (ss.Equals("Small")) {
@@ -38,6 +37,7 @@ namespace DalreNor {
         }
 
 		private void UserControl_Loaded(object sender, RoutedEventArgs e) {
+			HomePage2.SendMouseMove += new HomePage2.MouseMoveDelegate(OnMouseMove);
 			HomePage2.SendClick += new HomePage2.ClickDelegate(OnClick);
 			PagesPage.SendClick += new PagesPage.ClickDelegate(OnClickPages);
 			FenbeTor.Logic.RCLibrary.DownloadManager.SendMessage += OnDownloadManagerMessage;
@@ -58,6 +58,7 @@ namespace DalreNor {
 		}
 
 		private void UserControl_Unloaded(object sender, RoutedEventArgs e) {
+			HomePage2.SendMouseMove -= new HomePage2.MouseMoveDelegate(OnMouseMove);
 			HomePage2.SendClick -= new HomePage2.ClickDelegate(OnClick);
 			PagesPage.SendClick -= new PagesPage.ClickDelegate(OnClickPages);
 			FenbeTor.Logic.RCLibrary.DownloadManager.SendMessage -= OnDownloadManagerMessage;
