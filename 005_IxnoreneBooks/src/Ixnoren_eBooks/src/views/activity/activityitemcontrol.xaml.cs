@@ -19,8 +19,6 @@ namespace DalreNor
         {
             InitializeComponent();
 
-            ActivityPage.SendSizeChanged += OnSizeChanged;
-            ActivityPage.SendScrollChanged += StopVideo;
             if (ActivityPage._self != null)
             {
                 this.Width = ActivityPage._self.ActualWidth;
@@ -115,6 +113,8 @@ namespace DalreNor
 
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
+            ActivityPage.SendSizeChanged += OnSizeChanged;
+            ActivityPage.SendScrollChanged += StopVideo;
             HandleMediaLink();
         }
 
@@ -129,6 +129,8 @@ namespace DalreNor
 
         private void UserControl_Unloaded(object sender, RoutedEventArgs e)
         {
+            ActivityPage.SendSizeChanged -= OnSizeChanged;
+            ActivityPage.SendScrollChanged -= StopVideo;
             browser.NavigateToString("<html/>");
             browser.Visibility = System.Windows.Visibility.Collapsed;
             ytPlayBtn.Visibility = mmediaImg.Visibility = System.Windows.Visibility.Visible;
