@@ -21,9 +21,6 @@ namespace DalreNor
         // ---------------------------------------------------------------------
         public PagesCloudListItem() {
             this.InitializeComponent();
-            PagesPage.SendSizeChanged += new PagesPage.SizeChangedDelegate(OnSizeChanged);
-            PagesPage.SendScrollBookList += new PagesPage.ScrollBookListDelegate(OnBookScrollBookList);
-            PagesPage.SendClick += new PagesPage.ClickDelegate(OnClick);
             if (PagesPage._self != null) {
                 this.Width = PagesPage._self.Width - 20;
             }
@@ -33,6 +30,9 @@ namespace DalreNor
         // UserControl_Loaded
         // ---------------------------------------------------------------------
         private void UserControl_Loaded(object sender, RoutedEventArgs e) {
+            PagesPage.SendSizeChanged += new PagesPage.SizeChangedDelegate(OnSizeChanged);
+            PagesPage.SendScrollBookList += new PagesPage.ScrollBookListDelegate(OnBookScrollBookList);
+            PagesPage.SendClick += new PagesPage.ClickDelegate(OnClick);
             InterceptMouse.SendOnMouseTilt += new InterceptMouse.OnMouseTiltDelegate(OnMouseTilt);
             try {
                 Utility.ColorElement(bookList, (System.Windows.Media.Color)System.Windows.Application.Current.TryFindResource("RC_Grey_Bg"));
@@ -46,6 +46,9 @@ namespace DalreNor
         }
 
         private void UserControl_Unloaded(object sender, RoutedEventArgs e) {
+            PagesPage.SendSizeChanged -= new PagesPage.SizeChangedDelegate(OnSizeChanged);
+            PagesPage.SendScrollBookList -= new PagesPage.ScrollBookListDelegate(OnBookScrollBookList);
+            PagesPage.SendClick -= new PagesPage.ClickDelegate(OnClick);
             InterceptMouse.SendOnMouseTilt -= new InterceptMouse.OnMouseTiltDelegate(OnMouseTilt);
         }
 

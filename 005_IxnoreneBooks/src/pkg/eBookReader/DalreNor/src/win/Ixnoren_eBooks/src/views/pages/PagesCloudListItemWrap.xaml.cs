@@ -21,8 +21,6 @@ namespace DalreNor
         // ---------------------------------------------------------------------
         public PagesCloudListItemWrap() {
             this.InitializeComponent();
-            PagesPage.SendSizeChanged += new PagesPage.SizeChangedDelegate(OnSizeChanged);
-            PagesPage.SendClick += new PagesPage.ClickDelegate(OnClick);
             if (PagesPage._self != null) {
                 this.Width = PagesPage._self.Width - 20;
             }
@@ -32,7 +30,13 @@ namespace DalreNor
         // UserControl_Loaded
         // ---------------------------------------------------------------------
         private void UserControl_Loaded(object sender, RoutedEventArgs e) {
+            PagesPage.SendSizeChanged += new PagesPage.SizeChangedDelegate(OnSizeChanged);
+            PagesPage.SendClick += new PagesPage.ClickDelegate(OnClick);
+        }
 
+        private void UserControl_Unloaded(object sender, RoutedEventArgs e) {
+            PagesPage.SendSizeChanged -= new PagesPage.SizeChangedDelegate(OnSizeChanged);
+            PagesPage.SendClick -= new PagesPage.ClickDelegate(OnClick);
         }
 
         // ---------------------------------------------------------------------
