@@ -20,14 +20,20 @@ namespace DalreNor
         public CloudListItemWrap()
         {
             InitializeComponent();      
-            HomePage2.SendSizeChanged += OnSizeChanged;
-            HomePage2.SendClick += OnClick;
             if(HomePage2._self != null)
                 Width = HomePage2._self.ActualWidth - 20;
         }
 
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
+            HomePage2.SendSizeChanged += OnSizeChanged;
+            HomePage2.SendClick += OnClick;
+        }
+
+        private void UserControl_Unloaded(object sender, RoutedEventArgs e)
+        {
+            HomePage2.SendSizeChanged -= OnSizeChanged;
+            HomePage2.SendClick -= OnClick;
         }
 
         private void OnSizeChanged(Size size)
