@@ -27,6 +27,7 @@ namespace FenbeTor.Views.Dialogs
             this.hideChangePwd = hideChangePwd;
 
             Messenger.DoLogout += DoLogout;
+            Closed += (s, e) => Messenger.DoLogout -= DoLogout;
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
