@@ -25,6 +25,7 @@ namespace FenbeTor.Views.Dialogs
             this.isNew = isNew;
             this.cloudId = cloudId;
             Messenger.DoLogout += DoLogout;
+            Closed += (s, e) => Messenger.DoLogout -= DoLogout;
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
