@@ -64,6 +64,7 @@ namespace DalreNor
         new InfoMsgWindow(FenbeTor.Resources.Resources.STR_ERROR, FenbeTor.Resources.Resources.STR_FAIL_OPERATION + " " + err, FenbeTor.Resources.Resources.STR_OK, null, null, 
           true).ShowDialog();
         
+        RCLibrary.ActivityLogMgr.Instance.AddActivity("PasswordChangeWithTempPassword", msg, res, false, null, null);
         return;
       }
 
