@@ -49,7 +49,7 @@ namespace DalreNor
 
             if (!string.IsNullOrEmpty(email))
             {
-                url += "&email=" + email;
+                url += "&email=" + Uri.EscapeDataString(email);
             }
 
             url += "&lang=" + Utility.GetLanguageCode();
@@ -87,12 +87,12 @@ namespace DalreNor
 
                 if (!string.IsNullOrEmpty(URLRequest.loginResult.login.role))
                 {
-                    url += "&role=" + URLRequest.loginResult.login.role;
+                    url += "&role=" + Uri.EscapeDataString(URLRequest.loginResult.login.role);
                 }
 
                 if (!string.IsNullOrEmpty(URLRequest.loginResult.login.institution))
                 {
-                    url += "&institution=" + URLRequest.loginResult.login.institution;
+                    url += "&institution=" + Uri.EscapeDataString(URLRequest.loginResult.login.institution);
                 }
 
             }
