@@ -295,7 +295,8 @@ namespace DalreNor
             {
               foreach(RCCloud cloud in cloudResult.cloud)
               {
-                itemsCount += cloud.books.Count();
+                if(cloud.books != null)
+                  itemsCount += cloud.books.Count();
               }
             }
 
@@ -311,7 +312,7 @@ namespace DalreNor
             itemsCntList.Add(name);
           }
 
-          if(!login.Equals(name))
+          if(login != null && !login.Equals(name))
           {
             itemsCntList.Add(login);
            }
@@ -320,6 +321,8 @@ namespace DalreNor
             FenbeTor.Resources.Resources.STR_ITEMS_IN_CLOUDS.Replace("xxx", itemsCount.ToString()).Replace("yyy", cloudsCount.ToString());
           itemsCntList.Add(itemsCntStr);
 
+          if(itemsCntIdx >= itemsCntList.Count)
+            itemsCntIdx = 0;
           itemsCntTextBlock.Text = itemsCntList[itemsCntIdx];
           SetCentralStackPanel(URLRequest.loginResult.hasPages());
         }));
