@@ -76,9 +76,9 @@ namespace FenbeTor.Views.Dialogs.Options
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                LogWriter.Instance.WriteToLog("Exception in OptAccounts.uploadPhotoButton_Click: " + ex.Message);
             }
         }
 
