@@ -40,6 +40,12 @@ namespace FenbeTor.Views.Dialogs
             FileUploader2.SendUploadPercent += ReceivedUploadPercent;
             FileUploader2.SendUploadError += ReceivedUploadError;
             Messenger.DoLogout += DoLogout;
+            Closed += (s, e) =>
+            {
+                FileUploader2.SendUploadPercent -= ReceivedUploadPercent;
+                FileUploader2.SendUploadError -= ReceivedUploadError;
+                Messenger.DoLogout -= DoLogout;
+            };
         }
 
         public EditBookDlg(EditBookAction action) : this((int)action)
@@ -182,13 +188,14 @@ namespace FenbeTor.Views.Dialogs
                     return;
                 }
 
-                if (actionN == 4)
+                if (actionN == 3 || actionN == 4)
                 {
                     foreach (DalreNor.CloudItem cloud in cloudsListBox.Items)
                     {
                         if (cloud.isChecked)
                         {
                             cloudId = cloud.id;
+                            DialogResult = true;
                             break;
                         }
                     }
@@ -275,7 +282,7 @@ namespace FenbeTor.Views.Dialogs
                 SaveBtn.Content = "ok";
             }
 
-            if (actionN == 1)
+            if (actionN == 1 || actionN == 3 || actionN == 4)
             {
                 foreach (DalreNor.CloudItem cl in DalreNor.CloudItems._self)
                 {
@@ -506,7 +513,8 @@ namespace FenbeTor.Views.Dialogs
                 new Action(
                     delegate
                     {
-                        DialogResult = true;
+                        if (IsVisible)
+                            DialogResult = true;
                     }
                 )
             );

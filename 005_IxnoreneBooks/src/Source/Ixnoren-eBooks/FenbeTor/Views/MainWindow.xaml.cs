@@ -474,7 +474,7 @@ namespace FenbeTor.Views
         {
             ApplicationViewType pagesLastType;
             pagesLastType = viewsHistory.Pop();
-            switch (viewsHistory.Peek())
+            switch (viewsHistory.Count > 0 ? viewsHistory.Peek() : ApplicationViewType.HOME_PAGE)
             {               
                 case ApplicationViewType.LOGIN_VIEW:
                     application.GotoLoginView(null);
@@ -513,7 +513,10 @@ namespace FenbeTor.Views
                             break;
                         }
                     }
-                    GoBack();
+                    if (viewsHistory.Count > 0)
+                        GoBack();
+                    else
+                        application.GotoHomePage();
                     break;
 
                 default:
@@ -631,6 +634,12 @@ namespace FenbeTor.Views
             {
                 if (FenbeTor.Properties.Settings.Default.WindowWidth > 0)
                 {
+                    // leaving a full screen saved at the last exit goes back to the window's first place and size
+                    this.LastTop = this.Top;
+                    this.LastLeft = this.Left;
+                    this.LastHeight = this.Height;
+                    this.LastWidth = this.Width;
+                    this.LastState = this.WindowState;
                     this.Top = FenbeTor.Properties.Settings.Default.WindowTop;
                     this.Left = FenbeTor.Properties.Settings.Default.WindowLeft;
                     this.Height = FenbeTor.Properties.Settings.Default.WindowHeight;
