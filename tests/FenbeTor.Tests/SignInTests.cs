@@ -37,6 +37,7 @@ namespace FenbeTor.Tests
             Assert.Null(new URLRequest().GetToken(ServerFixture.StudentEmail, ServerFixture.StudentPwd, null));
             Assert.False(string.IsNullOrEmpty(CacheHolder.Instance.GetValue("AccessToken")));
             Assert.False(string.IsNullOrEmpty(CacheHolder.Instance.GetValue("RefreshToken")));
+            Assert.DoesNotContain(ServerFixture.StudentPwd, URLRequest.GetDebugInfo());     // the request record goes into error reports
 
             RCLoginResult login = new URLRequest().TryLogin();
             Assert.Equal(ServerFixture.StudentEmail, login.GetEmail());

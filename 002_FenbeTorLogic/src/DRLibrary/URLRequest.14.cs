@@ -962,7 +962,7 @@ namespace FenbeTor.Logic.RCLibrary {
                 ExtendedLogger.WriteLog("URLRequest.PerformRequest: " + Utility.RemovePassword(url));
                 HttpWebRequest httpWReq = (HttpWebRequest)WebRequest.Create(url);
                 try {
-                    RecordReqResp(url + "\n" + postData);
+                    RecordReqResp(Utility.RemovePassword(url) + "\n" + Utility.RemovePassword(postData));
                     DetectProxyForRequest(httpWReq);
                     ASCIIEncoding ascii = new ASCIIEncoding();
                     byte[] postBytes = ascii.GetBytes(postData);

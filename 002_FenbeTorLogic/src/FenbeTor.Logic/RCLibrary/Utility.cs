@@ -360,11 +360,12 @@ namespace FenbeTor.Logic.RCLibrary
             return param;
         }
 
-        // Masks password query values before a url is logged
+        // Masks password query values (and password members of a JSON body) before a url or body is logged
         public static string RemovePassword(string url)
         {
             if (string.IsNullOrEmpty(url))
                 return url;
+            url = Regex.Replace(url, "(\"(?:password|newPassword)\"\\s*:\\s*\")(?:[^\"\\\\]|\\\\.)*", "$1****", RegexOptions.IgnoreCase);
             return Regex.Replace(url, "((?:password|pwd|tmpPwd|newPwd)=)[^&]*", "$1****", RegexOptions.IgnoreCase);
         }
 
