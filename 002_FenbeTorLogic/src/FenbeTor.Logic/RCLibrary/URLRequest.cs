@@ -390,7 +390,8 @@ namespace FenbeTor.Logic.RCLibrary
             {
                 if (req == null || string.IsNullOrEmpty(req.Host)) return;
 
-                var isDalreNor = req.Host.ToLower().Contains("bookservice.example") || req.Host.ToLower().Contains("bookservice-test.example");
+                var host = "." + req.RequestUri.Host.ToLower();     // the service's host or one of its subdomains, not any host naming it
+                var isDalreNor = host.EndsWith(".bookservice.example") || host.EndsWith(".bookservice-test.example");
                 if (isApiRequest || isDalreNor)
                 {
                     var token = CacheHolder.Instance.GetValue("AccessToken");
