@@ -245,6 +245,8 @@ namespace FenbeTor.Tests
             string id = (string)onServer("Great birds")["id"];
             Assert.True(Wait.For(() => CommentMgr.Instance.GetCommentsForSubject(FieldNotes).Select(c => c.id).SequenceEqual(new[] { id })));
 
+            CommentMgr.Instance.UpdateComment(id, "Große Vögel – Reiher");
+            Assert.True(Wait.For(() => onServer("Große Vögel – Reiher") != null));
             CommentMgr.Instance.UpdateComment(id, "Great birds and fish");
             Assert.True(Wait.For(() => onServer("Great birds and fish") != null));
             Assert.True(Wait.For(() => CommentMgr.Instance.FindById(id).text == "Great birds and fish"));

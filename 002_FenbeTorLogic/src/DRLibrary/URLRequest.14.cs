@@ -964,8 +964,8 @@ namespace FenbeTor.Logic.RCLibrary {
                 try {
                     RecordReqResp(Utility.RemovePassword(url) + "\n" + Utility.RemovePassword(postData));
                     DetectProxyForRequest(httpWReq);
-                    ASCIIEncoding ascii = new ASCIIEncoding();
-                    byte[] postBytes = ascii.GetBytes(postData);
+                    UTF8Encoding utf8 = new UTF8Encoding();
+                    byte[] postBytes = utf8.GetBytes(postData);
                     httpWReq.Method = method;
                     httpWReq.ContentType = "application/json";
                     httpWReq.ContentLength = postBytes.Length;
