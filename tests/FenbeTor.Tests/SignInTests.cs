@@ -98,12 +98,16 @@ namespace FenbeTor.Tests
         public void RejectedRefreshTokenEndsTheSession()
         {
             Assert.Null(fx.SignIn(ServerFixture.StudentEmail, ServerFixture.StudentPwd));
-            CacheHolder.Instance.SetValue("AccessToken", "0000", "Settings");
-            CacheHolder.Instance.SetValue("RefreshToken", "1111", "Settings");
             bool loggedOut = false;
             Messenger.DoLogout = () => loggedOut = true;
             try
             {
+                // a refresh that gets no answer keeps the session
+                fx.Offline(() => Assert.Equal("Unknown error", new URLRequest().GetToken("", "", CacheHolder.Instance.GetValue("RefreshToken"))));
+                Assert.False(loggedOut);
+
+                CacheHolder.Instance.SetValue("AccessToken", "0000", "Settings");
+                CacheHolder.Instance.SetValue("RefreshToken", "1111", "Settings");
                 string config = new URLRequest().GetConfig();
 
                 Assert.Contains("\"error\":\"Invalid token\"", config);

@@ -118,7 +118,7 @@ namespace FenbeTor.Logic.RCLibrary {
                     DoLogout();
                     return "Refresh token expired";
                 }
-                TokenResponse tr = JsonConvert.DeserializeObject<TokenResponse>(response);
+                TokenResponse tr = response == null ? null : JsonConvert.DeserializeObject<TokenResponse>(response);    // null: no answer (network)
                 if (tr == null) {
                     return "Unknown error";
                 }
