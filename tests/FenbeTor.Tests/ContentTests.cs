@@ -469,6 +469,8 @@ namespace FenbeTor.Tests
                 string upload = new URLRequest().UploadFile(file, "Book", "");
                 string uploadId = (string)JObject.Parse(upload)["result"]["userUploadId"];
                 Assert.False(string.IsNullOrEmpty(uploadId));
+                lock (State.Sync)
+                    Assert.Equal(File.ReadAllBytes(file), State.Uploads[uploadId].Bytes);
 
                 var req = new AddBookRequest { title = "Pond Life", description = "Week 3", authorName = "Tom Teacher", type = "EBook", downloadURI = "",
                     bookbytesUploadId = uploadId, cloudIds = new List<string> { Class7A } };

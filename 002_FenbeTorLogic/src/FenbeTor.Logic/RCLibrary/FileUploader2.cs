@@ -143,6 +143,8 @@ namespace FenbeTor.Logic.RCLibrary
 				client.SendAsync( request, HttpCompletionOption.ResponseContentRead, CancellationToken.None )
 					.ContinueWith( (task) =>
 					{
+						request.Dispose(); // sent and answered (read in whole): the file closes with the request, the handlers with the client
+						client.Dispose();
 						try
 						{
 							if (task.Result.IsSuccessStatusCode)

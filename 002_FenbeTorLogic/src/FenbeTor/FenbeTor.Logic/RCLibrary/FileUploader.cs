@@ -126,6 +126,8 @@ namespace FenbeTor.Logic.RCLibrary
                 .ContinueWith(
                     (task) =>
                     {
+                        request.Dispose(); // sent and answered (read in whole): the file closes with the request, the handlers with the client
+                        client.Dispose();
                         try
                         {
                             if (task.Result.IsSuccessStatusCode)
