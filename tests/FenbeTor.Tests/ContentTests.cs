@@ -471,6 +471,7 @@ namespace FenbeTor.Tests
                 Assert.False(string.IsNullOrEmpty(uploadId));
                 lock (State.Sync)
                     Assert.Equal(File.ReadAllBytes(file), State.Uploads[uploadId].Bytes);
+                Assert.NotNull(new URLRequest().UploadBook(file));      // the older upload call, under a default proxy without an address
 
                 var req = new AddBookRequest { title = "Pond Life", description = "Week 3", authorName = "Tom Teacher", type = "EBook", downloadURI = "",
                     bookbytesUploadId = uploadId, cloudIds = new List<string> { Class7A } };

@@ -848,7 +848,7 @@ namespace FenbeTor.Logic.RCLibrary {
 
             HttpWebRequest httpWReq = (HttpWebRequest)WebRequest.Create(url);
             DetectProxyForRequest(httpWReq);
-            if (httpWReq.Proxy is WebProxy) {
+            if (httpWReq.Proxy is WebProxy && (httpWReq.Proxy as WebProxy).Address != null) {
                 proxy = (httpWReq.Proxy as WebProxy).Address.AbsoluteUri;
             }
             URLRequest.AddTokenToHeaders(httpWReq, true);
