@@ -1,6 +1,7 @@
 // Stand-in for SeasideResearch.LibCurlNet (the libcurl.NET wrapper), which the package registry does not serve.
 // It holds only what FileDownloaderLibCurlNet calls and does the transfer through System.Net instead of the native libcurl:
-// Easy.Perform downloads the URL, hands each block read to the WriteFunction and reports the bytes so far to the ProgressFunction.
+// Easy.Perform downloads the URL, hands each block read to the WriteFunction and reports the bytes so far to the ProgressFunction
+// (only once CURLOPT_NOPROGRESS is set to 0: like libcurl, progress reporting is off by default).
 using System;
 using System.IO;
 using System.Net;
@@ -26,6 +27,7 @@ namespace SeasideResearch.LibCurlNet
 
     public enum CURLoption
     {
+        CURLOPT_NOPROGRESS = 43,
         CURLOPT_SSL_VERIFYPEER = 64,
         CURLOPT_SSL_VERIFYHOST = 81,
         CURLOPT_URL = 10002,
@@ -55,6 +57,7 @@ namespace SeasideResearch.LibCurlNet
         string url;
         WriteFunction writeFunction;
         ProgressFunction progressFunction;
+        bool noProgress = true;
 
         public CURLcode SetOpt(CURLoption option, object parameter)
         {
@@ -68,6 +71,9 @@ namespace SeasideResearch.LibCurlNet
                     break;
                 case CURLoption.CURLOPT_PROGRESSFUNCTION:
                     progressFunction = (ProgressFunction)parameter;
+                    break;
+                case CURLoption.CURLOPT_NOPROGRESS:
+                    noProgress = Convert.ToInt32(parameter) != 0;
                     break;
                 case CURLoption.CURLOPT_SSL_VERIFYPEER:
                 case CURLoption.CURLOPT_SSL_VERIFYHOST:
@@ -103,14 +109,14 @@ namespace SeasideResearch.LibCurlNet
                     double dlNow = 0;
                     var buf = new byte[16384];
                     int read;
-                    if (progressFunction != null && progressFunction(null, dlTotal, dlNow, 0, 0) != 0)
+                    if (progressFunction != null && !noProgress && progressFunction(null, dlTotal, dlNow, 0, 0) != 0)
                         return CURLcode.CURLE_ABORTED_BY_CALLBACK;
                     while ((read = stream.Read(buf, 0, buf.Length)) > 0)
                     {
                         dlNow += read;
                         if (writeFunction != null && writeFunction(buf, 1, read, null) != read)
                             return CURLcode.CURLE_WRITE_ERROR;
-                        if (progressFunction != null && progressFunction(null, dlTotal, dlNow, 0, 0) != 0)
+                        if (progressFunction != null && !noProgress && progressFunction(null, dlTotal, dlNow, 0, 0) != 0)
                             return CURLcode.CURLE_ABORTED_BY_CALLBACK;
                     }
                 }

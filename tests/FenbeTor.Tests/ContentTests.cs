@@ -168,6 +168,14 @@ namespace FenbeTor.Tests
                 Assert.Equal(new[] { FieldNotes, ShortStory }, finished.Select(r => (string)r.sender));
                 Assert.All(finished, r => Assert.Equal(DownloadResult.Status.Ok, r.status));
 
+                // the libcurl downloader
+                var curl = new List<DownloadResult>();
+                FileDownloaderLibCurlNet.SendDownloadFinished = r => curl.Add(r);
+                string copy = Path.Combine(Utility.GetSharedBooksDir(), "copy.pdf");
+                new FileDownloaderLibCurlNet().StartDownload("whole", Book(FieldNotes).downloadURI, copy);
+                Assert.Equal(DownloadResult.Status.Ok, curl[0].status);
+                Assert.Equal(File.ReadAllBytes(Path.Combine(State.FilesDir, "field-notes.pdf")), File.ReadAllBytes(copy));
+
                 string pdf = CloudsHolder.Instance.GetBookPath(FieldNotes);
                 CloudsHolder.Instance.RemoveBookFromLibrary(FieldNotes);
                 Assert.False(File.Exists(pdf));
@@ -178,6 +186,7 @@ namespace FenbeTor.Tests
             {
                 FileDownloader3.SendDownloadFinished = null;
                 FileDownloader3.SendProgress = null;
+                FileDownloaderLibCurlNet.SendDownloadFinished = null;
             }
         }
 

@@ -73,6 +73,7 @@ namespace FenbeTor.Logic.RCLibrary
 		        easy.SetOpt( CURLoption.CURLOPT_SSL_VERIFYPEER, 1 );
 		        easy.SetOpt( CURLoption.CURLOPT_SSL_VERIFYHOST, 2 );
 		        easy.SetOpt( CURLoption.CURLOPT_PROGRESSFUNCTION, progressFunction );
+		        easy.SetOpt( CURLoption.CURLOPT_NOPROGRESS, 0 ); // libcurl calls the progress function only when this is 0
 
                 fileStream = File.Open( destFilePath, FileMode.Append, FileAccess.Write );
 
