@@ -168,13 +168,21 @@ namespace FenbeTor.Tests
                 Assert.Equal(new[] { FieldNotes, ShortStory }, finished.Select(r => (string)r.sender));
                 Assert.All(finished, r => Assert.Equal(DownloadResult.Status.Ok, r.status));
 
-                // the libcurl downloader
+                // the libcurl downloader: a whole file, one stopped at its first progress report, one from a server out of reach
                 var curl = new List<DownloadResult>();
                 FileDownloaderLibCurlNet.SendDownloadFinished = r => curl.Add(r);
                 string copy = Path.Combine(Utility.GetSharedBooksDir(), "copy.pdf");
                 new FileDownloaderLibCurlNet().StartDownload("whole", Book(FieldNotes).downloadURI, copy);
                 Assert.Equal(DownloadResult.Status.Ok, curl[0].status);
                 Assert.Equal(File.ReadAllBytes(Path.Combine(State.FilesDir, "field-notes.pdf")), File.ReadAllBytes(copy));
+                var stopped = new FileDownloaderLibCurlNet();
+                FileDownloaderLibCurlNet.SendProgress = (percent, sender) => stopped.Stop();
+                stopped.StartDownload("stopped", Book(FieldNotes).downloadURI, copy);
+                FileDownloaderLibCurlNet.SendProgress = null;
+                Assert.Equal("Canceled by request", curl[1].message);
+                fx.Offline(() => new FileDownloaderLibCurlNet().StartDownload("unreachable", StateWatcher.getServerUrl(true) + "files/field-notes.pdf", copy));
+                Assert.Equal(DownloadResult.Status.Error, curl[2].status);
+                Assert.NotEqual("Canceled by request", curl[2].message);
 
                 string pdf = CloudsHolder.Instance.GetBookPath(FieldNotes);
                 CloudsHolder.Instance.RemoveBookFromLibrary(FieldNotes);

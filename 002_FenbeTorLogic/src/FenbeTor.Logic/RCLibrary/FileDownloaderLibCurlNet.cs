@@ -80,14 +80,14 @@ namespace FenbeTor.Logic.RCLibrary
                 isStopped = false;
                 isDownloadFinished = false;
 
-		        easy.Perform();
+		        CURLcode code = easy.Perform();
 
                 Cleanup();
 
-                if(isDownloadFinished)
+                if(code == CURLcode.CURLE_OK)
                     OnDownloadFinished( new DownloadResult( sender, DownloadResult.Status.Ok, null, null ) );
                 else
-                    OnDownloadFinished( new DownloadResult( sender, DownloadResult.Status.Error, "Canceled by request", null ) );
+                    OnDownloadFinished( new DownloadResult( sender, DownloadResult.Status.Error, isStopped ? "Canceled by request" : code.ToString(), null ) );
 
             }
             catch (Exception ex)
