@@ -76,11 +76,14 @@ namespace FenbeTor.Tests
                 Assert.True(Wait.For(() => !DbMgr.Instance.GetAnnotationsIdsForBook("64a1b2c300000000000000b1").Contains("64a1b2c300000000000000a1")));
                 Assert.True(Wait.For(() => updates > updatesBefore));
 
-                // sign-out, as the home page does it
+                // sign-out, as the home page does it; the same services start again afterwards
                 bool loggedOut = false;
                 Messenger.DoLogout = () => loggedOut = true;
-                new ServicesMgr().StopAllRunningServices("logout");
+                services.StopAllRunningServices("logout");
                 Assert.True(Wait.For(() => loggedOut));
+                int pollsBefore = polls;
+                services.StartAllRunningServices("");
+                Assert.True(Wait.For(() => polls > pollsBefore));
             }
             finally
             {

@@ -10,6 +10,7 @@ namespace FenbeTor.Logic.RCLibrary
         private string currentTaskName;
         private string currentOperationAfterStopped;
         private List<string> serviceNames = new List<string>();
+        private List<string> stoppedNames = new List<string>();
         private object lock_serviceNames = new Object();
 
         public ServicesMgr()
@@ -29,6 +30,7 @@ namespace FenbeTor.Logic.RCLibrary
                 {
                     currentTaskName = "StopAllRunningServices";
                     currentOperationAfterStopped = string.Copy(operationAfterStopped);
+                    stoppedNames.Clear();
                     foreach (string serviceName in serviceNames.ToList())
                     {
                         if (Messenger.SendServiceRequest != null) Messenger.SendServiceRequest(serviceName, "stop", null);
@@ -83,11 +85,11 @@ namespace FenbeTor.Logic.RCLibrary
                 {
                     if ("StopAllRunningServices".Equals(currentTaskName))
                     {
-                        if (serviceNames.Contains(serviceName)) { serviceNames.Remove(serviceName); }
-                        if (serviceNames.Count == 0 && "reportAllServicesStopped".Equals(currentOperationAfterStopped)
+                        if (serviceNames.Contains(serviceName) && !stoppedNames.Contains(serviceName)) { stoppedNames.Add(serviceName); }
+                        if (stoppedNames.Count == serviceNames.Count && "reportAllServicesStopped".Equals(currentOperationAfterStopped)
                             && Messenger.ReportAllServicesStopped != null)
                         { Messenger.ReportAllServicesStopped(); }
-                        else if (serviceNames.Count == 0 && "logout".Equals(currentOperationAfterStopped)
+                        else if (stoppedNames.Count == serviceNames.Count && "logout".Equals(currentOperationAfterStopped)
                             && Messenger.DoLogout != null)
                         {
                             Messenger.DoLogout();
