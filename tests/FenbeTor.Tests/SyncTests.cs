@@ -115,7 +115,11 @@ namespace FenbeTor.Tests
             // a bundle older than the one on disk is not fetched; a newer one is, and becomes the latest
             lock (fx.Server.State.Sync)
                 fx.Server.State.Config["webComponents"][0]["version"] = "0.9.0";
+            string notifiedVersion = null;      // what a listener of the update reads
+            Messenger.SendUpdateConfig = () => notifiedVersion = (string)((JArray)ConfigMgr.Instance.getParam("webComponents"))[0]["version"];
             ConfigMgr.Instance.requestConfigFromApi();
+            Messenger.SendUpdateConfig = null;
+            Assert.Equal("0.9.0", notifiedVersion);
             Assert.True(Utility.isGreaterBundleVersionAlreadyOnDisk("reader", "0.9.0"));
             Assert.False(PollMgr.Instance.ProcessWebComponentUpdate());
             lock (fx.Server.State.Sync)

@@ -60,6 +60,8 @@ namespace FenbeTor.Logic.RCLibrary
             {
                 ConfigResult result = JsonConvert.DeserializeObject<ConfigResult>(configStr);
 
+                config = result.result.config;
+
                 if (!string.IsNullOrEmpty(configStr) && !prevConfigJsonStr.Equals(configStr))
                 {
                     prevConfigJsonStr = configStr;
@@ -67,8 +69,6 @@ namespace FenbeTor.Logic.RCLibrary
                     if (Messenger.SendUpdateConfig != null)
                         Messenger.SendUpdateConfig();
                 }
-
-                config = result.result.config;
             }
             catch (Exception ex)
             {
