@@ -140,6 +140,14 @@ namespace FenbeTor.Tests
                 ended.GetErrorDescr(RCBook.ErrorDescrKeys.ErrLicenceExpiredShort));
             Assert.Equal(new List<object> { "", "", 0, "" }, CloudsHolder.Instance.GetBookRcsData(ended.id));
             Assert.Null(CloudsHolder.Instance.GetBookPath(ended.id));
+
+            // the reader's decryption of a range of an RCS file (AES-CTR), here with an IV whose first byte is zero
+            byte[] key = Enumerable.Range(1, 16).Select(i => (byte)(i * 7)).ToArray();
+            byte[] iv = { 0, 0x1f, 0x9c, 0x04, 0x5e, 0xa1, 0x33, 0xd0, 0x7b, 0x12, 0xee, 0x48, 0x90, 0x06, 0xc5, 0x2d };
+            byte[] plain = System.Text.Encoding.ASCII.GetBytes("%PDF-1.4 page one of the sealed atlas, page two of it");
+            var encrypted = new MemoryStream();
+            RcsEncryptor.AesCtrTransform(key, iv, new MemoryStream(plain), encrypted);
+            Assert.Equal(plain.Skip(20).Take(25), RcsEncryptor.DecryptRangeFromFile(key, iv, new MemoryStream(encrypted.ToArray()), 20, 25));
         }
 
         [Fact]

@@ -230,7 +230,7 @@ namespace FenbeTor.Logic.RCLibrary
 
         static byte[] RemoveZeroFromArray( byte[] arr_in )
         {
-            if (arr_in.Length == 16) return arr_in;
+            if (arr_in.Length <= 16) return arr_in; // only a 17th byte (sign or carry) goes
             byte[] rvArray = new byte[arr_in.Length - 1];
             for (int i = 0; i < arr_in.Length - 1; i++)
             {
