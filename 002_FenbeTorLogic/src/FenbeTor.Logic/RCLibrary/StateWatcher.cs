@@ -28,12 +28,13 @@ namespace FenbeTor.Logic.RCLibrary
         public static bool activationWarningGiven;
 
         private static bool lastOnline;
+        private static bool reportedOnline;     // the state the timer last saw (isOnline's own checks do not move it)
         private static DateTime lastOnlineCheck = DateTime.MinValue;
         private static Timer networkTimer;
 
         public StateWatcher()
         {
-            lastOnline = CheckOnline();
+            reportedOnline = lastOnline = CheckOnline();
             lastOnlineCheck = DateTime.Now;
             if (networkTimer == null)
                 networkTimer = new Timer(OnNetworkTimer, null, 5000, 5000);
@@ -41,8 +42,8 @@ namespace FenbeTor.Logic.RCLibrary
 
         private static void OnNetworkTimer(object state)
         {
-            bool prev = lastOnline;
-            lastOnline = CheckOnline();
+            bool prev = reportedOnline;
+            reportedOnline = lastOnline = CheckOnline();
             lastOnlineCheck = DateTime.Now;
             if (prev != lastOnline && Messenger.SendNetworkChanged != null)
                 Messenger.SendNetworkChanged();
