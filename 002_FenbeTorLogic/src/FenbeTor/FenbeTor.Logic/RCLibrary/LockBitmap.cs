@@ -53,9 +53,9 @@ namespace FenbeTor.Logic.RCLibrary
                 bitmapData = source.LockBits(rect, ImageLockMode.ReadWrite,
                                              source.PixelFormat);
 
-                // create byte array to copy pixel values
+                // create byte array to copy pixel values (each row is Stride bytes: its pixels and padding)
                 int step = Depth / 8;
-                Pixels = new byte[PixelCount * step];
+                Pixels = new byte[bitmapData.Stride * Height];
                 Iptr = bitmapData.Scan0;
 
                 // Copy data from pointer to array
@@ -100,7 +100,7 @@ namespace FenbeTor.Logic.RCLibrary
             int step = Depth / 8;
 
             // Get start index of the specified pixel
-            int i = ((y * Width) + x) * step;
+            int i = (y * bitmapData.Stride) + x * step;
 
             if (i > Pixels.Length - step)
                 throw new IndexOutOfRangeException();
@@ -141,7 +141,7 @@ namespace FenbeTor.Logic.RCLibrary
             int step = Depth / 8;
 
             // Get start index of the specified pixel
-            int i = ((y * Width) + x) * step;
+            int i = (y * bitmapData.Stride) + x * step;
 
             if (Depth == 32) // For 32 bpp set Red, Green, Blue and Alpha
             {
