@@ -189,7 +189,8 @@ namespace FenbeTor.Logic.RCLibrary
             try
             {
                 fs2 = new System.IO.FileStream(imgPath, System.IO.FileMode.Open);
-                sourceImage = System.Drawing.Image.FromStream(fs2);
+                using (System.Drawing.Image streamImage = System.Drawing.Image.FromStream(fs2))
+                    sourceImage = new System.Drawing.Bitmap(streamImage); // a copy that does not need the stream closed below
             }
             catch (Exception e)
             {
