@@ -168,16 +168,26 @@ namespace FenbeTor.Logic.RCLibrary
             if (source != null)
                 source.Save(fpath);
         }
+        [DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
+
         public WriteableBitmap getWriteableBitmap()
         {
             if (source == null)
                 return null;
+            IntPtr hBitmap = IntPtr.Zero;
             try
             {
-                return new WriteableBitmap(Imaging.CreateBitmapSourceFromHBitmap(source.GetHbitmap(), IntPtr.Zero, System.Windows.Int32Rect.Empty,
+                hBitmap = source.GetHbitmap();
+                return new WriteableBitmap(Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, System.Windows.Int32Rect.Empty,
                     System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions()));
             }
             catch (Exception e) { }
+            finally
+            {
+                if (hBitmap != IntPtr.Zero)
+                    DeleteObject(hBitmap); // the bitmap source holds its own copy
+            }
             return null;
         }
         public static void CropIfNeeds(string imgPath)
