@@ -317,7 +317,7 @@ namespace FenbeTor.Logic.RCLibrary {
                         }
                     }
                     
-                    if (SendMessage != null)
+                    if (SendMessage != null && System.IO.File.Exists(savePath))
                     {
                         SendMessage("BrandingDownloadedBig", savePath);
                     }
@@ -352,7 +352,7 @@ namespace FenbeTor.Logic.RCLibrary {
                         }
                     }
 
-                    if (SendMessage != null)
+                    if (SendMessage != null && System.IO.File.Exists(savePath))
                     {
                         SendMessage("BrandingDownloadedSmall", savePath);
                     }
