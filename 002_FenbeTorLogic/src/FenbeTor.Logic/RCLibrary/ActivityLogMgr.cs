@@ -67,7 +67,7 @@ namespace FenbeTor.Logic.RCLibrary
             ThreadPool.QueueUserWorkItem(delegate (object arg)
             {
                 URLRequest req = new URLRequest();
-                string ret = req.AddUserActivityLog(JsonConvert.SerializeObject(act_list, Newtonsoft.Json.Formatting.None),email,pwd);
+                string ret = req.AddUserActivityLog(JsonConvert.SerializeObject(act_list, Newtonsoft.Json.Formatting.None),userName,pwd);
             }
             );
         }
@@ -99,7 +99,7 @@ namespace FenbeTor.Logic.RCLibrary
             ThreadPool.QueueUserWorkItem(delegate (object arg)
             {
                 URLRequest req = new URLRequest();
-                string ret = req.AddUserActivityLog(JsonConvert.SerializeObject(act_list, Newtonsoft.Json.Formatting.None), email, pwd);
+                string ret = req.AddUserActivityLog(JsonConvert.SerializeObject(act_list, Newtonsoft.Json.Formatting.None), userName, pwd);
             }
             );
         }
