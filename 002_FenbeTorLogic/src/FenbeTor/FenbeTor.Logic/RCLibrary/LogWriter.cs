@@ -30,8 +30,8 @@ namespace FenbeTor.Logic.RCLibrary
             {
                 if (instance == null)
                 {
+                    logQueue = new Queue<Log>(); // before the instance is seen, so no caller locks a null queue
                     instance = new LogWriter();
-                    logQueue = new Queue<Log>();
                 }
                 return instance;
             }
