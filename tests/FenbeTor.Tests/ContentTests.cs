@@ -140,6 +140,14 @@ namespace FenbeTor.Tests
                 ended.GetErrorDescr(RCBook.ErrorDescrKeys.ErrLicenceExpiredShort));
             Assert.Equal(new List<object> { "", "", 0, "" }, CloudsHolder.Instance.GetBookRcsData(ended.id));
             Assert.Null(CloudsHolder.Instance.GetBookPath(ended.id));
+
+            // the reader's decryption of a range of an RCS file (AES-CTR), here with an IV whose first byte is zero
+            byte[] key = Enumerable.Range(1, 16).Select(i => (byte)(i * 7)).ToArray();
+            byte[] iv = { 0, 0x1f, 0x9c, 0x04, 0x5e, 0xa1, 0x33, 0xd0, 0x7b, 0x12, 0xee, 0x48, 0x90, 0x06, 0xc5, 0x2d };
+            byte[] plain = System.Text.Encoding.ASCII.GetBytes("%PDF-1.4 page one of the sealed atlas, page two of it");
+            var encrypted = new MemoryStream();
+            RcsEncryptor.AesCtrTransform(key, iv, new MemoryStream(plain), encrypted);
+            Assert.Equal(plain.Skip(20).Take(25), RcsEncryptor.DecryptRangeFromFile(key, iv, new MemoryStream(encrypted.ToArray()), 20, 25));
         }
 
         [Fact]
@@ -168,6 +176,22 @@ namespace FenbeTor.Tests
                 Assert.Equal(new[] { FieldNotes, ShortStory }, finished.Select(r => (string)r.sender));
                 Assert.All(finished, r => Assert.Equal(DownloadResult.Status.Ok, r.status));
 
+                // the libcurl downloader: a whole file, one stopped at its first progress report, one from a server out of reach
+                var curl = new List<DownloadResult>();
+                FileDownloaderLibCurlNet.SendDownloadFinished = r => curl.Add(r);
+                string copy = Path.Combine(Utility.GetSharedBooksDir(), "copy.pdf");
+                new FileDownloaderLibCurlNet().StartDownload("whole", Book(FieldNotes).downloadURI, copy);
+                Assert.Equal(DownloadResult.Status.Ok, curl[0].status);
+                Assert.Equal(File.ReadAllBytes(Path.Combine(State.FilesDir, "field-notes.pdf")), File.ReadAllBytes(copy));
+                var stopped = new FileDownloaderLibCurlNet();
+                FileDownloaderLibCurlNet.SendProgress = (percent, sender) => stopped.Stop();
+                stopped.StartDownload("stopped", Book(FieldNotes).downloadURI, copy);
+                FileDownloaderLibCurlNet.SendProgress = null;
+                Assert.Equal("Canceled by request", curl[1].message);
+                fx.Offline(() => new FileDownloaderLibCurlNet().StartDownload("unreachable", StateWatcher.getServerUrl(true) + "files/field-notes.pdf", copy));
+                Assert.Equal(DownloadResult.Status.Error, curl[2].status);
+                Assert.NotEqual("Canceled by request", curl[2].message);
+
                 string pdf = CloudsHolder.Instance.GetBookPath(FieldNotes);
                 CloudsHolder.Instance.RemoveBookFromLibrary(FieldNotes);
                 Assert.False(File.Exists(pdf));
@@ -178,6 +202,7 @@ namespace FenbeTor.Tests
             {
                 FileDownloader3.SendDownloadFinished = null;
                 FileDownloader3.SendProgress = null;
+                FileDownloaderLibCurlNet.SendDownloadFinished = null;
             }
         }
 
@@ -245,6 +270,8 @@ namespace FenbeTor.Tests
             string id = (string)onServer("Great birds")["id"];
             Assert.True(Wait.For(() => CommentMgr.Instance.GetCommentsForSubject(FieldNotes).Select(c => c.id).SequenceEqual(new[] { id })));
 
+            CommentMgr.Instance.UpdateComment(id, "Große Vögel – Reiher");
+            Assert.True(Wait.For(() => onServer("Große Vögel – Reiher") != null));
             CommentMgr.Instance.UpdateComment(id, "Great birds and fish");
             Assert.True(Wait.For(() => onServer("Great birds and fish") != null));
             Assert.True(Wait.For(() => CommentMgr.Instance.FindById(id).text == "Great birds and fish"));
@@ -467,6 +494,9 @@ namespace FenbeTor.Tests
                 string upload = new URLRequest().UploadFile(file, "Book", "");
                 string uploadId = (string)JObject.Parse(upload)["result"]["userUploadId"];
                 Assert.False(string.IsNullOrEmpty(uploadId));
+                lock (State.Sync)
+                    Assert.Equal(File.ReadAllBytes(file), State.Uploads[uploadId].Bytes);
+                Assert.NotNull(new URLRequest().UploadBook(file));      // the older upload call, under a default proxy without an address
 
                 var req = new AddBookRequest { title = "Pond Life", description = "Week 3", authorName = "Tom Teacher", type = "EBook", downloadURI = "",
                     bookbytesUploadId = uploadId, cloudIds = new List<string> { Class7A } };

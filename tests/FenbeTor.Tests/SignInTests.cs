@@ -37,6 +37,7 @@ namespace FenbeTor.Tests
             Assert.Null(new URLRequest().GetToken(ServerFixture.StudentEmail, ServerFixture.StudentPwd, null));
             Assert.False(string.IsNullOrEmpty(CacheHolder.Instance.GetValue("AccessToken")));
             Assert.False(string.IsNullOrEmpty(CacheHolder.Instance.GetValue("RefreshToken")));
+            Assert.DoesNotContain(ServerFixture.StudentPwd, URLRequest.GetDebugInfo());     // the request record goes into error reports
 
             RCLoginResult login = new URLRequest().TryLogin();
             Assert.Equal(ServerFixture.StudentEmail, login.GetEmail());
@@ -97,12 +98,16 @@ namespace FenbeTor.Tests
         public void RejectedRefreshTokenEndsTheSession()
         {
             Assert.Null(fx.SignIn(ServerFixture.StudentEmail, ServerFixture.StudentPwd));
-            CacheHolder.Instance.SetValue("AccessToken", "0000", "Settings");
-            CacheHolder.Instance.SetValue("RefreshToken", "1111", "Settings");
             bool loggedOut = false;
             Messenger.DoLogout = () => loggedOut = true;
             try
             {
+                // a refresh that gets no answer keeps the session
+                fx.Offline(() => Assert.Equal("Unknown error", new URLRequest().GetToken("", "", CacheHolder.Instance.GetValue("RefreshToken"))));
+                Assert.False(loggedOut);
+
+                CacheHolder.Instance.SetValue("AccessToken", "0000", "Settings");
+                CacheHolder.Instance.SetValue("RefreshToken", "1111", "Settings");
                 string config = new URLRequest().GetConfig();
 
                 Assert.Contains("\"error\":\"Invalid token\"", config);

@@ -76,11 +76,14 @@ namespace FenbeTor.Tests
                 Assert.True(Wait.For(() => !DbMgr.Instance.GetAnnotationsIdsForBook("64a1b2c300000000000000b1").Contains("64a1b2c300000000000000a1")));
                 Assert.True(Wait.For(() => updates > updatesBefore));
 
-                // sign-out, as the home page does it
+                // sign-out, as the home page does it; the same services start again afterwards
                 bool loggedOut = false;
                 Messenger.DoLogout = () => loggedOut = true;
-                new ServicesMgr().StopAllRunningServices("logout");
+                services.StopAllRunningServices("logout");
                 Assert.True(Wait.For(() => loggedOut));
+                int pollsBefore = polls;
+                services.StartAllRunningServices("");
+                Assert.True(Wait.For(() => polls > pollsBefore));
             }
             finally
             {
@@ -112,7 +115,11 @@ namespace FenbeTor.Tests
             // a bundle older than the one on disk is not fetched; a newer one is, and becomes the latest
             lock (fx.Server.State.Sync)
                 fx.Server.State.Config["webComponents"][0]["version"] = "0.9.0";
+            string notifiedVersion = null;      // what a listener of the update reads
+            Messenger.SendUpdateConfig = () => notifiedVersion = (string)((JArray)ConfigMgr.Instance.getParam("webComponents"))[0]["version"];
             ConfigMgr.Instance.requestConfigFromApi();
+            Messenger.SendUpdateConfig = null;
+            Assert.Equal("0.9.0", notifiedVersion);
             Assert.True(Utility.isGreaterBundleVersionAlreadyOnDisk("reader", "0.9.0"));
             Assert.False(PollMgr.Instance.ProcessWebComponentUpdate());
             lock (fx.Server.State.Sync)

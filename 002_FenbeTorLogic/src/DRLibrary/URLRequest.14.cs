@@ -118,7 +118,7 @@ namespace FenbeTor.Logic.RCLibrary {
                     DoLogout();
                     return "Refresh token expired";
                 }
-                TokenResponse tr = JsonConvert.DeserializeObject<TokenResponse>(response);
+                TokenResponse tr = response == null ? null : JsonConvert.DeserializeObject<TokenResponse>(response);    // null: no answer (network)
                 if (tr == null) {
                     return "Unknown error";
                 }
@@ -848,7 +848,7 @@ namespace FenbeTor.Logic.RCLibrary {
 
             HttpWebRequest httpWReq = (HttpWebRequest)WebRequest.Create(url);
             DetectProxyForRequest(httpWReq);
-            if (httpWReq.Proxy is WebProxy) {
+            if (httpWReq.Proxy is WebProxy && (httpWReq.Proxy as WebProxy).Address != null) {
                 proxy = (httpWReq.Proxy as WebProxy).Address.AbsoluteUri;
             }
             URLRequest.AddTokenToHeaders(httpWReq, true);
@@ -962,10 +962,10 @@ namespace FenbeTor.Logic.RCLibrary {
                 ExtendedLogger.WriteLog("URLRequest.PerformRequest: " + Utility.RemovePassword(url));
                 HttpWebRequest httpWReq = (HttpWebRequest)WebRequest.Create(url);
                 try {
-                    RecordReqResp(url + "\n" + postData);
+                    RecordReqResp(Utility.RemovePassword(url) + "\n" + Utility.RemovePassword(postData));
                     DetectProxyForRequest(httpWReq);
-                    ASCIIEncoding ascii = new ASCIIEncoding();
-                    byte[] postBytes = ascii.GetBytes(postData);
+                    UTF8Encoding utf8 = new UTF8Encoding();
+                    byte[] postBytes = utf8.GetBytes(postData);
                     httpWReq.Method = method;
                     httpWReq.ContentType = "application/json";
                     httpWReq.ContentLength = postBytes.Length;

@@ -73,20 +73,21 @@ namespace FenbeTor.Logic.RCLibrary
 		        easy.SetOpt( CURLoption.CURLOPT_SSL_VERIFYPEER, 1 );
 		        easy.SetOpt( CURLoption.CURLOPT_SSL_VERIFYHOST, 2 );
 		        easy.SetOpt( CURLoption.CURLOPT_PROGRESSFUNCTION, progressFunction );
+		        easy.SetOpt( CURLoption.CURLOPT_NOPROGRESS, 0 ); // libcurl calls the progress function only when this is 0
 
                 fileStream = File.Open( destFilePath, FileMode.Append, FileAccess.Write );
 
                 isStopped = false;
                 isDownloadFinished = false;
 
-		        easy.Perform();
+		        CURLcode code = easy.Perform();
 
                 Cleanup();
 
-                if(isDownloadFinished)
+                if(code == CURLcode.CURLE_OK)
                     OnDownloadFinished( new DownloadResult( sender, DownloadResult.Status.Ok, null, null ) );
                 else
-                    OnDownloadFinished( new DownloadResult( sender, DownloadResult.Status.Error, "Canceled by request", null ) );
+                    OnDownloadFinished( new DownloadResult( sender, DownloadResult.Status.Error, isStopped ? "Canceled by request" : code.ToString(), null ) );
 
             }
             catch (Exception ex)

@@ -53,9 +53,9 @@ namespace FenbeTor.Logic.RCLibrary
                 bitmapData = source.LockBits(rect, ImageLockMode.ReadWrite,
                                              source.PixelFormat);
 
-                // create byte array to copy pixel values
+                // create byte array to copy pixel values (each row is Stride bytes: its pixels and padding)
                 int step = Depth / 8;
-                Pixels = new byte[PixelCount * step];
+                Pixels = new byte[bitmapData.Stride * Height];
                 Iptr = bitmapData.Scan0;
 
                 // Copy data from pointer to array
@@ -100,7 +100,7 @@ namespace FenbeTor.Logic.RCLibrary
             int step = Depth / 8;
 
             // Get start index of the specified pixel
-            int i = ((y * Width) + x) * step;
+            int i = (y * bitmapData.Stride) + x * step;
 
             if (i > Pixels.Length - step)
                 throw new IndexOutOfRangeException();
@@ -141,7 +141,7 @@ namespace FenbeTor.Logic.RCLibrary
             int step = Depth / 8;
 
             // Get start index of the specified pixel
-            int i = ((y * Width) + x) * step;
+            int i = (y * bitmapData.Stride) + x * step;
 
             if (Depth == 32) // For 32 bpp set Red, Green, Blue and Alpha
             {
@@ -168,16 +168,26 @@ namespace FenbeTor.Logic.RCLibrary
             if (source != null)
                 source.Save(fpath);
         }
+        [DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
+
         public WriteableBitmap getWriteableBitmap()
         {
             if (source == null)
                 return null;
+            IntPtr hBitmap = IntPtr.Zero;
             try
             {
-                return new WriteableBitmap(Imaging.CreateBitmapSourceFromHBitmap(source.GetHbitmap(), IntPtr.Zero, System.Windows.Int32Rect.Empty,
+                hBitmap = source.GetHbitmap();
+                return new WriteableBitmap(Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, System.Windows.Int32Rect.Empty,
                     System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions()));
             }
             catch (Exception e) { }
+            finally
+            {
+                if (hBitmap != IntPtr.Zero)
+                    DeleteObject(hBitmap); // the bitmap source holds its own copy
+            }
             return null;
         }
         public static void CropIfNeeds(string imgPath)
@@ -189,7 +199,8 @@ namespace FenbeTor.Logic.RCLibrary
             try
             {
                 fs2 = new System.IO.FileStream(imgPath, System.IO.FileMode.Open);
-                sourceImage = System.Drawing.Image.FromStream(fs2);
+                using (System.Drawing.Image streamImage = System.Drawing.Image.FromStream(fs2))
+                    sourceImage = new System.Drawing.Bitmap(streamImage); // a copy that does not need the stream closed below
             }
             catch (Exception e)
             {
