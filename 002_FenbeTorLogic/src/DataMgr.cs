@@ -80,7 +80,7 @@ namespace FenbeTor.Logic.RCLibrary
 
                 if (userResult == null)
                 {
-                    userResult = new RCResult<RCUserResult>();
+                    userResult = new RCResult<RCUserResult> { result = new RCUserResult() };
                 }
 
                 if (isGetAllForBook)

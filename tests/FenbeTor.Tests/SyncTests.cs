@@ -81,6 +81,10 @@ namespace FenbeTor.Tests
                 Messenger.DoLogout = () => loggedOut = true;
                 new ServicesMgr().StopAllRunningServices("logout");
                 Assert.True(Wait.For(() => loggedOut));
+
+                // the data is dropped at sign-out; a delta with no clouds that comes before any user data is still applied
+                DataMgr.Instance.Clear();
+                Assert.True(DataMgr.Instance.ProcessDeltaResponse(new URLRequest().GetDeltaAll(CloudState.NowMs()), null) > 0);
             }
             finally
             {
