@@ -43,6 +43,17 @@ namespace FenbeTor.Tests
             int polls = 0, updates = 0;
             Messenger.SendUpdateAnnotations = () => polls++;
             Messenger.SendUpdateClouds = () => updates++;
+            var marks = new List<JObject>();     // more bookmarks than the portion size of 50
+            lock (fx.Server.State.Sync)
+                for (int i = 0; i < 55; i++)
+                {
+                    var mark = new JObject { ["bookId"] = "64a1b2c300000000000000b1", ["authorId"] = "64a1b2c30000000000000003", ["location"] = i.ToString(),
+                        ["text"] = "Mark " + i, ["pageNum"] = 1.0, ["cloudIds"] = new JArray("64a1b2c300000000000000c1"), ["version"] = "2" };
+                    fx.Server.State.Touch(mark);
+                    fx.Server.State.Bookmarks.Add(mark);
+                    marks.Add(mark);
+                }
+            Func<int> markCount = () => DbMgr.Instance.GetBookmarks("64a1b2c300000000000000c1", "64a1b2c300000000000000b1", "2").Count;
             try
             {
                 services.StartAllRunningServices("");
@@ -54,6 +65,7 @@ namespace FenbeTor.Tests
                 Assert.Contains("64a1b2c300000000000000a1", DbMgr.Instance.GetAnnotationsIdsForBook("64a1b2c300000000000000b1"));
                 Assert.True(File.Exists(Utility.GetAppDataDalreNorDir() + "\\datamgr.cache"));
                 Assert.Equal("Book page", DataMgr.Instance.GetActionResult().FindActions(null, "Book").Single().name);
+                Assert.True(Wait.For(() => markCount() == 55));
 
                 int updatesBefore = updates;
                 string newBook;
@@ -68,12 +80,15 @@ namespace FenbeTor.Tests
                     ((JArray)cloud["books"]).Add(newBook);
                     fx.Server.State.Touch(cloud);
                     fx.Server.State.MarkDeleted(CloudState.FindById(fx.Server.State.Annotations, "64a1b2c300000000000000a1"));
+                    for (int i = 0; i < marks.Count; i++)     // all changed, the last three (past the first portion) deleted
+                        if (i < 52) fx.Server.State.Touch(marks[i]); else fx.Server.State.MarkDeleted(marks[i]);
                 }
                 PollMgr.Instance.ForceDeltaPolling();
 
                 Assert.True(Wait.For(() => DataMgr.Instance.GetBookResult().FindById(newBook) != null));
                 Assert.Contains(newBook, DataMgr.Instance.GetCloudResult().FindById("64a1b2c300000000000000c1").books);
                 Assert.True(Wait.For(() => !DbMgr.Instance.GetAnnotationsIdsForBook("64a1b2c300000000000000b1").Contains("64a1b2c300000000000000a1")));
+                Assert.True(Wait.For(() => markCount() == 52));
                 Assert.True(Wait.For(() => updates > updatesBefore));
 
                 // sign-out, as the home page does it

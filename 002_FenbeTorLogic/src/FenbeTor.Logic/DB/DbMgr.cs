@@ -229,8 +229,10 @@ namespace FenbeTor.Logic.RCLibrary
                 i++;
                 if (i >= input.annotListSkip)
                 {
-                    var dbObj = new DbAnnotation(ann);
-                    listToWrite.Add(dbObj);
+                    if (ann.ContainsKey("deleted") && (bool)ann["deleted"])
+                        GetDb().Delete<DbAnnotation>(ann["id"]);
+                    else
+                        listToWrite.Add(new DbAnnotation(ann));
                 }
             }
 
@@ -241,8 +243,10 @@ namespace FenbeTor.Logic.RCLibrary
                 i++;
                 if (i >= input.cListSkip)
                 {
-                    var dbObj = new DbComment(comm);
-                    listToWrite.Add(dbObj);
+                    if (comm.ContainsKey("deleted") && (bool)comm["deleted"])
+                        GetDb().Delete<DbComment>(comm["id"]);
+                    else
+                        listToWrite.Add(new DbComment(comm));
                 }
             }
 
@@ -253,8 +257,10 @@ namespace FenbeTor.Logic.RCLibrary
                 i++;
                 if (i >= input.bmListSkip)
                 {
-                    var dbObj = new DbBookmark(bm);
-                    listToWrite.Add(dbObj);
+                    if (bm.ContainsKey("deleted") && (bool)bm["deleted"])
+                        GetDb().Delete<DbBookmark>(bm["id"]);
+                    else
+                        listToWrite.Add(new DbBookmark(bm));
                 }
             }
 
@@ -265,8 +271,10 @@ namespace FenbeTor.Logic.RCLibrary
                 i++;
                 if (i >= input.tListSkip)
                 {
-                    var dbObj = new DbTag(t);
-                    listToWrite.Add(dbObj);
+                    if (t.ContainsKey("deleted") && (bool)t["deleted"])
+                        GetDb().Delete<DbTag>(t["id"]);
+                    else
+                        listToWrite.Add(new DbTag(t));
                 }
             }
             input.oListAsync = listToWrite;
