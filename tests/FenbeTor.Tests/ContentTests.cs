@@ -292,6 +292,7 @@ namespace FenbeTor.Tests
             Assert.True(answered.WaitOne(60000));
             string id = (string)onServer("Herons")["id"];
             Assert.Contains(mine(), b => b.id == id);
+            Assert.Contains(DbMgr.Instance.GetBookmarks(Class7A, FieldNotes), b => b.id == id);     // of any version
             Assert.Equal(6.0, (double)onServer("Herons")["pageNum"]);
 
             BookmarkMgr.Instance.UpdateBookmarkFromRC2(FromReader(new { id, bookId = FieldNotes, authorId = StudentId, location = "7", text = "Grey herons",

@@ -603,7 +603,7 @@ namespace FenbeTor.Logic.RCLibrary
         {
             Func<DbBookmark, bool> func = a =>
             {
-                if (bookId.Equals(a.bookId) && a.cloudIds.IndexOf(cloudId) > 0 && version.Equals(a.version))
+                if (bookId.Equals(a.bookId) && a.cloudIds.IndexOf(cloudId) > 0 && (version == null || version.Equals(a.version)))
                     return (!DbObject.OperationTypes.deleteLater.ToString().Equals(a.operation));
                 return false;
             };
