@@ -205,6 +205,9 @@ namespace FenbeTor.Tests
             Assert.True(Wait.For(() => AnnotationsHolder.Instance.GetAnnotationById(serverId) != null), "step 2");
             Assert.Null(AnnotationsHolder.Instance.GetAnnotationById(localId));
             Assert.Contains(serverId, AnnotationsHolder.Instance.GetFilteredAnnotations(new List<string> { Class7A }, null, ShortStory));
+            List<string> byStudent = AnnotationsHolder.Instance.GetFilteredAnnotations(null, new List<string> { StudentId }, ShortStory);
+            Assert.Contains(serverId, byStudent);
+            Assert.DoesNotContain(TeachersNote, byStudent);
 
             AnnotationsHolder.Instance.UpdateAnnotation(FromReader(Highlight(serverId, "very calm water")));
             Assert.True(Wait.For(() => onServer("very calm water") != null), "step 3");

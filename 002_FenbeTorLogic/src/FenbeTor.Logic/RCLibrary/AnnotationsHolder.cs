@@ -238,7 +238,7 @@ namespace FenbeTor.Logic.RCLibrary
                     if (authorIds != null && authorIds.Count() > 0)
                     {
                         var sel_auths = authorIds.Where(c => c.Contains(an.author));
-                        bool authfound = sel_auths == null || sel_auths.Count() == 0;
+                        bool authfound = sel_auths != null && sel_auths.Count() > 0;
                         if ( !authfound && an.IsPublisher())
                             authfound = true;
                         if (!authfound)
