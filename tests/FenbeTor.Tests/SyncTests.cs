@@ -229,6 +229,29 @@ namespace FenbeTor.Tests
             DataMgr.Instance.ProcessGetAllResponse(new URLRequest().GetAll());
             Assert.Equal(9L, AppStateMgr.Instance.GetStateForBook("64a1b2c300000000000000b1")["page"]);
             AppStateMgr.Instance.StopService();
+
+            // sent by the timer every second (the config's whole number); a page turned while a send waits for the server is sent next
+            lock (fx.Server.State.Sync)
+                fx.Server.State.Config["appStates"]["flushIntervalSec"] = 1;
+            ConfigMgr.Instance.requestConfigFromApi();
+            var tags2 = new Dictionary<string, string> { { "webComponent", "Reader" }, { "realm", "ViewState" }, { "bookId", "64a1b2c300000000000000b2" } };
+            Func<long> pageOnServer = () =>
+            {
+                lock (fx.Server.State.Sync)
+                    return (long?)fx.Server.State.AppStates.FirstOrDefault(a => (string)a["tags"]["bookId"] == "64a1b2c300000000000000b2")?["state"]["page"] ?? 0;
+            };
+            AppStateMgr.Instance.StartService();
+            lock (fx.Server.State.Sync)
+            {
+                AppStateMgr.Instance.Add(tags2, new Dictionary<string, object> { { "page", 10L } }, "64a1b2c300000000000000b2");
+                System.Threading.Thread.Sleep(2500);
+                AppStateMgr.Instance.Add(tags2, new Dictionary<string, object> { { "page", 11L } }, "64a1b2c300000000000000b2");
+            }
+            Assert.True(Wait.For(() => pageOnServer() == 11, 5));
+            AppStateMgr.Instance.StopService();
+            lock (fx.Server.State.Sync)
+                fx.Server.State.Config["appStates"]["flushIntervalSec"] = 30.0;
+            ConfigMgr.Instance.requestConfigFromApi();
         }
 
         [Fact]

@@ -97,7 +97,7 @@ namespace FenbeTor.Logic.RCLibrary
                     {
                         if (state_i.toSend)
                         {
-                            state_tmp.Add(state_i);
+                            state_tmp.Add(new AppState { bookId = state_i.bookId, date = state_i.date, tags = state_i.tags, state = state_i.state, version = state_i.version });
                             isUnsent = true;
                         }
                     }
@@ -488,7 +488,7 @@ namespace FenbeTor.Logic.RCLibrary
                 Dictionary<string, object> asPrm = JsonConvert.DeserializeObject<Dictionary<string, object>>(param.ToString());
                 if (asPrm.ContainsKey(key))
                 {
-                    double? tmp = asPrm[key] as double?;
+                    double? tmp = asPrm[key] as double? ?? asPrm[key] as long?;
                     if (tmp != null)
                     {
                         return (int)tmp;
