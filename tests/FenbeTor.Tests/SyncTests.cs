@@ -226,7 +226,10 @@ namespace FenbeTor.Tests
                 s["date"] = Utility.DateToServerStr(DateTime.Now.AddMinutes(1));
                 fx.Server.State.Touch(s);
             }
+            AppStateMgr.Instance.Add(new Dictionary<string, string> { { "realm", "ViewState" } }, new Dictionary<string, object> { { "zoom", 2L } });   // no book id
+            CloudsHolder.bookId = "64a1b2c300000000000000b1";     // the book is open
             DataMgr.Instance.ProcessGetAllResponse(new URLRequest().GetAll());
+            CloudsHolder.bookId = null;
             Assert.Equal(9L, AppStateMgr.Instance.GetStateForBook("64a1b2c300000000000000b1")["page"]);
             AppStateMgr.Instance.StopService();
 

@@ -359,7 +359,9 @@ namespace FenbeTor.Logic.RCLibrary
 
                     if (!string.IsNullOrEmpty(CloudsHolder.bookId) && state_i.bookId.Equals(CloudsHolder.bookId))
                     {
-                        IEnumerable<AppState> old_states = state.Where(c => c.bookId.Equals(CloudsHolder.bookId));
+                        IEnumerable<AppState> old_states;
+                        lock (lock_list)
+                            old_states = state.Where(c => c.bookId != null && c.bookId.Equals(CloudsHolder.bookId)).ToList();
                         if(old_states != null && old_states.Count() > 0)
                         {
                             AppState old_state = old_states.ToList()[0];
