@@ -210,7 +210,12 @@ namespace FenbeTor.Tests
             Assert.Null(AppStateMgr.Instance.GetStateForBook("64a1b2c300000000000000b1"));
             AppStateMgr.Instance.StartService();
             Assert.Equal(4L, AppStateMgr.Instance.GetStateForBook("64a1b2c300000000000000b1")["page"]);
-            AppStateMgr.Instance.SendToServerOnBookClosing();
+            lock (fx.Server.State.Sync)     // a slow network: the state is still read while the send waits for the server
+            {
+                AppStateMgr.Instance.SendToServerOnBookClosing();
+                System.Threading.Thread.Sleep(500);
+                Assert.True(System.Threading.Tasks.Task.Run(() => AppStateMgr.Instance.GetStateForBook("64a1b2c300000000000000b1")).Wait(3000));
+            }
             Func<JObject> onServer = () =>
             {
                 lock (fx.Server.State.Sync)

@@ -463,13 +463,15 @@ namespace FenbeTor.Logic.RCLibrary
                             SendDebugInfo("sent to server " + new ReqParser().ObjectToJsonString(state_requests));
 
                             string str = "";
+                            Monitor.Exit(lock_list);     // the request waits for the network outside the list lock
                             str = new URLRequest().AddAppState(state_requests);
+                            Monitor.Enter(lock_list);
                             string reqError;
                             wasAdded = ReqParser.IsResponceOk(str, out reqError);
                             if (wasAdded)
                             {
                                 foreach (AppState state_i in state)
-                                   state_i.toSend = false;
+                                   if (state_requests.Exists(r => r.state == state_i.state)) state_i.toSend = false;
 
                             }
 
