@@ -142,7 +142,11 @@ namespace FenbeTor.Logic
                 }
 
                 int start = value.IndexOf(startTag) + startTag.Length;
-                int end = value.IndexOf(endTag, start + 1);
+                int end = value.IndexOf(endTag, start);
+                if (end < 0)
+                {
+                    return null;
+                }
                 return value.Substring(start, end - start);
             }
 

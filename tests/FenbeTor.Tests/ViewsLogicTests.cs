@@ -19,5 +19,16 @@ namespace FenbeTor.Tests
             Assert.Equal("https://img.youtube.com/vi/abc123XYZ/0.jpg", thumbnail);
         }
 
+        // BrowserViewCef.cloudItBtn_Click: the shown page's title, description and image fill the book editor
+        [Fact]
+        public void WebPageInTheBrowserGivesTheBookEditorItsData()
+        {
+            string title, descr, thumbnail;
+            new UtilMedia().GetWebsiteData("<html><head><title></title><meta property=\"og:image\" content=\"http://localhost/cover.png\"></head></html>",
+                "http://localhost/lake.html", out title, out descr, out thumbnail);
+            Assert.Equal("", title);
+            Assert.Equal("http://localhost/cover.png", thumbnail);
+        }
+
     }
 }
