@@ -88,7 +88,7 @@ namespace FenbeTor.Logic
                         }
                     }
 
-                    descr = GetStrBetweenTags(html, "<meta name=\"description\" content=\"", ">");
+                    descr = GetStrBetweenTags(html, "<meta name=\"description\" content=\"", "\"");
                     if (!String.IsNullOrEmpty(descr))
                     {
                         descr = descr.TrimEnd(new char[] { '/' });
@@ -97,7 +97,7 @@ namespace FenbeTor.Logic
                     title = GetStrBetweenTags(html, "<title>", "</title>");
                     if (title == null)
                     {
-                        title = GetStrBetweenTags(html, "<meta name=\"title\" content=\"", ">");
+                        title = GetStrBetweenTags(html, "<meta name=\"title\" content=\"", "\"");
                     }
                     if (!String.IsNullOrEmpty(title))
                     {

@@ -28,6 +28,11 @@ namespace FenbeTor.Tests
                 "http://localhost/lake.html", out title, out descr, out thumbnail);
             Assert.Equal("", title);
             Assert.Equal("http://localhost/cover.png", thumbnail);
+
+            new UtilMedia().GetWebsiteData("<html><head><meta name=\"title\" content=\"Lake Birds\"/><meta name=\"description\" content=\"Herons and kingfishers\"/></head></html>",
+                "http://localhost/lake.html", out title, out descr, out thumbnail);
+            Assert.Equal("Lake Birds", title);
+            Assert.Equal("Herons and kingfishers", descr);
         }
 
     }
