@@ -17,6 +17,7 @@ namespace FenbeTor.Tests
             string thumbnail = DataMgr.GetStringForConfigurableParam(ConfigurableParams.Misc_YouTube_ThumbnailURL, parser.GetYouTubeVideoId(url), false);
 
             Assert.Equal("https://img.youtube.com/vi/abc123XYZ/0.jpg", thumbnail);
+            Assert.Equal("ap1am2pXYZq", parser.GetYouTubeVideoId("https://youtu.be/ap1am2pXYZq"));
         }
 
         // BrowserViewCef.cloudItBtn_Click: the shown page's title, description and image fill the book editor

@@ -132,7 +132,7 @@ namespace FenbeTor.Logic.RCLibrary
                 return testUrl.Substring(index + pattern.Length);
             }
 
-            var idMatch = Regex.Match(testUrl, @"(?:youtube\.com\/(?:[^\/]+\/.+\/|(?:v|e(?:mbed)?)\/|.*[?&amp;]v=)|youtu\.be\/)([^""&amp;?\/ ]{11})");
+            var idMatch = Regex.Match(testUrl, @"(?:youtube\.com\/(?:[^\/]+\/.+\/|(?:v|e(?:mbed)?)\/|.*[?&]v=)|youtu\.be\/)([^""&?\/ ]{11})");
             return idMatch.Groups[1].Value;
         }
 
