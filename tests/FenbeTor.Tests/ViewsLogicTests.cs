@@ -18,6 +18,7 @@ namespace FenbeTor.Tests
 
             Assert.Equal("https://img.youtube.com/vi/abc123XYZ/0.jpg", thumbnail);
             Assert.Equal("ap1am2pXYZq", parser.GetYouTubeVideoId("https://youtu.be/ap1am2pXYZq"));
+            Assert.Equal("abc123XYZ", parser.GetYouTubeVideoId(url + "&t=30s"));
         }
 
         // BrowserViewCef.cloudItBtn_Click: the shown page's title, description and image fill the book editor

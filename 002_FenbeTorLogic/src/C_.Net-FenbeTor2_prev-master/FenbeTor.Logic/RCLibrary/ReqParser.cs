@@ -129,7 +129,7 @@ namespace FenbeTor.Logic.RCLibrary
             int index = testUrl.IndexOf(pattern);
             if (index > 0)
             {
-                return testUrl.Substring(index + pattern.Length);
+                return testUrl.Substring(index + pattern.Length).Split('&')[0];
             }
 
             var idMatch = Regex.Match(testUrl, @"(?:youtube\.com\/(?:[^\/]+\/.+\/|(?:v|e(?:mbed)?)\/|.*[?&]v=)|youtu\.be\/)([^""&?\/ ]{11})");
