@@ -6,7 +6,7 @@ namespace FenbeTor.Tests
     // Logic that the WPF views run and that runs under Mono
     public class ViewsLogicTests
     {
-        // EditBookDlg.url_TextChanged: a YouTube link typed in the book editor fills the thumbnail box
+        // EditBookDlg.url_TextChanged: a YouTube link typed in the book editor fills the thumbnail box; a Vimeo link is known as one
         [Fact]
         public void YouTubeLinkInTheBookEditorGivesItsThumbnail()
         {
@@ -19,6 +19,7 @@ namespace FenbeTor.Tests
             Assert.Equal("https://img.youtube.com/vi/abc123XYZ/0.jpg", thumbnail);
             Assert.Equal("ap1am2pXYZq", parser.GetYouTubeVideoId("https://youtu.be/ap1am2pXYZq"));
             Assert.Equal("abc123XYZ", parser.GetYouTubeVideoId(url + "&t=30s"));
+            Assert.True(parser.IsVimeoUrl("https://vimeo.com/76979871"));
         }
 
         // BrowserViewCef.cloudItBtn_Click: the shown page's title, description and image fill the book editor

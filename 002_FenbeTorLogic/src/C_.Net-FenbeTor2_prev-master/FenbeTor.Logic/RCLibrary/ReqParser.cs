@@ -102,7 +102,7 @@ namespace FenbeTor.Logic.RCLibrary
 
         public bool IsVimeoUrl(string testUrl)
         {
-            string patternVimeo = @"^http://(vimeo\.com/[0-9]+($|\?.*)|player\.vimeo\.com/video/[0-9]*($|\?.+))";
+            string patternVimeo = @"^https?://(vimeo\.com/[0-9]+($|\?.*)|player\.vimeo\.com/video/[0-9]*($|\?.+))";
             return TestUrl(patternVimeo, testUrl);
         }
 
