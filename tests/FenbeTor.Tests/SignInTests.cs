@@ -33,6 +33,7 @@ namespace FenbeTor.Tests
             Assert.Equal(fx.Server.BaseUrl + "files/logo-big.png", URLRequest.validationResult.branding.images["logo-big"].url);
             Assert.NotNull(URLRequest.validationResult.ssoParams["providers"]);
             Assert.True(File.Exists(Utility.GetAppDataDalreNorDir() + "\\validationdata"));
+            Assert.Equal("64a1b2c30000000000000003", new ReqParser().GetValidationResult("{\"result\":{\"userId\":\"64a1b2c30000000000000003\"}}").userId);   // the wrapped form
 
             Assert.Null(new URLRequest().GetToken(ServerFixture.StudentEmail, ServerFixture.StudentPwd, null));
             Assert.False(string.IsNullOrEmpty(CacheHolder.Instance.GetValue("AccessToken")));

@@ -23,7 +23,7 @@ namespace FenbeTor.Logic.RCLibrary
             try
             {
                 RCValidationResult vr = JsonConvert.DeserializeObject<RCValidationResult>(jsonStr);
-                if (vr == null)
+                if (vr == null || vr.userId == null)
                 {
                     RCResult<RCValidationResult> r = JsonConvert.DeserializeObject<RCResult<RCValidationResult>>(jsonStr);
                     if (r != null && r.result != null)
