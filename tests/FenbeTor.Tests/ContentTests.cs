@@ -236,6 +236,10 @@ namespace FenbeTor.Tests
             AnnotationsHolder.Instance.UpdateAnnotation(note);
             Assert.True(Wait.For(() => AnnotationsHolder.Instance.GetAnnotationById(TeachersNote) == null), "step 6");
             Assert.Equal("Notice the setting.", (string)OnServer(State.Annotations, a => (string)a["id"] == TeachersNote)["text"]);
+
+            // one whose location has only a range
+            var named = new RCAnnotation { location = JObject.Parse("{\"range\":\"/4/2/6\"}") };
+            Assert.Equal("/4/2/6", named.GetPageLocation());
         }
 
         [Fact]

@@ -462,14 +462,14 @@ namespace FenbeTor.Logic.RCLibrary
             var dict = parser.JsonStringToDictionary(this.location_json_str);
             if (dict != null)
             {
-                var getLocationFrom = dict["pageNumber"] as double?;
+                var getLocationFrom = Utility.GetValueDict(dict, "pageNumber") as double?;
                 if (getLocationFrom.HasValue && getLocationFrom > 0)
                 {
                     return getLocationFrom.ToString();
                 }
                 else
                 {
-                    var secondaryLcation = dict["range"] as string;
+                    var secondaryLcation = Utility.GetValueDict(dict, "range") as string;
 
                     if (!String.IsNullOrEmpty(secondaryLcation))
                     {
