@@ -237,9 +237,10 @@ namespace FenbeTor.Tests
             Assert.True(Wait.For(() => AnnotationsHolder.Instance.GetAnnotationById(TeachersNote) == null), "step 6");
             Assert.Equal("Notice the setting.", (string)OnServer(State.Annotations, a => (string)a["id"] == TeachersNote)["text"]);
 
-            // one whose location has only a range
-            var named = new RCAnnotation { location = JObject.Parse("{\"range\":\"/4/2/6\"}") };
+            // one on a named page whose location has only a range
+            var named = new RCAnnotation { pageID_str = "Preface", location = JObject.Parse("{\"range\":\"/4/2/6\"}") };
             Assert.Equal("/4/2/6", named.GetPageLocation());
+            Assert.Contains("\"pageID_str\":\"Preface\"", named.GetRequestAddJsonString());
         }
 
         [Fact]

@@ -187,7 +187,7 @@ namespace FenbeTor.Logic.RCLibrary
                 {
                     return _pageID_num;
                 }
-                if (!String.IsNullOrEmpty(_pageID_str))
+                if (!String.IsNullOrEmpty(_pageID_str) && Regex.IsMatch(_pageID_str, @"\d"))
                 {
                     return System.Convert.ToDouble(new string(Regex.Match(_pageID_str, @"(\d+)[^\d]*").ToString().TakeWhile(char.IsDigit).ToArray()));
                 }
