@@ -165,8 +165,8 @@ namespace FenbeTor.Logic.RCLibrary
         public bool         IsEqual(Comment a)
         {
             return (this.id.CompareTo(a.id) == 0 &&
-                this.created.CompareTo(a.created) == 0 &&
-                this.updated.CompareTo(a.updated) == 0 &&
+                string.Compare(this.created, a.created) == 0 &&
+                string.Compare(this.updated, a.updated) == 0 &&
                 this.text.CompareTo(a.text) == 0 &&
                 this.authorId.CompareTo(a.authorId) == 0 );
         }

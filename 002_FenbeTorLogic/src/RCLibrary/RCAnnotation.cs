@@ -200,18 +200,18 @@ namespace FenbeTor.Logic.RCLibrary
         }
         public bool         IsEqual(RCAnnotation a)
         {
-            return (this.id.CompareTo(a.id) == 0 &&            
-                this.book.CompareTo(a.book) == 0 &&
-                this.created.CompareTo(a.created) == 0 &&
-                this.updated.CompareTo(a.updated) == 0 &&
-                this.type.CompareTo(a.type) == 0 &&
+            return (string.Compare(this.id, a.id) == 0 &&            
+                string.Compare(this.book, a.book) == 0 &&
+                string.Compare(this.created, a.created) == 0 &&
+                string.Compare(this.updated, a.updated) == 0 &&
+                string.Compare(this.type, a.type) == 0 &&
                 this.multimediaURL.CompareTo(a.multimediaURL) == 0 &&
-                this.text.CompareTo(a.text) == 0 &&
+                string.Compare(this.text, a.text) == 0 &&
                 this.author.CompareTo(a.author) == 0 &&
-                this.fragmentStartLocation.CompareTo(a.fragmentStartLocation) == 0 &&
-                this.fragmentEndLocation.CompareTo(a.fragmentEndLocation) == 0 &&
+                string.Compare(this.fragmentStartLocation, a.fragmentStartLocation) == 0 &&
+                string.Compare(this.fragmentEndLocation, a.fragmentEndLocation) == 0 &&
                 this.pageID_str.CompareTo(a.pageID_str) == 0 &&
-                this.selectedText.CompareTo(a.selectedText) == 0 &&
+                string.Compare(this.selectedText, a.selectedText) == 0 &&
                 this.color.CompareTo(a.color) == 0);
         }
 
