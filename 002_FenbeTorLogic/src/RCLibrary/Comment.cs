@@ -142,20 +142,20 @@ namespace FenbeTor.Logic.RCLibrary
         {
             try
             {
-                id = (string)a["id"];
-                authorId = (string)a["authorId"];
-                subjectId = (string)a["subjectId"];
-                subjectType = (string)a["subjectType"];
-                text = (string)a["text"];
-                version = (string)a["version"];
-                visibleInClouds = ((JArray)a["visibleInClouds"]).ToObject<List<string>>();
+                id = (string)Utility.GetValueDictStr(a, "id");
+                authorId = (string)Utility.GetValueDictStr(a, "authorId");
+                subjectId = (string)Utility.GetValueDictStr(a, "subjectId");
+                subjectType = (string)Utility.GetValueDictStr(a, "subjectType");
+                text = (string)Utility.GetValueDictStr(a, "text");
+                version = (string)Utility.GetValueDictStr(a, "version");
+                visibleInClouds = Utility.GetValueDictStr(a, "visibleInClouds") is JArray ? ((JArray)a["visibleInClouds"]).ToObject<List<string>>() : new List<string>();
                 
-                version = (string)a["version"];
-                created = Utility.DateToServerStr((DateTime)a["created"]);
-                updated = Utility.DateToServerStr((DateTime)a["updated"]);
+                version = (string)Utility.GetValueDictStr(a, "version");
+                created = Utility.GetValueDictStr(a, "created") is DateTime ? Utility.DateToServerStr((DateTime)a["created"]) : null;
+                updated = Utility.GetValueDictStr(a, "updated") is DateTime ? Utility.DateToServerStr((DateTime)a["updated"]) : null;
 
-                clientCreated = Utility.DateToServerStr((DateTime)a["clientCreated"]);
-                clientUpdated = Utility.DateToServerStr((DateTime)a["clientUpdated"]);
+                clientCreated = Utility.GetValueDictStr(a, "clientCreated") is DateTime ? Utility.DateToServerStr((DateTime)a["clientCreated"]) : null;
+                clientUpdated = Utility.GetValueDictStr(a, "clientUpdated") is DateTime ? Utility.DateToServerStr((DateTime)a["clientUpdated"]) : null;
             }
             catch (Exception ex)
             {
