@@ -21,18 +21,18 @@ namespace FenbeTor.Logic.RCLibrary
         {
             try
             {
-                id = (string)a["id"];
-                authorId = (string)a["authorId"];
-                bookId = (string)a["bookId"];
-                location = (string)a["location"];
-                text = (string)a["text"];
-                version = (string)a["version"];
-                cloudIds = ((JArray)a["cloudIds"]).ToObject<List<string>>();
+                id = (string)Utility.GetValueDictStr(a, "id");
+                authorId = (string)Utility.GetValueDictStr(a, "authorId");
+                bookId = (string)Utility.GetValueDictStr(a, "bookId");
+                location = (string)Utility.GetValueDictStr(a, "location");
+                text = (string)Utility.GetValueDictStr(a, "text");
+                version = (string)Utility.GetValueDictStr(a, "version");
+                cloudIds = Utility.GetValueDictStr(a, "cloudIds") is JArray ? ((JArray)a["cloudIds"]).ToObject<List<string>>() : null;
 
-                version = (string)a["version"];
+                version = (string)Utility.GetValueDictStr(a, "version");
 
-                clientCreated = Utility.DateToServerStr((DateTime)a["clientCreated"]);
-                clientUpdated = Utility.DateToServerStr((DateTime)a["clientUpdated"]);
+                clientCreated = Utility.GetValueDictStr(a, "clientCreated") is DateTime ? Utility.DateToServerStr((DateTime)a["clientCreated"]) : null;
+                clientUpdated = Utility.GetValueDictStr(a, "clientUpdated") is DateTime ? Utility.DateToServerStr((DateTime)a["clientUpdated"]) : null;
             }
             catch (Exception ex)
             {
