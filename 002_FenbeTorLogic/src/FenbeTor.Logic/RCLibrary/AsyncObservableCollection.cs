@@ -19,6 +19,13 @@ namespace FenbeTor.Logic.RCLibrary
             enableCollectionSynchronization(this, _syncLock);
         }
 
+        // writes take the lock handed to the binding system, so it never reads the list half changed
+        protected override void InsertItem(int index, T item) { lock (_syncLock) base.InsertItem(index, item); }
+        protected override void SetItem(int index, T item) { lock (_syncLock) base.SetItem(index, item); }
+        protected override void RemoveItem(int index) { lock (_syncLock) base.RemoveItem(index); }
+        protected override void MoveItem(int oldIndex, int newIndex) { lock (_syncLock) base.MoveItem(oldIndex, newIndex); }
+        protected override void ClearItems() { lock (_syncLock) base.ClearItems(); }
+
         protected override void OnCollectionChanged(NotifyCollectionChangedEventArgs e)
         {
             using (BlockReentrancy())
@@ -38,7 +45,9 @@ namespace FenbeTor.Logic.RCLibrary
 
                 if (dispatcher != null && dispatcher.CheckAccess() == false)
                 {
+                    System.Threading.Monitor.Exit(_syncLock);     // the UI thread may need the lock while this write waits for it
                     dispatcher.Invoke(DispatcherPriority.DataBind, (Action)(() => OnCollectionChanged(e)));
+                    System.Threading.Monitor.Enter(_syncLock);
                 }
                 else
                 {
