@@ -88,7 +88,7 @@ namespace FenbeTor.Logic
                         }
                     }
 
-                    descr = GetStrBetweenTags(html, "<meta name=\"description\" content=\"", ">");
+                    descr = GetStrBetweenTags(html, "<meta name=\"description\" content=\"", "\"");
                     if (!String.IsNullOrEmpty(descr))
                     {
                         descr = descr.TrimEnd(new char[] { '/' });
@@ -97,7 +97,7 @@ namespace FenbeTor.Logic
                     title = GetStrBetweenTags(html, "<title>", "</title>");
                     if (title == null)
                     {
-                        title = GetStrBetweenTags(html, "<meta name=\"title\" content=\"", ">");
+                        title = GetStrBetweenTags(html, "<meta name=\"title\" content=\"", "\"");
                     }
                     if (!String.IsNullOrEmpty(title))
                     {
@@ -142,7 +142,11 @@ namespace FenbeTor.Logic
                 }
 
                 int start = value.IndexOf(startTag) + startTag.Length;
-                int end = value.IndexOf(endTag, start + 1);
+                int end = value.IndexOf(endTag, start);
+                if (end < 0)
+                {
+                    return null;
+                }
                 return value.Substring(start, end - start);
             }
 

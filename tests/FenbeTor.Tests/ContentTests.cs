@@ -230,6 +230,9 @@ namespace FenbeTor.Tests
             Assert.True(Wait.For(() => AnnotationsHolder.Instance.GetAnnotationById(serverId) != null), "step 2");
             Assert.Null(AnnotationsHolder.Instance.GetAnnotationById(localId));
             Assert.Contains(serverId, AnnotationsHolder.Instance.GetFilteredAnnotations(new List<string> { Class7A }, null, ShortStory));
+            List<string> byStudent = AnnotationsHolder.Instance.GetFilteredAnnotations(null, new List<string> { StudentId }, ShortStory);
+            Assert.Contains(serverId, byStudent);
+            Assert.DoesNotContain(TeachersNote, byStudent);
 
             AnnotationsHolder.Instance.UpdateAnnotation(FromReader(Highlight(serverId, "very calm water")));
             Assert.True(Wait.For(() => onServer("very calm water") != null), "step 3");
@@ -258,6 +261,11 @@ namespace FenbeTor.Tests
             AnnotationsHolder.Instance.UpdateAnnotation(note);
             Assert.True(Wait.For(() => AnnotationsHolder.Instance.GetAnnotationById(TeachersNote) == null), "step 6");
             Assert.Equal("Notice the setting.", (string)OnServer(State.Annotations, a => (string)a["id"] == TeachersNote)["text"]);
+
+            // one on a named page whose location has only a range
+            var named = new RCAnnotation { pageID_str = "Preface", location = JObject.Parse("{\"range\":\"/4/2/6\"}") };
+            Assert.Equal("/4/2/6", named.GetPageLocation());
+            Assert.Contains("\"pageID_str\":\"Preface\"", named.GetRequestAddJsonString());
         }
 
         [Fact]
@@ -319,6 +327,7 @@ namespace FenbeTor.Tests
             Assert.True(answered.WaitOne(60000));
             string id = (string)onServer("Herons")["id"];
             Assert.Contains(mine(), b => b.id == id);
+            Assert.Contains(DbMgr.Instance.GetBookmarks(Class7A, FieldNotes), b => b.id == id);     // of any version
             Assert.Equal(6.0, (double)onServer("Herons")["pageNum"]);
 
             BookmarkMgr.Instance.UpdateBookmarkFromRC2(FromReader(new { id, bookId = FieldNotes, authorId = StudentId, location = "7", text = "Grey herons",

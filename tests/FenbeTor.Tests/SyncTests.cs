@@ -43,6 +43,17 @@ namespace FenbeTor.Tests
             int polls = 0, updates = 0;
             Messenger.SendUpdateAnnotations = () => polls++;
             Messenger.SendUpdateClouds = () => updates++;
+            var marks = new List<JObject>();     // more bookmarks than the portion size of 50
+            lock (fx.Server.State.Sync)
+                for (int i = 0; i < 55; i++)
+                {
+                    var mark = new JObject { ["bookId"] = "64a1b2c300000000000000b1", ["authorId"] = "64a1b2c30000000000000003", ["location"] = i.ToString(),
+                        ["text"] = "Mark " + i, ["pageNum"] = 1.0, ["cloudIds"] = new JArray("64a1b2c300000000000000c1"), ["version"] = "2" };
+                    fx.Server.State.Touch(mark);
+                    fx.Server.State.Bookmarks.Add(mark);
+                    marks.Add(mark);
+                }
+            Func<int> markCount = () => DbMgr.Instance.GetBookmarks("64a1b2c300000000000000c1", "64a1b2c300000000000000b1", "2").Count;
             try
             {
                 services.StartAllRunningServices("");
@@ -54,6 +65,7 @@ namespace FenbeTor.Tests
                 Assert.Contains("64a1b2c300000000000000a1", DbMgr.Instance.GetAnnotationsIdsForBook("64a1b2c300000000000000b1"));
                 Assert.True(File.Exists(Utility.GetAppDataDalreNorDir() + "\\datamgr.cache"));
                 Assert.Equal("Book page", DataMgr.Instance.GetActionResult().FindActions(null, "Book").Single().name);
+                Assert.True(Wait.For(() => markCount() == 55));
 
                 int updatesBefore = updates;
                 string newBook;
@@ -68,19 +80,26 @@ namespace FenbeTor.Tests
                     ((JArray)cloud["books"]).Add(newBook);
                     fx.Server.State.Touch(cloud);
                     fx.Server.State.MarkDeleted(CloudState.FindById(fx.Server.State.Annotations, "64a1b2c300000000000000a1"));
+                    for (int i = 0; i < marks.Count; i++)     // all changed, the last three (past the first portion) deleted
+                        if (i < 52) fx.Server.State.Touch(marks[i]); else fx.Server.State.MarkDeleted(marks[i]);
                 }
                 PollMgr.Instance.ForceDeltaPolling();
 
                 Assert.True(Wait.For(() => DataMgr.Instance.GetBookResult().FindById(newBook) != null));
                 Assert.Contains(newBook, DataMgr.Instance.GetCloudResult().FindById("64a1b2c300000000000000c1").books);
                 Assert.True(Wait.For(() => !DbMgr.Instance.GetAnnotationsIdsForBook("64a1b2c300000000000000b1").Contains("64a1b2c300000000000000a1")));
+                Assert.True(Wait.For(() => markCount() == 52));
                 Assert.True(Wait.For(() => updates > updatesBefore));
 
-                // sign-out, as the home page does it; the same services start again afterwards
+                // sign-out, as the home page does it
                 bool loggedOut = false;
                 Messenger.DoLogout = () => loggedOut = true;
                 services.StopAllRunningServices("logout");
                 Assert.True(Wait.For(() => loggedOut));
+                // the data is dropped at sign-out; a delta with no clouds that comes before any user data is still applied
+                DataMgr.Instance.Clear();
+                Assert.True(DataMgr.Instance.ProcessDeltaResponse(new URLRequest().GetDeltaAll(CloudState.NowMs()), null) > 0);
+                // the same services start again afterwards
                 int pollsBefore = polls;
                 services.StartAllRunningServices("");
                 Assert.True(Wait.For(() => polls > pollsBefore));
@@ -198,7 +217,12 @@ namespace FenbeTor.Tests
             Assert.Null(AppStateMgr.Instance.GetStateForBook("64a1b2c300000000000000b1"));
             AppStateMgr.Instance.StartService();
             Assert.Equal(4L, AppStateMgr.Instance.GetStateForBook("64a1b2c300000000000000b1")["page"]);
-            AppStateMgr.Instance.SendToServerOnBookClosing();
+            lock (fx.Server.State.Sync)     // a slow network: the state is still read while the send waits for the server
+            {
+                AppStateMgr.Instance.SendToServerOnBookClosing();
+                System.Threading.Thread.Sleep(500);
+                Assert.True(System.Threading.Tasks.Task.Run(() => AppStateMgr.Instance.GetStateForBook("64a1b2c300000000000000b1")).Wait(3000));
+            }
             Func<JObject> onServer = () =>
             {
                 lock (fx.Server.State.Sync)
@@ -214,9 +238,35 @@ namespace FenbeTor.Tests
                 s["date"] = Utility.DateToServerStr(DateTime.Now.AddMinutes(1));
                 fx.Server.State.Touch(s);
             }
+            AppStateMgr.Instance.Add(new Dictionary<string, string> { { "realm", "ViewState" } }, new Dictionary<string, object> { { "zoom", 2L } });   // no book id
+            CloudsHolder.bookId = "64a1b2c300000000000000b1";     // the book is open
             DataMgr.Instance.ProcessGetAllResponse(new URLRequest().GetAll());
+            CloudsHolder.bookId = null;
             Assert.Equal(9L, AppStateMgr.Instance.GetStateForBook("64a1b2c300000000000000b1")["page"]);
             AppStateMgr.Instance.StopService();
+
+            // sent by the timer every second (the config's whole number); a page turned while a send waits for the server is sent next
+            lock (fx.Server.State.Sync)
+                fx.Server.State.Config["appStates"]["flushIntervalSec"] = 1;
+            ConfigMgr.Instance.requestConfigFromApi();
+            var tags2 = new Dictionary<string, string> { { "webComponent", "Reader" }, { "realm", "ViewState" }, { "bookId", "64a1b2c300000000000000b2" } };
+            Func<long> pageOnServer = () =>
+            {
+                lock (fx.Server.State.Sync)
+                    return (long?)fx.Server.State.AppStates.FirstOrDefault(a => (string)a["tags"]["bookId"] == "64a1b2c300000000000000b2")?["state"]["page"] ?? 0;
+            };
+            AppStateMgr.Instance.StartService();
+            lock (fx.Server.State.Sync)
+            {
+                AppStateMgr.Instance.Add(tags2, new Dictionary<string, object> { { "page", 10L } }, "64a1b2c300000000000000b2");
+                System.Threading.Thread.Sleep(2500);
+                AppStateMgr.Instance.Add(tags2, new Dictionary<string, object> { { "page", 11L } }, "64a1b2c300000000000000b2");
+            }
+            Assert.True(Wait.For(() => pageOnServer() == 11, 5));
+            AppStateMgr.Instance.StopService();
+            lock (fx.Server.State.Sync)
+                fx.Server.State.Config["appStates"]["flushIntervalSec"] = 30.0;
+            ConfigMgr.Instance.requestConfigFromApi();
         }
 
         [Fact]

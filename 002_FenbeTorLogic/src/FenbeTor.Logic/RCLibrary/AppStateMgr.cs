@@ -97,7 +97,7 @@ namespace FenbeTor.Logic.RCLibrary
                     {
                         if (state_i.toSend)
                         {
-                            state_tmp.Add(state_i);
+                            state_tmp.Add(new AppState { bookId = state_i.bookId, date = state_i.date, tags = state_i.tags, state = state_i.state, version = state_i.version });
                             isUnsent = true;
                         }
                     }
@@ -359,7 +359,9 @@ namespace FenbeTor.Logic.RCLibrary
 
                     if (!string.IsNullOrEmpty(CloudsHolder.bookId) && state_i.bookId.Equals(CloudsHolder.bookId))
                     {
-                        IEnumerable<AppState> old_states = state.Where(c => c.bookId.Equals(CloudsHolder.bookId));
+                        IEnumerable<AppState> old_states;
+                        lock (lock_list)
+                            old_states = state.Where(c => c.bookId != null && c.bookId.Equals(CloudsHolder.bookId)).ToList();
                         if(old_states != null && old_states.Count() > 0)
                         {
                             AppState old_state = old_states.ToList()[0];
@@ -461,13 +463,15 @@ namespace FenbeTor.Logic.RCLibrary
                             SendDebugInfo("sent to server " + new ReqParser().ObjectToJsonString(state_requests));
 
                             string str = "";
+                            Monitor.Exit(lock_list);     // the request waits for the network outside the list lock
                             str = new URLRequest().AddAppState(state_requests);
+                            Monitor.Enter(lock_list);
                             string reqError;
                             wasAdded = ReqParser.IsResponceOk(str, out reqError);
                             if (wasAdded)
                             {
                                 foreach (AppState state_i in state)
-                                   state_i.toSend = false;
+                                   if (state_requests.Exists(r => r.state == state_i.state)) state_i.toSend = false;
 
                             }
 
@@ -488,7 +492,7 @@ namespace FenbeTor.Logic.RCLibrary
                 Dictionary<string, object> asPrm = JsonConvert.DeserializeObject<Dictionary<string, object>>(param.ToString());
                 if (asPrm.ContainsKey(key))
                 {
-                    double? tmp = asPrm[key] as double?;
+                    double? tmp = asPrm[key] as double? ?? asPrm[key] as long?;
                     if (tmp != null)
                     {
                         return (int)tmp;

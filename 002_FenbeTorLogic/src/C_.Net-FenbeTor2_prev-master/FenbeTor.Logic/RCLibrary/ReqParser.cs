@@ -23,7 +23,7 @@ namespace FenbeTor.Logic.RCLibrary
             try
             {
                 RCValidationResult vr = JsonConvert.DeserializeObject<RCValidationResult>(jsonStr);
-                if (vr == null)
+                if (vr == null || vr.userId == null)
                 {
                     RCResult<RCValidationResult> r = JsonConvert.DeserializeObject<RCResult<RCValidationResult>>(jsonStr);
                     if (r != null && r.result != null)
@@ -102,7 +102,7 @@ namespace FenbeTor.Logic.RCLibrary
 
         public bool IsVimeoUrl(string testUrl)
         {
-            string patternVimeo = @"^http://(vimeo\.com/[0-9]+($|\?.*)|player\.vimeo\.com/video/[0-9]*($|\?.+))";
+            string patternVimeo = @"^https?://(vimeo\.com/[0-9]+($|\?.*)|player\.vimeo\.com/video/[0-9]*($|\?.+))";
             return TestUrl(patternVimeo, testUrl);
         }
 
@@ -129,10 +129,10 @@ namespace FenbeTor.Logic.RCLibrary
             int index = testUrl.IndexOf(pattern);
             if (index > 0)
             {
-                return testUrl.Substring(index + pattern.Length);
+                return testUrl.Substring(index + pattern.Length).Split('&')[0];
             }
 
-            var idMatch = Regex.Match(testUrl, @"(?:youtube\.com\/(?:[^\/]+\/.+\/|(?:v|e(?:mbed)?)\/|.*[?&amp;]v=)|youtu\.be\/)([^""&amp;?\/ ]{11})");
+            var idMatch = Regex.Match(testUrl, @"(?:youtube\.com\/(?:[^\/]+\/.+\/|(?:v|e(?:mbed)?)\/|.*[?&]v=)|youtu\.be\/)([^""&?\/ ]{11})");
             return idMatch.Groups[1].Value;
         }
 
