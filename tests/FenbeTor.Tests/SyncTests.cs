@@ -48,7 +48,7 @@ namespace FenbeTor.Tests
                 for (int i = 0; i < 55; i++)
                 {
                     var mark = new JObject { ["bookId"] = "64a1b2c300000000000000b1", ["authorId"] = "64a1b2c30000000000000003", ["location"] = i.ToString(),
-                        ["text"] = "Mark " + i, ["pageNum"] = 1.0, ["cloudIds"] = new JArray("64a1b2c300000000000000c1"), ["version"] = "2" };
+                        ["text"] = "Mark " + i, ["pageNum"] = 1, ["cloudIds"] = new JArray("64a1b2c300000000000000c1"), ["version"] = "2" };
                     fx.Server.State.Touch(mark);
                     fx.Server.State.Bookmarks.Add(mark);
                     marks.Add(mark);
@@ -221,7 +221,9 @@ namespace FenbeTor.Tests
             {
                 AppStateMgr.Instance.SendToServerOnBookClosing();
                 System.Threading.Thread.Sleep(500);
-                Assert.True(System.Threading.Tasks.Task.Run(() => AppStateMgr.Instance.GetStateForBook("64a1b2c300000000000000b1")).Wait(3000));
+                var reader = new System.Threading.Thread(() => AppStateMgr.Instance.GetStateForBook("64a1b2c300000000000000b1"));
+                reader.Start();
+                Assert.True(reader.Join(3000));
             }
             Func<JObject> onServer = () =>
             {

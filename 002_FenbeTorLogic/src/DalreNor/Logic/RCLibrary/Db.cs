@@ -282,7 +282,7 @@ namespace FenbeTor.Logic.RCLibrary
                 Object temp = Utility.GetValueDictStr(d, "pageNum");
                 if (temp != null)
                 {
-                    pageNum = (double)temp;
+                    pageNum = Convert.ToDouble(temp);
                 }
                 cloudIds = Utility.GetValueDictToString(d, "cloudIds");
             }
