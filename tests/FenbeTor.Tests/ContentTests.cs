@@ -266,6 +266,8 @@ namespace FenbeTor.Tests
             var named = new RCAnnotation { pageID_str = "Preface", location = JObject.Parse("{\"range\":\"/4/2/6\"}") };
             Assert.Equal("/4/2/6", named.GetPageLocation());
             Assert.Contains("\"pageID_str\":\"Preface\"", named.GetRequestAddJsonString());
+            // and one whose page number the reader wrote as a whole number
+            Assert.Equal("12", new RCAnnotation { location = JObject.Parse("{\"pageNumber\":12,\"range\":\"/4/2/6\"}") }.GetPageLocation());
         }
 
         [Fact]

@@ -462,7 +462,7 @@ namespace FenbeTor.Logic.RCLibrary
             var dict = parser.JsonStringToDictionary(this.location_json_str);
             if (dict != null)
             {
-                var getLocationFrom = Utility.GetValueDict(dict, "pageNumber") as double?;
+                var getLocationFrom = Utility.GetValueDict(dict, "pageNumber") as double? ?? Utility.GetValueDict(dict, "pageNumber") as long?;
                 if (getLocationFrom.HasValue && getLocationFrom > 0)
                 {
                     return getLocationFrom.ToString();
