@@ -293,7 +293,7 @@ namespace FenbeTor.Logic.RCLibrary
                     foreach (AppState state_i in state)
                     {
                         if (string.Equals(state_tmp_i.bookId, state_i.bookId) &&
-                            state_tmp_i.date.Equals(state_i.date))
+                            state_tmp_i.date.Equals(state_i.date) && state_tmp_i.state == state_i.state)
                         {
                             state_i.toSend = false;
                         }
