@@ -70,7 +70,8 @@ namespace DalreNor.CEFIntegration.Handlers
             return path;
         }
 
-        private static string GetThumbnailFilePath(string fileName)
+        // the user's books: those of the server and the local ones
+        private static List<RCBook> GetUserBooks()
         {
             List<RCBook> books = new List<RCBook>();
             RCBookResult res = DataMgr.Instance.GetBookResult();
@@ -79,7 +80,12 @@ namespace DalreNor.CEFIntegration.Handlers
             List<RCBook> localBooks = LocalCloudMgr.Instance.GetBooks();
             if (localBooks != null)
                 books.AddRange(localBooks);
-            foreach (RCBook book in books)
+            return books;
+        }
+
+        private static string GetThumbnailFilePath(string fileName)
+        {
+            foreach (RCBook book in GetUserBooks())
             {
                 string coverPath = book.getDownloadedCoverFilePath();
                 if (!string.IsNullOrEmpty(coverPath) && Path.GetFileName(coverPath).Equals(fileName))
@@ -90,15 +96,8 @@ namespace DalreNor.CEFIntegration.Handlers
 
         private static string GetBookFilePath(string path)
         {
-            List<RCBook> books = new List<RCBook>();
-            RCBookResult res = DataMgr.Instance.GetBookResult();
-            if (res != null && res.book != null)
-                books.AddRange(res.book);
-            List<RCBook> localBooks = LocalCloudMgr.Instance.GetBooks();
-            if (localBooks != null)
-                books.AddRange(localBooks);
             string fullPath = Path.GetFullPath(path);
-            foreach (RCBook book in books)
+            foreach (RCBook book in GetUserBooks())
             {
                 string bookPath = CloudsHolder.Instance.GetBookPath(book.id);
                 if (!string.IsNullOrEmpty(bookPath) && Path.GetFullPath(bookPath).Equals(fullPath))
