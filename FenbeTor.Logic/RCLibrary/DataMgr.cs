@@ -196,21 +196,21 @@ namespace FenbeTor.Logic.RCLibrary
                 };
             }
 
-            bool hasChanges1 = cloudResult.result.Synchronize(newClouds, isGetAll);
-            bool hasChanges2 = bookResult.result.Synchronize(newBooks);
-            bool hasChanges3 = userResult.result.Synchronize(newUsers);
+            bool cloudsChanged = cloudResult.result.Synchronize(newClouds, isGetAll);
+            bool booksChanged = bookResult.result.Synchronize(newBooks);
+            bool usersChanged = userResult.result.Synchronize(newUsers);
 
             if (appStates != null)
             {
                 AppStateMgr.Instance.ProcessServerResponse(appStates, serverMillisec, isGetAll || isGetAllForBook);
             }
 
-            if (hasChanges2)
+            if (booksChanged)
             {
                 DownloadManager.Instance.StartDownloadCoverAsync("");
             }
 
-            if ((hasChanges1 || hasChanges2 || hasChanges3) && Messenger.SendUpdateClouds != null)
+            if ((cloudsChanged || booksChanged || usersChanged) && Messenger.SendUpdateClouds != null)
             {
                 Messenger.SendUpdateClouds();
             }
@@ -220,7 +220,7 @@ namespace FenbeTor.Logic.RCLibrary
                 Messenger.SendUpdateClouds();
             }
 
-            if (hasChanges1 || hasChanges2 || hasChanges3)
+            if (cloudsChanged || booksChanged || usersChanged)
             {
                 this.SaveToCache();
             }
