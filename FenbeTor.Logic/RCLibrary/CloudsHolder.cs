@@ -13,7 +13,7 @@ namespace FenbeTor.Logic.RCLibrary
         private static volatile CloudsHolder instance;
         private static object syncRoot = new Object();
         private static string _cloudId;
-        private object lock1 = new Object();
+        private object removeBookLock = new Object();
         private Dictionary<string, string> usernames = new Dictionary<string, string>();
 
         public delegate void UpdateBookInfoDelegate(string id, string title, string author);
@@ -256,10 +256,10 @@ namespace FenbeTor.Logic.RCLibrary
             return null;
         }
 
-        public string GetPhoto(string email)
+        public string GetPhoto(string userId)
         {
             URLRequest urlRequest = new URLRequest(); 
-            String userPicPath = urlRequest.DownloadUserPic(GetUserEmailById(email), false);
+            String userPicPath = urlRequest.DownloadUserPic(GetUserEmailById(userId), false);
             if (File.Exists(userPicPath))
             {
                 return userPicPath;
@@ -301,7 +301,7 @@ namespace FenbeTor.Logic.RCLibrary
         {
             try
             {
-                lock (lock1)
+                lock (removeBookLock)
                 {
                     RCBookResult bookResult = DataMgr.Instance.GetBookResult();
                     if (bookResult == null)
@@ -443,20 +443,20 @@ namespace FenbeTor.Logic.RCLibrary
 
         public RCCloud GetMyPurchasesCloud()
         {
-            string name = "";
+            string id = "";
             if (URLRequest.loginResult == null && StateWatcher.isOnline)
                 new URLRequest().TryLogin();
             if (URLRequest.loginResult == null)
                 URLRequest.OpenLoginData();
             if (URLRequest.loginResult != null)
-                name = URLRequest.loginResult.GetMyPurchasesCloud();
+                id = URLRequest.loginResult.GetMyPurchasesCloud();
             else
-                name = GetCloudIdByName("My Purchases", false);
-            if (String.IsNullOrEmpty(name))
+                id = GetCloudIdByName("My Purchases", false);
+            if (String.IsNullOrEmpty(id))
                 return null;
             RCCloudResult cloudResult = DataMgr.Instance.GetCloudResult();
             if (cloudResult != null)
-                return cloudResult.FindById(name);
+                return cloudResult.FindById(id);
 
             return null;
         }
