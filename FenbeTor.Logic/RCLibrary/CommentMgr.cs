@@ -101,19 +101,19 @@ namespace FenbeTor.Logic.RCLibrary
             return comments;
         }
 
-        public void AddComment(string annot_id, string note, List<string> visibleInClouds)
+        public void AddComment(string bookId, string note, List<string> visibleInClouds)
         {
-            annot_id = Utility.UUIDToMongoId(annot_id);
+            bookId = Utility.UUIDToMongoId(bookId);
             Dictionary<string, object> payload = new Dictionary<string, object>();
             payload["id"] = Guid.NewGuid().ToString();
-            payload["subjectId"] = annot_id;
+            payload["subjectId"] = bookId;
             payload["subjectType"] = "Book";
             payload["text"] = note;
             payload["updated"] = payload["created"] = payload["clientCreated"] = payload["clientUpdated"] = DateTime.UtcNow;
             payload["authorId"] = URLRequest.loginResult.GetUserId();
             payload["visibleInClouds"] = visibleInClouds;
 
-            AddCommentFromRC2(annot_id, payload, true);
+            AddCommentFromRC2(bookId, payload, true);
         }
        
         public void AddCommentFromRC2(string bookId, Dictionary<string, object> payload, bool bSendReload = false)
