@@ -178,8 +178,7 @@ namespace FenbeTor.Logic.RCLibrary
         {
             try
             {
-                string b = "{\"text\":" + Newtonsoft.Json.JsonConvert.ToString(this.text) + ",\"authorID\":\"" + this.authorId + "\",\"subjectId\":\""+Utility.UUIDToMongoId(this.subjectId) + "\"}";
-                return b;
+                return "{\"text\":" + Newtonsoft.Json.JsonConvert.ToString(this.text) + ",\"authorID\":\"" + this.authorId + "\",\"subjectId\":\""+Utility.UUIDToMongoId(this.subjectId) + "\"}";
             }
             catch(Exception ex)
             {
@@ -191,8 +190,7 @@ namespace FenbeTor.Logic.RCLibrary
         {
             try
             {
-                string b = "{\"text\":" + Newtonsoft.Json.JsonConvert.ToString(this.text) + ",\"authorID\":\"" + this.authorId + "\",\"id\":\"" + this.id+ "\"}";
-                return b;
+                return "{\"text\":" + Newtonsoft.Json.JsonConvert.ToString(this.text) + ",\"authorID\":\"" + this.authorId + "\",\"id\":\"" + this.id+ "\"}";
             }
             catch (Exception ex)
             {
