@@ -263,34 +263,34 @@ namespace FenbeTor.Logic.RCLibrary
             {
                 return bNeedUpdate;
             }
-            foreach (Comment annotation in newList)
+            foreach (Comment newComment in newList)
             {
                 var items = from a in comment
-                            where a.id.Contains(annotation.id)
+                            where a.id.Contains(newComment.id)
                             select a;
                 Comment origItem = null;
                 if (items.Count() > 0)
                 {
                     origItem = items.ToArray()[0];
                 }
-                if (Convert.ToBoolean(annotation.deleted) && origItem != null)
+                if (Convert.ToBoolean(newComment.deleted) && origItem != null)
                 {
                     bNeedUpdate = true;
                     comment.Remove(origItem);
                 }
-                else if (!Convert.ToBoolean(annotation.deleted) && origItem == null)
+                else if (!Convert.ToBoolean(newComment.deleted) && origItem == null)
                 {                    
                     bNeedUpdate = true;
-                    comment.Add(annotation);
+                    comment.Add(newComment);
                 }
-                else if (!Convert.ToBoolean(annotation.deleted) && origItem != null)
+                else if (!Convert.ToBoolean(newComment.deleted) && origItem != null)
                 {
                     int index = comment.IndexOf(origItem);
                     if (index != -1)
                     {
-                        comment[index] = annotation;
+                        comment[index] = newComment;
                     }
-                    if (!annotation.updated.Equals(origItem.updated))
+                    if (!newComment.updated.Equals(origItem.updated))
                     {
                         bNeedUpdate = true;
                     }
