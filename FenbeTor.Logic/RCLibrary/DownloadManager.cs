@@ -46,7 +46,7 @@ namespace FenbeTor.Logic.RCLibrary {
             isDoingWorkCovers = true;
 
             int freeWorker = -1;
-            for(int i=0; i<20; ++i) 
+            for(int i=0; i<workers.Length; ++i) 
             {
                 if (workers[i] == null || !workers[i].IsBusy)
                 {
@@ -70,7 +70,7 @@ namespace FenbeTor.Logic.RCLibrary {
         public void StartDownloadUserPicAsync(List<string> emails)
         {
             int freeWorker = -1;
-            for (int i = 0; i < 20; ++i)
+            for (int i = 0; i < workers.Length; ++i)
             {
                 if (workers[i] == null || !workers[i].IsBusy)
                 {
@@ -92,7 +92,7 @@ namespace FenbeTor.Logic.RCLibrary {
         public void StartDownloadBrandingImgsAsync()
         {
             int freeWorker = -1;
-            for (int i = 0; i < 20; ++i)
+            for (int i = 0; i < workers.Length; ++i)
             {
                 if (workers[i] == null || !workers[i].IsBusy)
                 {
