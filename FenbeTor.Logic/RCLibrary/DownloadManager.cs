@@ -290,20 +290,20 @@ namespace FenbeTor.Logic.RCLibrary {
 
             if ((URLRequest.validationResult != null) && (URLRequest.validationResult.branding != null))
             {
-                string savedBigUrl = URLRequest.validationResult.branding.GetDownloadedImgBig(true);
-                string finalBigUrl = URLRequest.validationResult.branding.GetDownloadedImgBig(false);
+                string savedUrl = URLRequest.validationResult.branding.GetDownloadedImgBig(true);
+                string finalUrl = URLRequest.validationResult.branding.GetDownloadedImgBig(false);
 
-                if (!String.IsNullOrEmpty(finalBigUrl) && (SendMessage != null))
+                if (!String.IsNullOrEmpty(finalUrl) && (SendMessage != null))
                 {
-                    SendMessage("BrandingDownloadedBig", finalBigUrl);
+                    SendMessage("BrandingDownloadedBig", finalUrl);
                 }
-                else if (!String.IsNullOrEmpty(savedBigUrl)) {
-                    string fileName = System.IO.Path.GetFileName(savedBigUrl);
+                else if (!String.IsNullOrEmpty(savedUrl)) {
+                    string fileName = System.IO.Path.GetFileName(savedUrl);
                     string savePath = System.IO.Path.Combine(URLRequest.validationResult.GetUserBrandingDir(), fileName);
 
                     if (!System.IO.File.Exists(savePath))
                     {
-                        if (URLRequest.DownloadFileSimple(savedBigUrl, savePath + ".tmp"))
+                        if (URLRequest.DownloadFileSimple(savedUrl, savePath + ".tmp"))
                         { //ok
                             
                             try
@@ -324,21 +324,21 @@ namespace FenbeTor.Logic.RCLibrary {
                 }
 
 
-                savedBigUrl = URLRequest.validationResult.branding.GetDownloadedImgSmall(true);
-                finalBigUrl = URLRequest.validationResult.branding.GetDownloadedImgSmall(false);
+                savedUrl = URLRequest.validationResult.branding.GetDownloadedImgSmall(true);
+                finalUrl = URLRequest.validationResult.branding.GetDownloadedImgSmall(false);
 
-                if (!String.IsNullOrEmpty(finalBigUrl) && (SendMessage != null))
+                if (!String.IsNullOrEmpty(finalUrl) && (SendMessage != null))
                 {
-                    SendMessage("BrandingDownloadedSmall", finalBigUrl);
+                    SendMessage("BrandingDownloadedSmall", finalUrl);
                 }
-                else if (!String.IsNullOrEmpty(savedBigUrl))
+                else if (!String.IsNullOrEmpty(savedUrl))
                 {
-                    string fileName = System.IO.Path.GetFileName(savedBigUrl);
+                    string fileName = System.IO.Path.GetFileName(savedUrl);
                     string savePath = System.IO.Path.Combine(URLRequest.validationResult.GetUserBrandingDir(), fileName);
 
                     if (!System.IO.File.Exists(savePath))
                     {
-                        if (URLRequest.DownloadFileSimple(savedBigUrl, savePath + ".tmp"))
+                        if (URLRequest.DownloadFileSimple(savedUrl, savePath + ".tmp"))
                         { //ok
                             
                             try
