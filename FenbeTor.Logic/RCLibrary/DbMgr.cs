@@ -294,31 +294,31 @@ namespace FenbeTor.Logic.RCLibrary
 
         private List<DbObject> GetRecordsWithOperation()
         {
-            var recordsList1 = new List<DbObject>();
+            var recordsList = new List<DbObject>();
             try
             {
                 IEnumerable<DbAnnotation> query1 = from a in GetDb().Table<DbAnnotation>().ToList()
                                                    where !String.IsNullOrEmpty(a.operation)
                                                    select a;
-                recordsList1.AddRange(query1.ToList());
+                recordsList.AddRange(query1.ToList());
 
                 IEnumerable<DbComment> query2 = from a in GetDb().Table<DbComment>().ToList()
                                                 where !String.IsNullOrEmpty(a.operation)
                                                 select a;
-                recordsList1.AddRange(query2.ToList());
+                recordsList.AddRange(query2.ToList());
 
                 IEnumerable<DbBookmark> query3 = from a in GetDb().Table<DbBookmark>().ToList()
                                                  where (!String.IsNullOrEmpty(a.operation))
                                                  select a;
-                recordsList1.AddRange(query3.ToList());
+                recordsList.AddRange(query3.ToList());
 
                 IEnumerable<DbTag> query4 = from a in GetDb().Table<DbTag>().ToList()
                                             where (!String.IsNullOrEmpty(a.operation))
                                             select a;
-                recordsList1.AddRange(query4.ToList());
+                recordsList.AddRange(query4.ToList());
             }
             catch (Exception){}
-            return recordsList1;
+            return recordsList;
         }
 
         public DbObject FindObject(Type type, string id)
