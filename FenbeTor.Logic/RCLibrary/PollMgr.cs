@@ -217,10 +217,10 @@ namespace FenbeTor.Logic.RCLibrary
             {
                 forcePoll = false;
                 timerDeltaPoll.Stop();
-                var londelegate = new System.Timers.ElapsedEventHandler(this.onTimerDeltaPoll);
-                londelegate.BeginInvoke(this,null,
+                var deltaPollDelegate = new System.Timers.ElapsedEventHandler(this.onTimerDeltaPoll);
+                deltaPollDelegate.BeginInvoke(this,null,
                 new AsyncCallback(timerDeltaPoll_FinishedCallback),
-                londelegate);
+                deltaPollDelegate);
             }
             scheduleTimerForcePoll();
 
@@ -514,20 +514,20 @@ namespace FenbeTor.Logic.RCLibrary
             bookmarksModif.AddRange(bookmarks2Update);
             bookmarksModif.AddRange(bookmarks2Delete);
 
-            foreach (DbBookmark comt in bookmarksModif)
+            foreach (DbBookmark bm in bookmarksModif)
             {
                 string result = "";
-                if (DbObject.OperationTypes.addLater.ToString().Equals(comt.operation))
+                if (DbObject.OperationTypes.addLater.ToString().Equals(bm.operation))
                 {
-                    result = new URLRequest().AddBookmark(comt.toRCBookmark(), null, null);
+                    result = new URLRequest().AddBookmark(bm.toRCBookmark(), null, null);
                 }
-                else if (DbObject.OperationTypes.updateLater.ToString().Equals(comt.operation))
+                else if (DbObject.OperationTypes.updateLater.ToString().Equals(bm.operation))
                 {
-                    result = new URLRequest().UpdateBookmark(comt.toRCBookmark(), null, null);
+                    result = new URLRequest().UpdateBookmark(bm.toRCBookmark(), null, null);
                 }
-                else if (DbObject.OperationTypes.deleteLater.ToString().Equals(comt.operation))
+                else if (DbObject.OperationTypes.deleteLater.ToString().Equals(bm.operation))
                 {
-                    result = new URLRequest().DeleteBookmark(comt.id, null, null);
+                    result = new URLRequest().DeleteBookmark(bm.id, null, null);
                 }
                 else
                 {
@@ -539,7 +539,7 @@ namespace FenbeTor.Logic.RCLibrary
                     string data;
                     if (ReqParser.IsResponceOk(result, out data) || result.Contains("\"error\""))
                     {
-                        BookmarkMgr.Instance.RemoveBookmarkById(comt.id);
+                        BookmarkMgr.Instance.RemoveBookmarkById(bm.id);
                     }
                 }
             }
