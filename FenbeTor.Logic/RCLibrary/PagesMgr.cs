@@ -180,9 +180,9 @@ namespace FenbeTor.Logic.RCLibrary
 
             try
             {
-                Dictionary<string, string> cloudInfo = JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(infoFile));
+                Dictionary<string, string> bookInfo = JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(infoFile));
                 string s;
-                cloudInfo.TryGetValue("bookTitle", out s);
+                bookInfo.TryGetValue("bookTitle", out s);
                 return s;
             }
             catch (Exception e) { }
