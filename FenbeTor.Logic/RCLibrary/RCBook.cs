@@ -153,8 +153,8 @@ namespace FenbeTor.Logic.RCLibrary
 		{
 			if (isBook())
 			{
-				RCBook rCBook = LocalCloudMgr.Instance.FindById(id);
-				if ((rCBook != null) && (rCBook.id.Equals(id)))
+				RCBook localBook = LocalCloudMgr.Instance.FindById(id);
+				if ((localBook != null) && (localBook.id.Equals(id)))
 				{
 					return true;
 				}
