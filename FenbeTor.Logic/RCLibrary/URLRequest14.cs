@@ -414,8 +414,8 @@ namespace FenbeTor.Logic.RCLibrary {
         public string AddAppState(List<AppStateUpdateRequest> state) {
             try {
                 string jsonStr = new ReqParser().ObjectToJsonString(state);
-                long curTicks = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
-                return PerformRequest(StateWatcher.getServerUrl(true) + "update/app_state?currentDateMs=" + curTicks.ToString(), jsonStr, "PUT");
+                long currentDateMs = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
+                return PerformRequest(StateWatcher.getServerUrl(true) + "update/app_state?currentDateMs=" + currentDateMs.ToString(), jsonStr, "PUT");
             } catch(Exception exp) {
                 if (StateWatcher.isOnline)
                     LogWriter.Instance.WriteToLog("Exception while adding user app state: " + exp.Message);
