@@ -178,7 +178,7 @@ namespace FenbeTor.Logic.RCLibrary
                 {
                     byte[] decryptedPortion = AesCtrTransformPortion( key, ivForBlock, encryptedPortion, readBytesLength );
                     byte[] retBuf = new byte[length];
-                    Array.Copy( decryptedPortion, (offset - offsetOfBlockStart), retBuf, 0, (long)length );
+                    Array.Copy( decryptedPortion, (offset - offsetOfBlockStart), retBuf, 0, length );
                     return retBuf;
                 }
             }

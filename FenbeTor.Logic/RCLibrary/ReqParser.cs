@@ -491,7 +491,7 @@ namespace FenbeTor.Logic.RCLibrary
         {
             try
             {
-                return (((JObject)JObject.Parse(s)).SelectToken("noPasswordLogin").Value<bool>());
+                return (JObject.Parse(s).SelectToken("noPasswordLogin").Value<bool>());
             }
             catch (Exception)
             {
