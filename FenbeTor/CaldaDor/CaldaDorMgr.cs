@@ -153,7 +153,7 @@ namespace CaldaDor
                         if (string.IsNullOrEmpty(book.getDownloadedCoverFilePath()))
                         {
                             System.Drawing.Image img = GetPdfDocumentImage(0, 226, 333);
-                            img.Save(@Utility.GetSharedCoversDir() + "\\" + book.id + ".png");
+                            img.Save(Utility.GetSharedCoversDir() + "\\" + book.id + ".png");
                         }
                     }
                 }
@@ -690,13 +690,13 @@ namespace CaldaDor
                 {
                     if (cloud.name.Equals("My Purchases") && myLoginCloud != null)
                     {
-                        RCCloud moditifiedCloud = cloud.Clone() as RCCloud;
-                        moditifiedCloud.books = new List<string>(cloud.books);
+                        RCCloud modifiedCloud = cloud.Clone() as RCCloud;
+                        modifiedCloud.books = new List<string>(cloud.books);
                         foreach (string id in myLoginCloud.books)
                         {
-                            moditifiedCloud.books.Remove(id);
+                            modifiedCloud.books.Remove(id);
                         }
-                        clouds.Add(moditifiedCloud);
+                        clouds.Add(modifiedCloud);
                     }
                     else
                         clouds.Add(cloud);
@@ -864,7 +864,7 @@ namespace CaldaDor
                     bookInfo["type"] = book.type;
                     bookInfo["thumbnailUrls"] = thumbUrls;
                     bookInfo["bookbytesUrls"] = bytesUrls;
-                    bookInfo["options"] = (Dictionary<string, object>)book.options;
+                    bookInfo["options"] = book.options;
                     bookInfo["rcsData"] = book.rcsData;
                     bookInfo["publisher"] = !string.IsNullOrEmpty(book.publisher) ? book.publisher : "";
                     books.Add(bookInfo);
