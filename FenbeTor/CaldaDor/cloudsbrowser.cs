@@ -33,16 +33,16 @@ namespace CaldaDor
 
             if (browser == null)
             {
-                string s = Utility.GetAppDataDalreNorDir() + Path.DirectorySeparatorChar + "WebCacheRV";
+                string cachePath = Utility.GetAppDataDalreNorDir() + Path.DirectorySeparatorChar + "WebCacheRV";
                 try
                 {
-                    if (!Directory.Exists(s)) Directory.CreateDirectory(s);
+                    if (!Directory.Exists(cachePath)) Directory.CreateDirectory(cachePath);
                 }
                 catch (Exception ex)
                 {
                 }
 
-                RequestContextSettings settings = new RequestContextSettings() { CachePath = s };
+                RequestContextSettings settings = new RequestContextSettings() { CachePath = cachePath };
                 RequestContext requestContext = new RequestContext(settings);
 
                 browser = new ChromiumWebBrowser(CloudsBrowserController.GetGenericContentUrl(), requestContext)
