@@ -479,7 +479,7 @@ namespace DalreNor
                 try
                 {
                     // handle autologin for lti
-                    string bookId = (browser as ChromiumWebBrowser).Tag as string;
+                    string bookId = browser.Tag as string;
                     if (browsersInfo.ContainsKey(bookId) && !String.IsNullOrEmpty(browsersInfo[bookId].lti_html) && !browsersInfo[bookId].autoLoginDone)
                     {
                         browsersInfo[bookId].autoLoginDone = true;

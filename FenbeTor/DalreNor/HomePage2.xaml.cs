@@ -425,7 +425,7 @@ namespace DalreNor
             double vR = System.Windows.SystemParameters.PrimaryScreenHeight / resolution.Height;
             if (hR != 1.0 || vR != 1.0)
             {
-                deltaSizeChanged = (int)((double)deltaSizeChanged * hR);
+                deltaSizeChanged = (int)(deltaSizeChanged * hR);
             }
         }
 

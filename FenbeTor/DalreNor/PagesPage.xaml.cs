@@ -182,7 +182,7 @@ namespace DalreNor
 
             if (e.LeftButton == System.Windows.Input.MouseButtonState.Pressed)
             {
-                Point p = e.GetPosition((IInputElement)this);
+                Point p = e.GetPosition(this);
                 this.HandleMoveGesture(p);
             }
         }
