@@ -55,7 +55,7 @@ namespace DalreNor
                 RCCloud defCloud = LocalCloudMgr.Instance.GetLocalCloud();
                 if ((defCloud != null) && (defCloud.id.CompareTo(item) == 0))
                 {
-                    EditBookDlg dlg = new EditBookDlg(5);
+                    EditBookDlg dlg = new EditBookDlg(EditBookAction.ADD_TO_MY_LOCAL_CLOUD);
                     dlg.ShowDialog();
                     return;
                 }
