@@ -79,9 +79,9 @@ namespace DalreNor
             if (!bookList.IsVisible)
                 return;
 
-            var dipX = System.Windows.Forms.Screen.PrimaryScreen.Bounds;
-            double rx = SystemParameters.PrimaryScreenWidth / dipX.Width;
-            double ry = SystemParameters.PrimaryScreenHeight / dipX.Height;
+            var screenBounds = System.Windows.Forms.Screen.PrimaryScreen.Bounds;
+            double rx = SystemParameters.PrimaryScreenWidth / screenBounds.Width;
+            double ry = SystemParameters.PrimaryScreenHeight / screenBounds.Height;
 
             var offset = MainWindow._self.PointToScreen(new Point(0, 0));
             Point p = new Point(rx * (x - offset.X), ry * (y - offset.Y));
@@ -182,8 +182,8 @@ namespace DalreNor
 			if (p.X > offsetMmb.X && p.X < (offsetMmb.X + memberBtn.ActualWidth) &&
 			    p.Y > offsetMmb.Y && p.Y < (offsetMmb.Y + memberBtn.ActualHeight))
 			{
-				MemberListDlg memberListDlg2 = new MemberListDlg(bookList.Tag as string);
-				memberListDlg2.ShowDialog();
+				MemberListDlg memberListDlg = new MemberListDlg(bookList.Tag as string);
+				memberListDlg.ShowDialog();
 				return;
 			}
 

@@ -50,17 +50,17 @@ namespace DalreNor
             if (p.X > pt.X && p.X < pt.X + addBtn.ActualWidth &&
                 p.Y > pt.Y && p.Y < pt.Y + addBtn.ActualHeight)
             {
-                string item = book_list.Tag as string;
-                CloudsHolder.cloudId = item;
-                RCCloud defCloud = LocalCloudMgr.Instance.GetLocalCloud();
-                if ((defCloud != null) && (defCloud.id.CompareTo(item) == 0))
+                string cloudId = book_list.Tag as string;
+                CloudsHolder.cloudId = cloudId;
+                RCCloud localCloud = LocalCloudMgr.Instance.GetLocalCloud();
+                if ((localCloud != null) && (localCloud.id.CompareTo(cloudId) == 0))
                 {
                     EditBookDlg dlg = new EditBookDlg(EditBookAction.ADD_TO_MY_LOCAL_CLOUD);
                     dlg.ShowDialog();
                     return;
                 }
 
-                new ActionPerformer().AddMedia(item);
+                new ActionPerformer().AddMedia(cloudId);
                 return;
             }
 
