@@ -82,7 +82,7 @@ namespace DalreNor
                 if (child is Label)
                 {
                     Label label = (Label)child;
-                    label.Content = SetLabelName(url);
+                    label.Content = GetLabelName(url);
                     if (!string.IsNullOrEmpty(displayTitle))
                     {
                         displayTitleForUrl[url] = displayTitle;
@@ -225,7 +225,7 @@ namespace DalreNor
                             if (visual != null)
                             {
                                 Label label = visual as Label;
-                                label.Content = SetLabelName(url);
+                                label.Content = GetLabelName(url);
                             }
                         }
                     }
@@ -302,7 +302,7 @@ namespace DalreNor
 
         }
 
-        private string SetLabelName(string url)
+        private string GetLabelName(string url)
         {
             FenbeTor.Logic.RCLibrary.ReqParser parser = new FenbeTor.Logic.RCLibrary.ReqParser();
 
