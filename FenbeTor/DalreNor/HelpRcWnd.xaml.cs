@@ -79,10 +79,10 @@ namespace DalreNor
             }
             if (URLRequest.loginResult.login != null)
             {
-                string popularTitles = new ReqParser().ArrayToJsonString(URLRequest.loginResult.login.availableAppModules);
-                if (!string.IsNullOrEmpty(popularTitles))
+                string appModules = new ReqParser().ArrayToJsonString(URLRequest.loginResult.login.availableAppModules);
+                if (!string.IsNullOrEmpty(appModules))
                 {
-                    url += "&appModules=" + popularTitles.Replace("[", "").Replace("]", "").Replace("\"", "");
+                    url += "&appModules=" + appModules.Replace("[", "").Replace("]", "").Replace("\"", "");
                 }
 
                 if (!string.IsNullOrEmpty(URLRequest.loginResult.login.role))
