@@ -362,12 +362,12 @@ namespace DalreNor
 
             URLRequest.app2020 = FenbeTor.Properties.Settings.Default.app2020;
 
-            string asStr = FenbeTor.Properties.Settings.Default.CloudViewStyle;
-            if (String.IsNullOrEmpty(asStr))
+            string sCloudView = FenbeTor.Properties.Settings.Default.CloudViewStyle;
+            if (String.IsNullOrEmpty(sCloudView))
             {
-                asStr = "Horizontal";
+                sCloudView = "Horizontal";
             }
-            this.cloudViewMode = "Horizontal".Equals(asStr) ? CloudViewMode.Horizontal : CloudViewMode.Wrap;
+            this.cloudViewMode = "Horizontal".Equals(sCloudView) ? CloudViewMode.Horizontal : CloudViewMode.Wrap;
             SetCloudViewStyleButton(this.cloudViewMode);
 
             // set up sorting of clouds

@@ -409,16 +409,16 @@ namespace DalreNor
                     if (cloudView == CloudViewMode.Horizontal)
                     {
                         var itemTemplate = new FrameworkElementFactory(new PagesCloudListItem().GetType());
-                        var temp = new DataTemplate();
-                        temp.VisualTree = itemTemplate;
-                        this.cloudList.ItemTemplate = temp;
+                        var dataTemplate = new DataTemplate();
+                        dataTemplate.VisualTree = itemTemplate;
+                        this.cloudList.ItemTemplate = dataTemplate;
                     }
                     else if (cloudView == CloudViewMode.Wrap)
                     {
                         var itemTemplate = new FrameworkElementFactory(new PagesCloudListItemWrap().GetType());
-                        var temp = new DataTemplate();
-                        temp.VisualTree = itemTemplate;
-                        this.cloudList.ItemTemplate = temp;
+                        var dataTemplate = new DataTemplate();
+                        dataTemplate.VisualTree = itemTemplate;
+                        this.cloudList.ItemTemplate = dataTemplate;
                     }
 
                     PagesCloudItems._self.ReloadItems();
