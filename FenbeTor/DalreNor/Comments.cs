@@ -257,8 +257,8 @@ namespace DalreNor
             foreach (Comment c in comments)
             {
                 string userName = DataMgr.Instance.GetUserCloudBookTitle(null, c.authorId);
-                var isEditableVis = c.CanBeEditedByMe();
-                var canBeDeletedVis = (isEditableVis);
+                var isEditable = c.CanBeEditedByMe();
+                var canBeDeleted = isEditable;
 
                 this.Add(new CommItem
                 {
@@ -268,8 +268,8 @@ namespace DalreNor
                     userName = userName,
                     idx = idx,
                     isLocalVis = c.addLater || c.updateLater ? Visibility.Visible : Visibility.Collapsed,
-                    isEditableVis = isEditableVis ? Visibility.Visible : Visibility.Collapsed,
-                    canBeDeletedVis = canBeDeletedVis ? Visibility.Visible : Visibility.Collapsed
+                    isEditableVis = isEditable ? Visibility.Visible : Visibility.Collapsed,
+                    canBeDeletedVis = canBeDeleted ? Visibility.Visible : Visibility.Collapsed
                 });
                 idx++;
             }
