@@ -20,9 +20,9 @@ namespace DalreNor {
         // btnShare_Click
         // ---------------------------------------------------------------------
         private void btnShare_Click(object sender, RoutedEventArgs e) {
-            ContextMenu x = this.FindResource("menuShare") as ContextMenu;
-            x.PlacementTarget = (sender as Button);
-            x.IsOpen = true;
+            ContextMenu menu = this.FindResource("menuShare") as ContextMenu;
+            menu.PlacementTarget = (sender as Button);
+            menu.IsOpen = true;
         }
 
         // ---------------------------------------------------------------------
