@@ -64,9 +64,9 @@ namespace DalreNor
             browser.Dock = System.Windows.Forms.DockStyle.Fill;
             browser.Visible = true;
             browser.LoadError += new EventHandler<LoadErrorEventArgs>(browser_LoadError);
-            WindowsFormsHost comp2 = new System.Windows.Forms.Integration.WindowsFormsHost();
-            comp2.Child = browser;
-            browserGrid.Children.Add(comp2);
+            WindowsFormsHost host = new System.Windows.Forms.Integration.WindowsFormsHost();
+            host.Child = browser;
+            browserGrid.Children.Add(host);
         }
 
         void browser_LoadError(object sender, LoadErrorEventArgs e)
