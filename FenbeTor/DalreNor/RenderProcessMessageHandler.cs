@@ -51,13 +51,13 @@ namespace DalreNor
         public void OnContextCreated(IWebBrowser browserControl, IBrowser browser, IFrame frame)
         {
                 ChromiumWebBrowser control = browserControl as ChromiumWebBrowser;
-                Process[] pname = Process.GetProcessesByName("CefSharp.BrowserSubprocess").Where(p => !cefProc.Values.Contains(p.Id)).ToArray();
+                Process[] newProcesses = Process.GetProcessesByName("CefSharp.BrowserSubprocess").Where(p => !cefProc.Values.Contains(p.Id)).ToArray();
 
                 // a book gets its subprocess once, and only when one alone is new: of several, any could be another book's or a helper
-                if (pname.Length != 1 || GetPidByBookId(control.Tag as string) != 0)
+                if (newProcesses.Length != 1 || GetPidByBookId(control.Tag as string) != 0)
                     return;
 
-                foreach (Process p in pname)
+                foreach (Process p in newProcesses)
                 {
                     AddRecord(control.Tag as string, p.Id);
                 }
