@@ -420,7 +420,7 @@ namespace DalreNor
                 Cef.UIThreadTaskFactory.StartNew(delegate {
 
                     var rc = browser.GetBrowser().GetHost().RequestContext;
-                    var v = new Dictionary<string, object>();
+                    var preferences = new Dictionary<string, object>();
 
                     if (proxyMode.Equals("fixed_servers"))
                     {
@@ -428,18 +428,18 @@ namespace DalreNor
                         string proxyServer = Utility.GetProxy("auto", url);
                         if (!string.IsNullOrEmpty(proxyServer))
                         {
-                            v["mode"] = "fixed_servers";
-                            v["server"] = proxyServer;
+                            preferences["mode"] = "fixed_servers";
+                            preferences["server"] = proxyServer;
                         }
                     }
 
                     else if (proxyMode.Equals("system"))
                     {
-                        v["mode"] = "system";
+                        preferences["mode"] = "system";
                     }                    
 
                     string error;
-                    rc.SetPreference("proxy", v, out error);
+                    rc.SetPreference("proxy", preferences, out error);
 
                     FenbeTor.Presentation.FenbeTorApplication.dispatcher.Invoke(new Action(() =>
                     {
