@@ -63,11 +63,11 @@ namespace DalreNor
                 return;
 
             Rectangle Res = Screen.PrimaryScreen.Bounds;
-            double ratio1 = System.Windows.SystemParameters.PrimaryScreenWidth / Res.Width;
-            double ratio2 = System.Windows.SystemParameters.PrimaryScreenHeight / Res.Height;
+            double ratioX = System.Windows.SystemParameters.PrimaryScreenWidth / Res.Width;
+            double ratioY = System.Windows.SystemParameters.PrimaryScreenHeight / Res.Height;
 
             System.Windows.Point TopLeft = MainWindow._self.PointToScreen(new System.Windows.Point(0, 0));
-            System.Windows.Point p = new System.Windows.Point(ratio1 * (x - TopLeft.X), ratio2 * (y - TopLeft.Y));
+            System.Windows.Point p = new System.Windows.Point(ratioX * (x - TopLeft.X), ratioY * (y - TopLeft.Y));
 
             OnBookScrollBookList(PagesPage._self, p, tilt > 0);
         }
