@@ -362,12 +362,12 @@ namespace DalreNor
 
             URLRequest.app2020 = FenbeTor.Properties.Settings.Default.app2020;
 
-            string asStr = FenbeTor.Properties.Settings.Default.CloudViewStyle;
-            if (String.IsNullOrEmpty(asStr))
+            string sCloudView = FenbeTor.Properties.Settings.Default.CloudViewStyle;
+            if (String.IsNullOrEmpty(sCloudView))
             {
-                asStr = "Horizontal";
+                sCloudView = "Horizontal";
             }
-            this.cloudViewMode = "Horizontal".Equals(asStr) ? CloudViewMode.Horizontal : CloudViewMode.Wrap;
+            this.cloudViewMode = "Horizontal".Equals(sCloudView) ? CloudViewMode.Horizontal : CloudViewMode.Wrap;
             SetCloudViewStyleButton(this.cloudViewMode);
 
             // set up sorting of clouds
@@ -425,7 +425,7 @@ namespace DalreNor
             double vR = System.Windows.SystemParameters.PrimaryScreenHeight / resolution.Height;
             if (hR != 1.0 || vR != 1.0)
             {
-                deltaSizeChanged = (int)((double)deltaSizeChanged * hR);
+                deltaSizeChanged = (int)(deltaSizeChanged * hR);
             }
         }
 
