@@ -136,7 +136,7 @@ namespace DalreNor
 
                 if (bookId.CompareTo("add_local") == 0)
                 {
-                    new EditBookDlg(5).ShowDialog();
+                    new EditBookDlg(EditBookAction.ADD_TO_MY_LOCAL_CLOUD).ShowDialog();
                     return;
                 }
 

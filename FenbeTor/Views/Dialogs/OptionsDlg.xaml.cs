@@ -17,7 +17,7 @@ namespace FenbeTor.Views.Dialogs
         private readonly bool hideChangePwd;
         private readonly int goToTab;
 
-        public OptionsDlg(int goToTab = 2, bool hideChangePwd = false)
+        public OptionsDlg(int goToTab = (int)Action.network, bool hideChangePwd = false)
         {
             InitializeComponent();
 
@@ -49,7 +49,7 @@ namespace FenbeTor.Views.Dialogs
                 }
             }
 
-            if (hideChangePwd && goToTab == 2)
+            if (hideChangePwd && goToTab == (int)Action.network)
             {
                 proxiesCtrl.DisplayTooltipSetNewPwd();
             }
