@@ -97,13 +97,13 @@ namespace DalreNor
             if (browser.IsVisible == false)
                 return;
 
-            DependencyObject dependencyObject = Utility.GetParentByType(browser, typeof(ListBox));
-            if (dependencyObject == null)
+            DependencyObject parentList = Utility.GetParentByType(browser, typeof(ListBox));
+            if (parentList == null)
                 return;
 
-            Point point = browser.TransformToAncestor((Visual)dependencyObject).Transform(new Point(0.0, 0.0));
+            Point point = browser.TransformToAncestor((Visual)parentList).Transform(new Point(0.0, 0.0));
             if (point.Y >= 1.0 &&
-                point.Y + browser.ActualHeight <= ((FrameworkElement)dependencyObject).ActualHeight)
+                point.Y + browser.ActualHeight <= ((FrameworkElement)parentList).ActualHeight)
                 return;
 
             browser.NavigateToString("<html/>");

@@ -22,11 +22,11 @@ namespace DalreNor {
             InitializeComponent();
             InstanceID = Guid.NewGuid();
 
-            String ss = FenbeTor.Logic.RCLibrary.CacheHolder.Instance.GetTilesSize();
-            if (ss.Equals("Small")) {
+            String tilesSize = FenbeTor.Logic.RCLibrary.CacheHolder.Instance.GetTilesSize();
+            if (tilesSize.Equals("Small")) {
                 this.Height = 163;
                 this.Width = 100;
-            } else if (ss.Equals("Large")) {
+            } else if (tilesSize.Equals("Large")) {
                 this.Height = 348;
                 this.Width = 226;
             } else { // Medium is default

@@ -134,12 +134,12 @@ namespace DalreNor {
 
 			Close();
 
-			int status = 0x02;
+			int mode = 0x02;
 			if (LocalCloudMgr.Instance.FindById(bookId) != null) {
-				status = 0x06;
+				mode = 0x06;
 			}
 
-			EditBookDlg editBookDlg = new EditBookDlg (status) {
+			EditBookDlg editBookDlg = new EditBookDlg (mode) {
 				cloudId = cloudId,
 				bookId = bookId
 			};
@@ -296,17 +296,17 @@ namespace DalreNor {
 				}
 			}
 
-			Dictionary<string, object> f = new Dictionary<string, object>();
-			f.Add("bookId", bookId);
-			f["cloudId"] = cloudId;
-			f["bookId"] = bookId;
-			f["downloadRcsUpdate"] = true;
-			f["onSuccessfulDownloadDeleteFile"] = replaceOnSuccessfulDownload;
+			Dictionary<string, object> parameters = new Dictionary<string, object>();
+			parameters.Add("bookId", bookId);
+			parameters["cloudId"] = cloudId;
+			parameters["bookId"] = bookId;
+			parameters["downloadRcsUpdate"] = true;
+			parameters["onSuccessfulDownloadDeleteFile"] = replaceOnSuccessfulDownload;
 
-			f["operation"] = "downloadBook";
+			parameters["operation"] = "downloadBook";
 
 			Window progressWin = new ProgressWindow (
-				f,
+				parameters,
 				MainWindow._self,
 				FenbeTorApplication.dispatcher,
 				this //callback
