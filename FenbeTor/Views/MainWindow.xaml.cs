@@ -201,8 +201,8 @@ namespace FenbeTor.Views
                 {
                     errReportCommand = new RelayCommand((param) =>
                     {
-                        HelpWnd hwnd = new HelpWnd();
-                        hwnd.ShowDialog();
+                        HelpWnd helpWnd = new HelpWnd();
+                        helpWnd.ShowDialog();
                     });
                 }
                 return errReportCommand;
@@ -328,11 +328,11 @@ namespace FenbeTor.Views
                     {
                         viewsHistory.Push(viewType);
                     }
-                    Dictionary<string,string> dict1 = parameter as Dictionary<string,string>;
+                    Dictionary<string,string> bookParams = parameter as Dictionary<string,string>;
                     string cloudId, bookId = "";
 
-                    dict1.TryGetValue("cloudId", out cloudId);
-                    dict1.TryGetValue("bookId", out bookId);
+                    bookParams.TryGetValue("cloudId", out cloudId);
+                    bookParams.TryGetValue("bookId", out bookId);
 
                     pagesForBookPage.Init(cloudId,bookId);
                     this.frame.Navigate(pagesForBookPage);
@@ -609,7 +609,7 @@ namespace FenbeTor.Views
 
         private void OnSearchStopped()
         {
-            this.ProcessDelayedCommmands();
+            this.ProcessDelayedCommands();
         }
 
         private void OnClosing(object sender, CancelEventArgs e)
@@ -688,7 +688,7 @@ namespace FenbeTor.Views
             this.delayedCommands.Add(command);
         }
 
-        private void ProcessDelayedCommmands()
+        private void ProcessDelayedCommands()
         {
             this.delayedCommands.ForEach((command) => command.Execute(null));
             this.delayedCommands.Clear();

@@ -89,12 +89,12 @@ namespace FenbeTor.Views.Dialogs
                 apiUrl.Text = "Custom: " + curUrl;
             }
 
-            string moduesStr = "";
+            string modulesStr = "";
             if (URLRequest.loginResult.login != null)
             {
-                moduesStr = new ReqParser().ArrayToJsonString(URLRequest.loginResult.login.availableAppModules);
+                modulesStr = new ReqParser().ArrayToJsonString(URLRequest.loginResult.login.availableAppModules);
             }
-            modules.Text = string.IsNullOrEmpty(moduesStr) ? "" : moduesStr;
+            modules.Text = string.IsNullOrEmpty(modulesStr) ? "" : modulesStr;
         }
 
         /// <summary>

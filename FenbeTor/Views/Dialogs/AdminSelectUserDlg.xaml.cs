@@ -136,18 +136,17 @@ namespace FenbeTor.Views.Dialogs
     {
       if (userList.SelectedIndex < 0)
         return;
-      bool search_mode_user = listedUsers;
-      if (search_mode_user)
+      if (listedUsers)
       {
         URLRequest.userForResellerAdmin = u_res.result.user[userList.SelectedIndex].email;
       }
       else  // search mode is cloud
       {
-        RCCloud crcc = c_res.result.cloud[userList.SelectedIndex];
+        RCCloud cloud = c_res.result.cloud[userList.SelectedIndex];
         string user_id = "";
-        if (crcc.admins.Count() > 0)
+        if (cloud.admins.Count() > 0)
         {
-          foreach (string id in crcc.admins)
+          foreach (string id in cloud.admins)
           {
             // skip QA admin and QA reader ids
             if (id.CompareTo("531dbb2629f011114a422125") == 0 ||
@@ -157,9 +156,9 @@ namespace FenbeTor.Views.Dialogs
             break;
           }
         }
-        if (string.IsNullOrEmpty(user_id) && crcc.members.Count() > 0)
+        if (string.IsNullOrEmpty(user_id) && cloud.members.Count() > 0)
         {
-          foreach (string id in crcc.members)
+          foreach (string id in cloud.members)
           {
             // skip QA admin and QA reader ids
             if (id.CompareTo("531dbb2629f011114a422125") == 0 ||

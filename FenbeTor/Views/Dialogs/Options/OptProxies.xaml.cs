@@ -352,14 +352,14 @@ namespace FenbeTor.Views.Dialogs.Options
         {
             if (this.ProxyAddress != null)
             {
-                ComboBox x = sender as ComboBox;
+                ComboBox proxyTypeBox = sender as ComboBox;
 
                 ProxyAddress.Visibility = Visibility.Visible;
                 server.Visibility = Visibility.Visible;
                 proxyPort.Visibility = Visibility.Visible;
                 port.Visibility = Visibility.Visible;
 
-                if (rb_manualProxy.IsChecked.Value && x.SelectedIndex == 1)
+                if (rb_manualProxy.IsChecked.Value && proxyTypeBox.SelectedIndex == 1)
                 {
                     ProxyAddress.Text = "auto";
                     proxyPort.Text = "";
