@@ -999,7 +999,7 @@ namespace FenbeTor.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Local books.
+        ///   Looks up a localized string similar to Local Books.
         /// </summary>
         public static string STR_LOCAL_BOOKS {
             get {
@@ -1152,7 +1152,7 @@ namespace FenbeTor.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to My interactive logins.
+        ///   Looks up a localized string similar to My Interactive Logins.
         /// </summary>
         public static string STR_MY_INTLOGINS {
             get {
@@ -1170,7 +1170,7 @@ namespace FenbeTor.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to My purchases.
+        ///   Looks up a localized string similar to My Purchases.
         /// </summary>
         public static string STR_MY_PURCHASES {
             get {
