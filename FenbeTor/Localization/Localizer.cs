@@ -30,7 +30,7 @@ namespace FenbeTor.Localization {
         Localizer () {
             resources = (Application.Current != null) ? Application.Current.Resources : new ResourceDictionary();
             if (resources.MergedDictionaries.Count == 0) {
-                FileStream fs = new FileStream(new System.Uri(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase) ?? "", LOCALIZATIONS_DIR)).LocalPath + "/../../../../../../DORLABEX-Reader/Resources/strings.xaml", FileMode.Open, FileAccess.Read);
+                FileStream fs = new FileStream(new System.Uri(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase) ?? "", LOCALIZATIONS_DIR)).LocalPath + "/../../../../Resources/strings.xaml", FileMode.Open, FileAccess.Read);
                 Translations = (ResourceDictionary)XamlReader.Load(fs);
                 resources.MergedDictionaries.Add(Translations);
             }
